@@ -33,8 +33,9 @@ namespace PackBeasts
             }
 
             // An entry whose leather material has been destroyed is rebuilt and overwrites the
-            // cached one.
-            if (Cache.TryGetValue(baseMaterial, out Materials materials) && materials.Leather != null)
+            // cached one. Materials on the Standard shader (no base at all) aren't cached.
+            Materials materials;
+            if (baseMaterial != null && Cache.TryGetValue(baseMaterial, out materials) && materials.Leather != null)
             {
                 return materials;
             }
@@ -47,7 +48,10 @@ namespace PackBeasts
                 Iron = Make(baseMaterial, Solid(new Color(0.20f, 0.20f, 0.22f))),
                 Copper = Make(baseMaterial, Solid(new Color(0.60f, 0.38f, 0.22f))),
             };
-            Cache[baseMaterial] = materials;
+            if (baseMaterial != null)
+            {
+                Cache[baseMaterial] = materials;
+            }
             return materials;
         }
 

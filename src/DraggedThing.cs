@@ -17,7 +17,7 @@ namespace PackBeasts
         internal static readonly List<DraggedThing> All = new List<DraggedThing>();
 
         internal ZDOID Id;
-        internal DragKind Kind;
+        internal int Kind;
         internal long DraggerId;
         internal string DraggerName = "";
         internal bool Active;
@@ -51,7 +51,7 @@ namespace PackBeasts
             All.Add(this);
         }
 
-        internal void Bind(Player dragger, ZDOID id, DragKind kind,
+        internal void Bind(Player dragger, ZDOID id, int kind,
             Vector3? spot = null /* where on the thing the player aimed, or none */)
         {
             m_dragger = dragger;
@@ -60,7 +60,7 @@ namespace PackBeasts
             Id = id;
             Kind = kind;
             m_nview = GetComponent<ZNetView>();
-            m_body = kind == DragKind.Boat ? GetComponent<Rigidbody>() : null;
+            m_body = kind == Drags.KindLoose ? GetComponent<Rigidbody>() : null;
             m_wear = GetComponent<WearNTear>();
             // A thing bound again while it still has our loose body keeps the measured box;
             // otherwise it is measured anew in case it changed.
@@ -170,7 +170,7 @@ namespace PackBeasts
                 float dt = Time.fixedDeltaTime;
                 if (!Active)
                 {
-                    if (Kind != DragKind.Piece)
+                    if (Kind != Drags.KindPiece)
                     {
                         Destroy(this);
                         return;
@@ -228,7 +228,7 @@ namespace PackBeasts
                 Vector3 hand = Drags.HandOf(m_dragger);
                 float length = Drags.RopeLength;
 
-                if (Kind == DragKind.Boat)
+                if (Kind == Drags.KindLoose)
                 {
                     if (Runs && m_body != null)
                     {
@@ -1298,7 +1298,7 @@ namespace PackBeasts
                 + (m_looseBody != null ? " (it settles, then it's a building piece again)" : "") + ".");
             // Boats and items need nothing more; a piece by physics waits in FixedUpdate until it
             // settles.
-            if (Kind != DragKind.Piece)
+            if (Kind != Drags.KindPiece)
             {
                 Destroy(this);
             }

@@ -805,8 +805,8 @@ namespace PackBeasts
                     continue;
                 }
                 // The local player's drags come from memory, other players' from their zdo, so
-                // your own show at once, before any zdo write lands.
-                List<ZDOID> ids = p == me ? s_mine : ParseList(pv.GetZDO().GetString(KeyDrags));
+                // your own show at once, before any zdo write lands. A copy, as LetGo removes from it.
+                List<ZDOID> ids = p == me ? s_mine.ToList() : ParseList(pv.GetZDO().GetString(KeyDrags));
                 if (ids.Count == 0)
                 {
                     continue;

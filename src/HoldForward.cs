@@ -523,7 +523,7 @@ namespace PackBeasts
                 // The text after the dot is the method name; the prefix picks the type, Player or
                 // Sadle.
                 var method = AccessTools.Method(target.StartsWith("Player.") ? typeof(Player) : typeof(Sadle), target.Substring(target.IndexOf('.') + 1));
-                Patches info = method != null ? Harmony.GetPatchInfo(method) : null;
+                HarmonyLib.Patches info = method != null ? Harmony.GetPatchInfo(method) : null;
                 if (info == null) continue;
                 var kinds = new List<string>();
                 Add(kinds, info.Prefixes, "prefix");

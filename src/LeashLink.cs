@@ -17,7 +17,7 @@ public class LeashLink : MonoBehaviour
     internal static readonly List<LeashLink> All = new();
 
     internal Character Character;
-    internal int Mode;              // Leashes.Free / Held / Tied
+    internal int Mode;              // Leashes.ModeNone / Held / Tied
     internal long Holder;
     internal string HolderName = "";
     internal Vector3 At;
@@ -199,7 +199,7 @@ public class LeashLink : MonoBehaviour
         // another mod arrive by Start at the latest.
         Refresh();
         // Refresh comes first so this test sees the saved mode and not the default.
-        enabled = Mode != Leashes.Free;
+        enabled = Mode != Leashes.ModeNone;
     }
 
     private void OnDestroy()
@@ -245,7 +245,7 @@ public class LeashLink : MonoBehaviour
             // An enabled link refreshes itself every frame, so only sleeping ones are checked.
             if (link == null || link.enabled) continue;
             link.Refresh();
-            if (link.Mode != Leashes.Free) link.enabled = true;
+            if (link.Mode != Leashes.ModeNone) link.enabled = true;
         }
     }
 
@@ -253,12 +253,12 @@ public class LeashLink : MonoBehaviour
     internal void Refresh()
     {
         // An invalid view counts as Free, which lets LateUpdate and Watch let it go.
-        if (m_nview == null || !m_nview.IsValid()) { Mode = Leashes.Free; return; }
+        if (m_nview == null || !m_nview.IsValid()) { Mode = Leashes.ModeNone; return; }
         ZDO zdo = m_nview.GetZDO();
         // The ZDO's data revision changes on every write, so unchanged data is not read again.
         if (zdo.DataRevision == m_revision) return;
         m_revision = zdo.DataRevision;
-        Mode = zdo.GetInt(Leashes.KeyMode, Leashes.Free);
+        Mode = zdo.GetInt(Leashes.KeyMode, Leashes.ModeNone);
         Holder = zdo.GetLong(Leashes.KeyHolder, 0L);
         HolderName = zdo.GetString(Leashes.KeyHolderName, "");
         At = zdo.GetVec3(Leashes.KeyAt, Vector3.zero);
@@ -312,19 +312,19 @@ public class LeashLink : MonoBehaviour
             ZDO zdo = m_nview.GetZDO();
             switch (act)
             {
-                case Act.Hold:
-                    zdo.Set(Leashes.KeyMode, Leashes.Held);
+                case Leashes.ActLead:
+                    zdo.Set(Leashes.KeyMode, Leashes.ModeLead);
                     zdo.Set(Leashes.KeyHolder, holder);
                     zdo.Set(Leashes.KeyHolderName, holderName ?? "");
                     // Taking hold clears the rope id, so the creature no longer belongs to a rope
                     // on a ring.
                     zdo.Set(Leashes.KeyRope, 0);
                     break;
-                case Act.Tie:
+                case Leashes.ActTie:
                     SetTied(zdo, at, peg, post, rope);
                     break;
-                case Act.Release:
-                    zdo.Set(Leashes.KeyMode, Leashes.Free);
+                case Leashes.ActUntie:
+                    zdo.Set(Leashes.KeyMode, Leashes.ModeNone);
                     zdo.Set(Leashes.KeyRope, 0);
                     break;
             }
@@ -342,7 +342,7 @@ public class LeashLink : MonoBehaviour
     {
         // A ring's uid is kept with the tie, so the ring can be found again once it has moved.
         zdo.Set(Leashes.KeyRope, rope);
-        zdo.Set(Leashes.KeyMode, Leashes.Tied);
+        zdo.Set(Leashes.KeyMode, Leashes.ModeTied);
         zdo.Set(Leashes.KeyAt, at);
         zdo.Set(Leashes.KeyPeg, peg);
         zdo.Set(Leashes.KeyPostUser, post.UserID);
@@ -476,7 +476,7 @@ public class LeashLink : MonoBehaviour
             Refresh();
             // Only the owner of a living, tied creature reports it to the rope's reach.
             RopeReach.Track(m_ai, this,
-                Mode == Leashes.Tied && m_nview != null && m_nview.IsValid() && m_nview.IsOwner()
+                Mode == Leashes.ModeTied && m_nview != null && m_nview.IsValid() && m_nview.IsOwner()
                 && Character != null && !Character.IsDead());
             if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner()
                 || Character == null || Character.IsDead()) return;
@@ -486,7 +486,7 @@ public class LeashLink : MonoBehaviour
             if (Mode != m_applied) Changed();
 
             // Nothing below involves a free creature, so it should not keep running.
-            if (Mode == Leashes.Free) { SetLimp(false); enabled = false; return; }
+            if (Mode == Leashes.ModeNone) { SetLimp(false); enabled = false; return; }
 
             if (Time.time >= m_hangingUntil && m_ai != null && Leashes.Hanging.Count > 0)
                 Leashes.Hanging.Remove(m_ai);
@@ -496,7 +496,7 @@ public class LeashLink : MonoBehaviour
             Vector3 anchor;
             float length;
             Player holder = null;
-            if (Mode == Leashes.Held)
+            if (Mode == Leashes.ModeLead)
             {
                 holder = HolderPlayer();
                 if (holder == null)
@@ -582,7 +582,7 @@ public class LeashLink : MonoBehaviour
 
             bool allWays = Leashes.RopeAllWays == null || Leashes.RopeAllWays.Value;
             // A lead held on the ground never lifts the tame: its anchor stays no higher than the collar.
-            if (Mode == Leashes.Held && LeadsOnGround)
+            if (Mode == Leashes.ModeLead && LeadsOnGround)
             {
                 float collarY = Collar().y;
                 if (anchor.y > collarY) anchor.y = collarY;
@@ -621,7 +621,7 @@ public class LeashLink : MonoBehaviour
             if (distance <= length)
             {
                 // Remember the last clear spot a tied creature stood on, so it can be put back there.
-                if (Mode == Leashes.Tied && (Character.IsOnGround() || Character.IsFlying()))
+                if (Mode == Leashes.ModeTied && (Character.IsOnGround() || Character.IsFlying()))
                 {
                     m_lastGood = pos;
                     m_hasGood = true;
@@ -637,7 +637,7 @@ public class LeashLink : MonoBehaviour
             RopeReach.Pulled(m_ai, length);
 
             // A tied one far past its rope is put back where it last stood free.
-            if (Mode == Leashes.Tied && excess > Snapped && m_hasGood)
+            if (Mode == Leashes.ModeTied && excess > Snapped && m_hasGood)
             {
                 MoveTo(m_lastGood + Vector3.up * 0.1f, stop: true);
                 return;
@@ -683,7 +683,7 @@ public class LeashLink : MonoBehaviour
     private static bool LeadsOnGround => Leashes.LeadOnGround == null || Leashes.LeadOnGround.Value;
 
     /// <summary>Whether the tame may sit at the bottom of its rope rather than being held up.</summary>
-    private bool CanHang => Mode == Leashes.Tied || !LeadsOnGround;
+    private bool CanHang => Mode == Leashes.ModeTied || !LeadsOnGround;
 
     /// <summary>How long a tied tame's rope is, whichever place it came from.</summary>
     private float TiedLength()
@@ -738,7 +738,7 @@ public class LeashLink : MonoBehaviour
 
     /// <summary>Whether this creature is tied on a rope that hangs.</summary>
     internal bool OnHangingRope
-        => Mode == Leashes.Tied && !Peg && RopeId > 0 && ReadRope(out bool h, out _) && h;
+        => Mode == Leashes.ModeTied && !Peg && RopeId > 0 && ReadRope(out bool h, out _) && h;
 
     /// <summary>
     /// Puts a creature that is stuck past its rope back: onto a free spot within its reach,
@@ -761,7 +761,7 @@ public class LeashLink : MonoBehaviour
         // second.
         m_nextSearch = Time.time + 0.5f;
         // Besides a spot on its rope, a player is the obvious place for it to stand.
-        if (Mode == Leashes.Held && holder != null)
+        if (Mode == Leashes.ModeLead && holder != null)
         {
             MoveTo(BesideHolder(holder, 0), stop: true);
             Note("brought next to the one leading it");
@@ -769,7 +769,7 @@ public class LeashLink : MonoBehaviour
         }
 
         // A tied tame with no room on its rope is put where it last stood free.
-        if (Mode == Leashes.Tied && m_hasGood)
+        if (Mode == Leashes.ModeTied && m_hasGood)
         {
             MoveTo(m_lastGood + Vector3.up * 0.1f, stop: true);
             Note("put back where it last stood");
@@ -1119,7 +1119,7 @@ public class LeashLink : MonoBehaviour
     /// <summary>Whether a held lead is taut.</summary>
     internal bool Tight(Player holder)
     {
-        if (holder == null || Mode != Leashes.Held) return false;
+        if (holder == null || Mode != Leashes.ModeLead) return false;
         float length = Leashes.LeadLength.Value;
         // Taut when within 0.35 of the lead's length.
         return Vector3.Distance(Collar(), HandOf(holder)) >= length - 0.35f;
@@ -1302,14 +1302,14 @@ public class LeashLink : MonoBehaviour
         if (m_ai == null) return;
 
         // A leashed creature that is not tamed must not despawn or leave with its event.
-        if (Mode != Leashes.Free && m_monster != null && !Character.IsTamed())
+        if (Mode != Leashes.ModeNone && m_monster != null && !Character.IsTamed())
         {
             m_monster.SetDespawnInDay(false);
             m_monster.SetEventCreature(false);
         }
 
         // One that was held stops following its player and wanders around where it is now.
-        if (was == Leashes.Held)
+        if (was == Leashes.ModeLead)
         {
             if (m_monster != null && m_monster.GetFollowTarget() != null
                 && m_monster.GetFollowTarget().GetComponent<Player>() != null)
@@ -1317,7 +1317,7 @@ public class LeashLink : MonoBehaviour
             Patrol(transform.position);
         }
 
-        if (Mode == Leashes.Tied)
+        if (Mode == Leashes.ModeTied)
         {
             if (m_ownRange < 0f) m_ownRange = m_ai.m_randomMoveRange;
             // The wander range is half the tie length, at least 1, never more than its own.
@@ -1332,7 +1332,7 @@ public class LeashLink : MonoBehaviour
             m_ownRange = -1f;
         }
 
-        if (Mode == Leashes.Held) m_holderSeen = Time.time;
+        if (Mode == Leashes.ModeLead) m_holderSeen = Time.time;
     }
 
     /// <summary>Points the animal's own idle wandering at a place.</summary>
@@ -1360,7 +1360,7 @@ public class LeashLink : MonoBehaviour
         length = 0f;
         holder = null;
         flatUp = false;
-        if (Mode == Leashes.Held)
+        if (Mode == Leashes.ModeLead)
         {
             holder = HolderPlayer();
             // A missing, dead or teleporting holder reports no rope.
@@ -1371,7 +1371,7 @@ public class LeashLink : MonoBehaviour
             return true;
         }
         // While its post is lost there is no anchor to report.
-        if (Mode != Leashes.Tied || m_lostSince >= 0f) return false;
+        if (Mode != Leashes.ModeTied || m_lostSince >= 0f) return false;
         anchor = TiedAnchor();
         length = TiedLength();
         return length > 0f;
@@ -1396,7 +1396,7 @@ public class LeashLink : MonoBehaviour
         try
         {
             Refresh();
-            if (Mode == Leashes.Free || Character == null)
+            if (Mode == Leashes.ModeNone || Character == null)
             {
                 if (m_line != null) m_line.enabled = false;
                 if (m_peg != null) m_peg.SetActive(false);
@@ -1410,7 +1410,7 @@ public class LeashLink : MonoBehaviour
             bool show = Leashes.ShowRope.Value;
 
             Vector3 anchor;
-            if (Mode == Leashes.Held)
+            if (Mode == Leashes.ModeLead)
             {
                 Player holder = HolderPlayer();
                 // Keep waiting rather than hiding: the rope comes back the moment they show again.
@@ -1431,11 +1431,11 @@ public class LeashLink : MonoBehaviour
             }
 
             // Same length as FixedUpdate, so the drawn rope and the pull agree.
-            float length = Mode == Leashes.Held ? Leashes.LeadLength.Value : TiedLength();
+            float length = Mode == Leashes.ModeLead ? Leashes.LeadLength.Value : TiedLength();
             HangLook(anchor, length);
 
             // A tied rope that was drawn elsewhere in the last frames is not drawn here.
-            if (Mode == Leashes.Tied && RopeDrawn >= Time.frameCount - 2)
+            if (Mode == Leashes.ModeTied && RopeDrawn >= Time.frameCount - 2)
             {
                 if (m_line != null) m_line.enabled = false;
                 return;

@@ -88,8 +88,8 @@ namespace PackBeasts
 
         private void Start()
         {
-            // Called again with reset in Start, after all patching in Awake.
-            Riding.HookGoodestBoy(_harmony, reset: true);
+            // Called again, late, in Start, after all patching in Awake.
+            Riding.HookGoodestBoy(_harmony, late: true);
             PalStoneKeep.Start();
             try
             {

@@ -99,7 +99,7 @@ namespace PackBeasts
             {
                 now.Kmh = Settle(last.Kmh, was, ToKmPerHour(speed), 0, Hysteresis);
             }
-            if (units != SpeedometerUnits.KilometresPerHour)
+            if (units != SpeedometerUnits.KmPerHour)
             {
                 now.MsTenths = Settle(last.MsTenths, was, speed, 1, Hysteresis);
             }

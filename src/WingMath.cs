@@ -281,6 +281,33 @@ namespace PackBeasts
             return convention;
         }
 
+        /// <summary>
+        /// The bone-local axis the skeleton's bones point along: the signed local axis that most
+        /// bones' directions to their main child lie closest to. Up when no bone has a child apart
+        /// from it; a tie keeps the axis listed first.
+        /// </summary>
+        internal static UnityEngine.Vector3 AxisConvention(Skel s)
+        {
+            var axes = new[] { Vector3.up, Vector3.down, Vector3.right, Vector3.left, Vector3.forward, Vector3.back };
+            var votes = new int[axes.Length];
+            for (int i = 0; i < s.Count; i++)
+            {
+                int main = MainChild(s, i);
+                if (main < 0) continue;
+                var d = s.Pos[main] - s.Pos[i];
+                if (d.sqrMagnitude <= 1e-10f) continue;
+                var local = Inv(s.Body[i]) * d;
+                int best = 0;
+                for (int a = 1; a < axes.Length; a++)
+                    if (Vector3.Dot(local, axes[a]) > Vector3.Dot(local, axes[best])) best = a;
+                votes[best]++;
+            }
+            int top = 0;
+            for (int a = 1; a < axes.Length; a++)
+                if (votes[a] > votes[top]) top = a;
+            return axes[top];
+        }
+
         internal static string Low(string n) => (n ?? "").ToLowerInvariant();
 
         internal static bool IsWing(string n) => Low(n).Contains("wing");

@@ -1,0 +1,85 @@
+// Stand-in for the game: the third-person camera that follows the local player.
+using UnityEngine;
+
+public partial class GameCamera : UnityEngine.MonoBehaviour
+{
+    public static GameCamera instance;
+    // How far behind the eye the camera is (0 or less: first person), and how far it may go.
+    public float m_distance = 4f;
+    public float m_minDistance = 1f;
+    public float m_maxDistance = 6f;
+    public float m_maxDistanceBoat = 6f;
+    // Leaning with the ship the player stands on, smoothed more the further out the camera is.
+    public bool m_shipCameraTilt = true;
+    public float m_tiltSmoothnessShipMin = 0.1f;
+    public float m_tiltSmoothnessShipMax = 0.5f;
+    public Vector3 m_smoothedCameraUp = Vector3.up;
+    public Vector3 m_smoothedCameraUpVel;
+
+    public void Awake()
+    {
+        instance = this;
+    }
+
+    public void OnDestroy()
+    {
+        if (instance == this)
+        {
+            instance = null;
+        }
+    }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void LateUpdate()
+    {
+        UpdateCamera(Time.deltaTime);
+    }
+
+    // Puts the camera m_distance behind the player's eye, looking where the eye looks.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void UpdateCamera(float dt)
+    {
+        Player player = Player.m_localPlayer;
+        if (player == null)
+        {
+            return;
+        }
+        bool onShip = player.GetStandingOnShip() != null || player.IsAttachedToShip();
+        m_distance = Mathf.Clamp(m_distance, 0f, onShip ? m_maxDistanceBoat : m_maxDistance);
+        Quaternion rot = player.m_eye != null ? player.m_eye.rotation : player.transform.rotation;
+        ApplyCameraTilt(player, dt, ref rot);
+        Vector3 eye = GetOffsetedEyePos();
+        transform.position = eye - rot * Vector3.forward * Mathf.Max(0f, m_distance);
+        transform.rotation = rot;
+    }
+
+    // The camera's up follows the ship the player stands on (when ship tilt is on), else the world's.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void ApplyCameraTilt(Player player, float dt, ref Quaternion rot)
+    {
+        Ship ship = player.GetStandingOnShip();
+        Vector3 up = m_shipCameraTilt && ship != null ? ship.transform.up : Vector3.up;
+        float t = Mathf.Pow(Mathf.Clamp01((m_distance - m_minDistance) / (m_maxDistanceBoat - m_minDistance)), 2f);
+        float smoothness = Mathf.Lerp(m_tiltSmoothnessShipMin, m_tiltSmoothnessShipMax, t);
+        m_smoothedCameraUp = Vector3.SmoothDamp(m_smoothedCameraUp, up, ref m_smoothedCameraUpVel, smoothness, 99f, dt);
+        rot = Quaternion.LookRotation(rot * Vector3.forward, m_smoothedCameraUp);
+    }
+
+    // Where the camera turns around, from the player's position: the eye.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public Vector3 GetCameraBaseOffset(Player player)
+    {
+        return player.m_eye != null ? player.m_eye.position - player.transform.position : Vector3.zero;
+    }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public Vector3 GetOffsetedEyePos()
+    {
+        Player player = Player.m_localPlayer;
+        if (player == null)
+        {
+            return transform.position;
+        }
+        return player.transform.position + GetCameraBaseOffset(player);
+    }
+}

@@ -1,0 +1,231 @@
+// Stand-in for the game: starting a world with its networking, its content as prefabs, and a local player.
+using UnityEngine;
+
+public static class StandInGame
+{
+    // Where the prefabs are kept: an inactive object, so nothing under it wakes or updates, while
+    // a copy made from one of them is a live object.
+    public static GameObject s_prefabRoot;
+
+    public static void Start()
+    {
+        if (ZNet.instance != null) return;
+
+        new ZDOMan(1L + new System.Random().Next(1, int.MaxValue));
+        new ZRoutedRpc();
+
+        s_prefabRoot = new GameObject("_StandInPrefabs");
+        s_prefabRoot.SetActive(false);
+
+        var costs = new System.Collections.Generic.List<GameObject>();
+        GameObject saddle = MakeItem("SaddleLox", "$item_saddle_lox", ItemDrop.ItemData.ItemType.None, 1, 20f, new Color(0.45f, 0.3f, 0.15f));
+        GameObject[] gems =
+        {
+            MakeItem("Crystal", "$item_crystal", ItemDrop.ItemData.ItemType.Material, 50, 1f, new Color(0.7f, 0.8f, 1f)),
+            MakeItem("Ruby", "$item_ruby", ItemDrop.ItemData.ItemType.Material, 50, 0.1f, new Color(0.8f, 0.1f, 0.15f)),
+            MakeItem("AmberPearl", "$item_amberpearl", ItemDrop.ItemData.ItemType.Material, 50, 0.1f, new Color(0.95f, 0.75f, 0.4f)),
+            MakeItem("Amber", "$item_amber", ItemDrop.ItemData.ItemType.Material, 50, 0.1f, new Color(0.9f, 0.55f, 0.1f)),
+        };
+        // What the plug-in's default recipes cost.
+        foreach (string material in new[] { "LeatherScraps", "DeerHide", "BronzeNails", "Copper" })
+            costs.Add(MakeItem(material, "$item_" + material.ToLowerInvariant(), ItemDrop.ItemData.ItemType.Material, 50, 0.5f, Color.white));
+        GameObject bite = MakeLoxBite();
+        GameObject lox = MakeLox(saddle, bite);
+        GameObject stand = MakePiece("itemstand", "$piece_itemstand");
+        stand.AddComponent<ItemStand>();
+        GameObject chest = MakePiece("piece_chest_wood", "$piece_chest_wood");
+        Container box = chest.AddComponent<Container>();
+        box.m_name = "$piece_chest_wood";
+        box.m_width = 5;
+        box.m_height = 2;
+        box.m_bkg = MakeSprite();
+
+        // The scene's managers wake once their lists are filled, so ZNetScene.Awake sees every prefab.
+        GameObject main = new GameObject("_NetScene");
+        main.SetActive(false);
+        main.AddComponent<ZNet>();
+        ObjectDB db = main.AddComponent<ObjectDB>();
+        ZNetScene scene = main.AddComponent<ZNetScene>();
+        db.m_items.Add(saddle);
+        db.m_items.AddRange(gems);
+        db.m_items.AddRange(costs);
+        db.m_items.Add(bite);
+        scene.m_prefabs.AddRange(db.m_items);
+        scene.m_prefabs.Add(lox);
+        scene.m_prefabs.Add(stand);
+        scene.m_prefabs.Add(chest);
+        main.SetActive(true);
+        foreach (GameObject prefab in scene.m_prefabs)
+            scene.m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
+
+        new GameObject("_InventoryGui").AddComponent<InventoryGui>();
+
+        // The world, its camera and its HUD. Game.Start runs on the first frame, after the plug-ins woke.
+        GameObject world = new GameObject("_Game");
+        world.AddComponent<Game>();
+        world.AddComponent<ZoneSystem>();
+        world.AddComponent<EnvMan>();
+        world.AddComponent<Pathfinding>();
+        new GameObject("_GameCamera").AddComponent<GameCamera>();
+        GameObject hud = new GameObject("_Hud");
+        hud.AddComponent<Hud>();
+        hud.AddComponent<EnemyHud>();
+        hud.AddComponent<MessageHud>();
+        hud.AddComponent<KeyHints>();
+        hud.AddComponent<TextInput>();
+        hud.AddComponent<Chat>();
+
+        GameObject me = new GameObject("Player");
+        me.AddComponent<ZNetView>();
+        me.AddComponent<Rigidbody>();
+        me.AddComponent<CapsuleCollider>();
+        Player player = me.AddComponent<Player>();
+        Player.m_localPlayer = player;
+    }
+
+    private static GameObject Prefab(string name)
+    {
+        GameObject go = new GameObject(name);
+        go.transform.SetParent(s_prefabRoot.transform, false);
+        return go;
+    }
+
+    private static GameObject Child(GameObject parent, string name, Vector3 at)
+    {
+        GameObject go = new GameObject(name);
+        go.transform.SetParent(parent.transform, false);
+        go.transform.localPosition = at;
+        return go;
+    }
+
+    private static Material MakeMaterial(string name, string shader)
+    {
+        Material material = new Material(Shader.Find(shader));
+        material.name = name;
+        return material;
+    }
+
+    private static Sprite MakeSprite()
+    {
+        Texture2D texture = new Texture2D(2, 2, TextureFormat.RGBA32, false) { name = "icon" };
+        return Sprite.Create(texture, new Rect(0, 0, 2, 2), new Vector2(0.5f, 0.5f));
+    }
+
+    // A visible part with a box to hit.
+    private static void Look(GameObject parent, string name, Vector3 at, Vector3 size, Material material)
+    {
+        GameObject part = Child(parent, name, at);
+        part.AddComponent<MeshFilter>();
+        part.AddComponent<MeshRenderer>().sharedMaterial = material;
+        part.AddComponent<BoxCollider>().size = size;
+    }
+
+    // An item in the world: ZNetView, body, ItemDrop, and its look under "attach".
+    private static GameObject MakeItem(string name, string token, ItemDrop.ItemData.ItemType type, int stack, float weight, Color colour)
+    {
+        GameObject go = Prefab(name);
+        go.AddComponent<ZNetView>();
+        go.AddComponent<Rigidbody>();
+        go.AddComponent<ZSyncTransform>();
+        ItemDrop drop = go.AddComponent<ItemDrop>();
+        ItemDrop.ItemData.SharedData shared = drop.m_itemData.m_shared;
+        shared.m_name = token;
+        shared.m_description = token + "_description";
+        shared.m_itemType = type;
+        shared.m_maxStackSize = stack;
+        shared.m_weight = weight;
+        shared.m_icons = new[] { MakeSprite() };
+        drop.m_itemData.m_dropPrefab = go;
+        Material material = MakeMaterial(name.ToLowerInvariant() + "_mat", "Standard");
+        material.SetColor("_Color", colour);
+        Look(Child(go, "attach", Vector3.zero), "model", Vector3.zero, new Vector3(0.3f, 0.2f, 0.3f), material);
+        return go;
+    }
+
+    // The lox's bite: the weapon its AI attacks with.
+    private static GameObject MakeLoxBite()
+    {
+        GameObject go = Prefab("lox_bite");
+        ItemDrop drop = go.AddComponent<ItemDrop>();
+        ItemDrop.ItemData.SharedData shared = drop.m_itemData.m_shared;
+        shared.m_name = "lox_bite";
+        shared.m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon;
+        shared.m_attack = new Attack { m_attackType = Attack.AttackType.Horizontal, m_attackAnimation = "attack_bite" };
+        shared.m_damages.m_blunt = 40f;
+        shared.m_aiTargetType = ItemDrop.ItemData.AiTarget.Enemy;
+        shared.m_aiAttackRange = 3f;
+        shared.m_aiAttackInterval = 2f;
+        shared.m_aiWhenWalking = true;
+        shared.m_aiWhenFlying = false;
+        drop.m_itemData.m_dropPrefab = go;
+        return go;
+    }
+
+    // A piece to build: ZNetView, Piece, wear, and a wooden look.
+    private static GameObject MakePiece(string name, string token)
+    {
+        GameObject go = Prefab(name);
+        go.AddComponent<ZNetView>();
+        Piece piece = go.AddComponent<Piece>();
+        piece.m_name = token;
+        go.AddComponent<WearNTear>();
+        Look(go, "model", new Vector3(0f, 0.5f, 0f), new Vector3(1f, 1f, 1f), MakeMaterial("wood_mat", "Custom/Piece"));
+        return go;
+    }
+
+    // A tameable, rideable beast: a humanoid with a monster's mind, a saddle kept hidden on its back
+    // until one is put on, and a chain of named bones.
+    private static GameObject MakeLox(GameObject saddleItem, GameObject bite)
+    {
+        GameObject go = Prefab("Lox");
+        go.AddComponent<ZNetView>();
+        go.AddComponent<Rigidbody>();
+        go.AddComponent<ZSyncTransform>();
+        CapsuleCollider body = go.AddComponent<CapsuleCollider>();
+        body.radius = 1.2f;
+        body.height = 3.5f;
+        body.center = new Vector3(0f, 1.75f, 0f);
+
+        Material skin = MakeMaterial("lox_mat", "Standard");
+        GameObject visual = Child(go, "Visual", Vector3.zero);
+        GameObject armature = Child(visual, "Armature", Vector3.zero);
+        GameObject root = Child(armature, "Root", Vector3.zero);
+        GameObject hips = Child(root, "Hips", new Vector3(0f, 2f, -1f));
+        GameObject spine = Child(hips, "Spine", new Vector3(0f, 0.2f, 0.6f));
+        GameObject spine1 = Child(spine, "Spine1", new Vector3(0f, 0.1f, 0.6f));
+        GameObject neck = Child(spine1, "Neck", new Vector3(0f, 0.2f, 0.7f));
+        GameObject neck1 = Child(neck, "Neck1", new Vector3(0f, 0.1f, 0.4f));
+        GameObject head = Child(neck1, "Head", new Vector3(0f, -0.1f, 0.4f));
+        Child(hips, "Tail", new Vector3(0f, 0f, -0.5f));
+        Look(visual, "body", new Vector3(0f, 1.8f, 0f), new Vector3(2.2f, 2f, 3.8f), skin);
+        Look(head, "head_model", Vector3.zero, new Vector3(0.8f, 0.8f, 1f), skin);
+
+        GameObject saddle = Child(spine1, "Saddle", new Vector3(0f, 0.4f, 0f));
+        saddle.SetActive(false);
+        Look(saddle, "saddle_model", Vector3.zero, new Vector3(1.4f, 0.3f, 1.4f), MakeMaterial("saddle_mat", "Standard"));
+        GameObject attach = Child(saddle, "attach", new Vector3(0f, 0.3f, 0f));
+        Sadle sadle = saddle.AddComponent<Sadle>();
+        sadle.m_hoverText = "$hud_saddle";
+        sadle.m_attachPoint = attach.transform;
+        sadle.m_detachOffset = new Vector3(0f, 0.5f, -2f);
+        sadle.m_maxUseRange = 10f;
+        sadle.m_maxStamina = 240f;
+        sadle.m_runStaminaDrain = 1f;
+        sadle.m_swimStaminaDrain = 5f;
+        sadle.m_staminaRegen = 0.2f;
+        sadle.m_staminaRegenHungry = 0.1f;
+        sadle.m_mountIcon = MakeSprite();
+
+        Humanoid humanoid = go.AddComponent<Humanoid>();
+        humanoid.m_name = "$enemy_lox";
+        humanoid.m_health = 1000f;
+        humanoid.m_defaultItems = new[] { bite };
+        go.AddComponent<MonsterAI>();
+        Tameable tameable = go.AddComponent<Tameable>();
+        tameable.m_saddle = sadle;
+        tameable.m_saddleItem = saddleItem.GetComponent<ItemDrop>();
+        tameable.m_dropSaddleOnDeath = true;
+        tameable.m_tamingTime = 1800f;
+        return go;
+    }
+}
