@@ -41,7 +41,9 @@ namespace PortablePals
             return API.SavedValues.Concat(listed.Split(',').Select(k => k.Trim()).Where(k => k.Length > 0)).Distinct();
         }
 
-        // Puts the creature in the stone: its prefab and the kept values go into the stone's custom data, and the creature is gone.
+        // Saves the creature into the stone: its prefab and the kept values go into the stone's custom data. The catch
+        // takes the creature out of the world afterwards.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static bool SaveCreatureToItem(Character creature, ItemDrop.ItemData item)
         {
             ZNetView view = creature != null ? creature.GetComponent<ZNetView>() : null;
@@ -53,11 +55,11 @@ namespace PortablePals
                 if (zdo.GetInt(key, out int number)) item.m_customData[key + ":int"] = number.ToString();
                 else if (zdo.GetString(key, null) is string text) item.m_customData[key + ":string"] = text;
             }
-            ZNetScene.instance.Destroy(creature.gameObject);
             return true;
         }
 
         // Lets the creature out in front of the player with the kept values; once it is awake it is told it grew up.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static Character ReleaseCreature(Player player, ItemDrop.ItemData item)
         {
             if (player == null || item == null || !item.m_customData.TryGetValue(PrefabKey, out string prefab)) return null;
