@@ -15,6 +15,8 @@ public partial class ZNetView : UnityEngine.MonoBehaviour
 
     private void Awake()
     {
+        // Its own RPC table: a copy made by Instantiate must not answer its original's calls.
+        m_functions = new Dictionary<int, Action<long, object[]>>();
         if (ZDOMan.instance == null) return;
         m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, Utils.GetPrefabName(gameObject).GetStableHashCode());
         m_zdo.SetRotation(transform.rotation);
