@@ -172,10 +172,12 @@ public partial class BaseAI
         return !Physics.Raycast(from, d / length, out RaycastHit hit, length, solid, QueryTriggerInteraction.Ignore);
     }
 
-    // Enemies are on different sides: tamed creatures are on the players' side.
+    // Enemies are on different sides: tamed creatures are on the players' side. Creatures of one
+    // group (one kind) never are, tamed or wild.
     public static bool IsEnemy(Character a, Character b)
     {
         if (a == null || b == null || a == b || a.IsDead() || b.IsDead()) return false;
+        if (!string.IsNullOrEmpty(a.m_group) && a.m_group == b.m_group) return false;
         Character.Faction fa = a.IsTamed() ? Character.Faction.Players : a.GetFaction();
         Character.Faction fb = b.IsTamed() ? Character.Faction.Players : b.GetFaction();
         return fa != fb;

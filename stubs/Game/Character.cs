@@ -6,7 +6,7 @@ using UnityEngine;
 
 public partial class Character : MonoBehaviour, IDestructible, Hoverable
 {
-    public enum Faction { Players, Dvergr }
+    public enum Faction { Players, Dvergr, ForestMonsters }
     public enum GroundTiltType { None }
 
     // Every living character in the scene, in the order they woke up.
