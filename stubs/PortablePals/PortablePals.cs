@@ -33,6 +33,9 @@ namespace PortablePals
     public static class CatchPal
     {
         private const string PrefabKey = "pal_prefab";
+        // What a stone keeps of the creature itself: its level and that it is tamed.
+        private const string LevelKey = "pal_level";
+        private const string TamedKey = "pal_tamed";
 
         // The keys a stone keeps: those given through the API and those in "Mod ZDOs".
         private static IEnumerable<string> Kept()
@@ -48,6 +51,8 @@ namespace PortablePals
             if (view == null || !view.IsValid() || item == null) return false;
             ZDO zdo = view.GetZDO();
             item.m_customData[PrefabKey] = Utils.GetPrefabName(creature.gameObject);
+            item.m_customData[LevelKey] = creature.GetLevel().ToString();
+            item.m_customData[TamedKey] = creature.IsTamed().ToString();
             foreach (string key in Kept())
             {
                 if (zdo.GetInt(key, out int number)) item.m_customData[key + ":int"] = number.ToString();
@@ -68,8 +73,10 @@ namespace PortablePals
                 if (kept.Key.EndsWith(":int")) zdo.Set(kept.Key.Substring(0, kept.Key.Length - 4), int.Parse(kept.Value));
                 else if (kept.Key.EndsWith(":string")) zdo.Set(kept.Key.Substring(0, kept.Key.Length - 7), kept.Value);
             }
-            item.m_customData.Clear();
             Character creature = go.GetComponent<Character>();
+            if (item.m_customData.TryGetValue(LevelKey, out string level)) creature.SetLevel(int.Parse(level));
+            if (item.m_customData.TryGetValue(TamedKey, out string tamed)) creature.SetTamed(bool.Parse(tamed));
+            item.m_customData.Clear();
             go.AddComponent<ReleasedPal>().Releaser = player;
             return creature;
         }
