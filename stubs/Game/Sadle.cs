@@ -104,13 +104,14 @@ public partial class Sadle
 
     public float GetHoverOffset() => m_hoverOffset;
 
-    // Forward walks (runs with the run key), back or block stops, sideways from a stop turns on the
+    // Forward walks, the run key runs, back or block stops, sideways from a stop turns on the
     // spot; with no key the pace stays as it was. The creature heads where the rider looks.
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void ApplyControlls(Vector3 moveDir, Vector3 lookDir, bool run, bool autoRun, bool block)
     {
         if (block || moveDir.z < -0.5f) m_speed = Speed.Stop;
-        else if (moveDir.z > 0.5f) m_speed = run ? Speed.Run : Speed.Walk;
+        else if (run) m_speed = Speed.Run;
+        else if (moveDir.z > 0.5f) m_speed = Speed.Walk;
         else if (m_speed == Speed.Stop && Mathf.Abs(moveDir.x) > 0.5f) m_speed = Speed.Turn;
         else if (m_speed == Speed.Turn && Mathf.Abs(moveDir.x) <= 0.5f) m_speed = Speed.Stop;
         if (lookDir.sqrMagnitude > 1e-6f) m_controlDir = lookDir.normalized;
