@@ -30,6 +30,26 @@ public partial class Hud : UnityEngine.MonoBehaviour
     public void Awake()
     {
         instance = this;
+        if (m_rootObject == null)
+        {
+            m_rootObject = MakeRoot();
+        }
+    }
+
+    // The HUD's root: stretched over a screen-sized canvas.
+    public GameObject MakeRoot()
+    {
+        GameObject canvas = new GameObject("HudCanvas", typeof(RectTransform));
+        canvas.transform.SetParent(transform, false);
+        canvas.AddComponent<Canvas>();
+        ((RectTransform)canvas.transform).sizeDelta = new Vector2(Screen.width, Screen.height);
+        GameObject root = new GameObject("hudroot", typeof(RectTransform));
+        RectTransform rect = (RectTransform)root.transform;
+        rect.SetParent(canvas.transform, false);
+        rect.anchorMin = Vector2.zero;
+        rect.anchorMax = Vector2.one;
+        rect.sizeDelta = Vector2.zero;
+        return root;
     }
 
     public void OnDestroy()
