@@ -224,11 +224,13 @@ public partial class Player : Humanoid
         UpdateAttach();
     }
 
-    // Off the seat, put down by the detach offset (turned with the seat).
+    // Off the seat, put down by the detach offset (turned with the seat), going on as the seat moved.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void AttachStop()
     {
         if (!m_attached) return;
+        Rigidbody carrier = m_attachPoint != null ? m_attachPoint.GetComponentInParent<Rigidbody>() : null;
+        Vector3 carried = carrier != null && !carrier.isKinematic ? carrier.GetPointVelocity(m_attachPoint.position) : Vector3.zero;
         if (m_attachPoint != null) transform.position = m_attachPoint.TransformPoint(m_detachOffset);
         m_attached = false;
         m_attachPoint = null;
@@ -237,7 +239,7 @@ public partial class Player : Humanoid
         if (m_body != null)
         {
             m_body.isKinematic = false;
-            m_body.linearVelocity = Vector3.zero;
+            m_body.linearVelocity = carried;
         }
     }
 
