@@ -54,6 +54,25 @@ namespace PackBeasts.Tests
             return c;
         }
 
+        // The physics engine's part, which the stand-in doesn't simulate: a body moves by its velocity, frame by frame.
+        private static void Carry(Scene scene, Character c, int frames)
+        {
+            for (int i = 0; i < frames; i++)
+            {
+                scene.Player.SetControls(Vector3.forward, false, false, false, false, false, false, false, false, true, false, false);
+                scene.Frames(1);
+                c.transform.position += c.GetComponent<Rigidbody>().linearVelocity * Host.FrameTime;
+            }
+        }
+
+        // The physics engine's collision message to every part of the object that takes it.
+        private static void Collide(GameObject go, Collision collision)
+        {
+            foreach (MonoBehaviour b in go.GetComponents<MonoBehaviour>())
+                b.GetType().GetMethod("OnCollisionEnter", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic,
+                    null, new[] { typeof(Collision) }, null)?.Invoke(b, new object[] { collision });
+        }
+
         private int LogMark() { lock (m_game.Lines) return m_game.Lines.Count; }
 
         private List<string> LogSince(int mark) { lock (m_game.Lines) return m_game.Lines.Skip(mark).ToList(); }
@@ -264,6 +283,97 @@ namespace PackBeasts.Tests
                 RideCamera.Distance.Value = "Auto";
                 camera.m_distance = own;
             }
+        }
+
+        [Fact]
+        public void RD21_LevelCameraOnFlyingMounts()
+        {
+            using var scene = new Scene();
+            Character lox = scene.Lox(saddled: true);
+            lox.TakeOff();
+            Player p = scene.Player;
+            GameCamera camera = GameCamera.instance;
+            scene.Ride(lox);
+            scene.Button("Crouch", true);
+            Drive(scene, Vector3.forward, 40);
+            int levelled = CameraLevel.TiltFrames;
+            Drive(scene, Vector3.forward, 5);
+            scene.Button("Crouch", false);
+
+            // Tipped 40 degrees nose down with the mount, the player's eye swings forward; the camera turns
+            // around a level point above the seat instead, and stays upright.
+            Assert.InRange(Riding.Pitch(p.transform.rotation), 39f, 40f);
+            Vector3 tipped = p.m_eye.position - p.transform.position;
+            Vector3 pivot = camera.GetCameraBaseOffset(p);
+            Assert.True(tipped.z > 1f);
+            Assert.True(pivot.z < 0f);
+            Assert.Equal(0f, pivot.x, 3);
+            Assert.Equal(5, CameraLevel.TiltFrames - levelled);
+            Assert.Equal(0f, Vector3.Angle(Vector3.up, camera.transform.up), 1);
+            Assert.Contains(m_game.Lines, l => l.Contains("Level camera on flying mounts: the camera stays upright while you ride the Lox through the air"));
+        }
+
+        [Fact]
+        public void RD22_NoSpeedBoostOnGettingOff()
+        {
+            using var scene = new Scene();
+            Character lox = scene.Lox(saddled: true);
+            Player p = scene.Player;
+            Rigidbody mine = p.GetComponent<Rigidbody>();
+            MountPace.MountSpeed.Value = 2f;
+            int mark = LogMark();
+            try
+            {
+                // Off a lox running 20 m/s you keep your own 7 m/s and a quarter of its speed: 12 m/s, along the ground.
+                scene.Ride(lox);
+                Carry(scene, lox, 200);
+                Assert.Equal(20f, lox.GetComponent<Rigidbody>().linearVelocity.magnitude, 1);
+                p.SetControls(Vector3.zero, false, false, false, false, false, false, false, true, false, false, false);
+                Assert.Null(p.GetDoodadController());
+                Assert.Equal(12f, mine.linearVelocity.magnitude, 1);
+                Assert.Equal(0f, mine.linearVelocity.y);
+                scene.Frames(15);
+                Assert.Contains(LogSince(mark), l => l.Contains("Getting off the Lox: it really moved 20.0 m/s") && l.Contains("kept 12.0 m/s") && l.Contains("cut 8.0 m/s"));
+
+                // A flyer going 30 m/s, over its own 12, bumps into you: along the bump you keep its own speed.
+                Character flyer = scene.Spawn("Lox", p.transform.position + new Vector3(0f, 0f, -3f)).GetComponent<Character>();
+                flyer.TakeOff();
+                flyer.GetComponent<Rigidbody>().linearVelocity = new Vector3(0f, 0f, 30f);
+                mine.linearVelocity = new Vector3(0f, 0f, 20f);
+                Collide(p.gameObject, new Collision { collider = flyer.GetComponent<CapsuleCollider>(), impulse = new Vector3(0f, 0f, 20f) });
+                scene.Frames(1);
+                Assert.Contains(LogSince(mark), l => l.Contains("Flyer bump: the Lox (going 30.0 m/s, its own top flying speed 12.0) bumped you 20.0 m/s harder") && l.Contains("cut 8.0 m/s"));
+            }
+            finally
+            {
+                MountPace.MountSpeed.Value = 1f;
+            }
+        }
+
+        [Fact]
+        public void RD23_NameFrozenBodies()
+        {
+            using var scene = new Scene();
+            Character lox = scene.Lox(saddled: true);
+            scene.Ride(lox);
+            lox.GetComponent<Rigidbody>().isKinematic = true;
+            int mark = LogMark();
+
+            // The engine's warning, as it writes it when code sets the speed of a frozen body.
+            Debug.LogWarning("Setting linear velocity of a kinematic body is not supported.");
+            scene.Frames(1);
+            List<string> log = LogSince(mark);
+            Assert.Contains(log, l => l.Contains("Physics warnings (burst ") && l.Contains("within 100 m of you: 2;"));
+            Assert.Contains(log, l => l.Contains("Physics warnings: Lox, 3 m away") && l.Contains("your game runs it; tamed creature, level 1") && l.Contains("PackBeasts: ridden (saddle), you ride it"));
+            Assert.Contains(log, l => l.Contains("Physics warnings: Player, ") && l.Contains("you, attached (riding or sitting)"));
+
+            // For two seconds the game's code is watched, and what ran on a frozen body named; then it is let go.
+            // The burst ends after ten quiet seconds.
+            scene.Frames(110);
+            Assert.Contains(LogSince(mark), l => l.Contains("Physics warnings: caught in 2 s (0 warnings meanwhile): Player, ") && l.Contains("Player.UpdateAttach (a player riding or sitting) ran on it"));
+            Assert.DoesNotContain(HarmonyLib.Harmony.GetAllPatchedMethods().SelectMany(m => HarmonyLib.Harmony.GetPatchInfo(m).Owners), o => o == "sylero.PackBeasts.kinematicwatch");
+            scene.Frames(450);
+            Assert.Contains(LogSince(mark), l => l.Contains("Physics warnings: burst ") && l.Contains("ended: 1 warnings"));
         }
     }
 }
