@@ -5,7 +5,6 @@ using PackBeasts.Example;
 using TMPro;
 using UnityEngine;
 using Xunit;
-using Object = UnityEngine.Object;
 
 namespace PackBeasts.Tests
 {
@@ -54,8 +53,9 @@ namespace PackBeasts.Tests
             return c;
         }
 
-        // The physics engine's part, which the stand-in doesn't simulate: a body moves by its velocity, frame by frame.
-        private static void Carry(Scene scene, Character c, int frames)
+        // The player runs the mount ahead, frame by frame; the test does the physics engine's part, which the
+        // stand-in doesn't simulate: the mount's body moves by its velocity.
+        private static void RunCarried(Scene scene, Character c, int frames)
         {
             for (int i = 0; i < frames; i++)
             {
@@ -107,6 +107,7 @@ namespace PackBeasts.Tests
             Drive(scene, Vector3.zero, 180);
             Assert.Equal(Sadle.Speed.Stop, sadle.m_speed);
 
+            // Getting off after more than 5 s of riding writes the ride's summary.
             scene.Player.StopDoodadControl();
             List<string> log = LogSince(mark);
             Assert.Contains(log, l => l.Contains("Hold forward to move: auto-run on, on the Lox"));
@@ -326,7 +327,7 @@ namespace PackBeasts.Tests
             {
                 // Off a lox running 20 m/s you keep your own 7 m/s and a quarter of its speed: 12 m/s, along the ground.
                 scene.Ride(lox);
-                Carry(scene, lox, 200);
+                RunCarried(scene, lox, 200);
                 Assert.Equal(20f, lox.GetComponent<Rigidbody>().linearVelocity.magnitude, 1);
                 p.SetControls(Vector3.zero, false, false, false, false, false, false, false, true, false, false, false);
                 Assert.Null(p.GetDoodadController());
@@ -348,6 +349,30 @@ namespace PackBeasts.Tests
             {
                 MountPace.MountSpeed.Value = 1f;
             }
+        }
+
+        [Fact]
+        public void GetOffSpeed_AFastFlyerUnderfootCarriesAtItsOwnSpeedAndHitsAreNamed()
+        {
+            using var scene = new Scene();
+            Player p = scene.Player;
+            Rigidbody mine = p.GetComponent<Rigidbody>();
+            int mark = LogMark();
+
+            // Standing on a flyer going 30 m/s, over its own 12: it carries you at 12.
+            Character flyer = scene.Spawn("Lox", p.transform.position - new Vector3(0f, 3.5f, 0f)).GetComponent<Character>();
+            flyer.TakeOff();
+            flyer.GetComponent<Rigidbody>().linearVelocity = new Vector3(0f, 0f, 30f);
+            scene.Frames(1);
+            Assert.True(p.IsOnGround());
+            Assert.Equal(12f, mine.linearVelocity.z, 2);
+            Assert.Contains(LogSince(mark), l => l.Contains("Flyer under you: you stand on a Lox, going 30.0 m/s along the ground (its own top flying speed 12.0)"));
+
+            // A hit that throws you past 20 m/s is named with the speed.
+            p.Damage(new HitData { m_pushForce = 40f, m_dir = Vector3.right, m_attacker = flyer });
+            mine.linearVelocity = new Vector3(25f, 0f, 0f);
+            scene.Frames(1);
+            Assert.Contains(LogSince(mark), l => l.Contains("Speed spike: you went 25.0 m/s") && l.Contains("a hit from Lox (flying) (push force 40) pushed you"));
         }
 
         [Fact]
@@ -374,6 +399,379 @@ namespace PackBeasts.Tests
             Assert.DoesNotContain(HarmonyLib.Harmony.GetAllPatchedMethods().SelectMany(m => HarmonyLib.Harmony.GetPatchInfo(m).Owners), o => o == "sylero.PackBeasts.kinematicwatch");
             scene.Frames(450);
             Assert.Contains(LogSince(mark), l => l.Contains("Physics warnings: burst ") && l.Contains("ended: 1 warnings"));
+        }
+
+        // ---------------------------------------------------------------- the rules they rest on
+
+        [Theory]
+        [InlineData(0.6f, false, false, false, RideRules.SpeedStop, RideRules.SpeedWalk)]
+        [InlineData(0.6f, true, false, false, RideRules.SpeedStop, RideRules.SpeedRun)]
+        [InlineData(0.5f, true, false, false, RideRules.SpeedRun, RideRules.SpeedStop)]
+        [InlineData(-1f, true, false, false, RideRules.SpeedRun, RideRules.SpeedStop)]
+        [InlineData(0f, false, false, true, RideRules.SpeedStop, RideRules.SpeedWalk)]
+        [InlineData(0f, true, true, true, RideRules.SpeedStop, RideRules.SpeedRun)]
+        [InlineData(0f, false, true, false, RideRules.SpeedStop, RideRules.SpeedTurn)]
+        [InlineData(0f, false, true, false, RideRules.SpeedTurn, RideRules.SpeedTurn)]
+        [InlineData(0f, false, true, false, RideRules.SpeedWalk, RideRules.SpeedStop)]
+        [InlineData(0f, false, true, false, RideRules.SpeedRun, RideRules.SpeedStop)]
+        public void HeldSpeed_MovesOnlyWhileHeldOrCruising(float ahead, bool run, bool block, bool cruise, int last, int expected)
+        {
+            Assert.Equal(expected, RideRules.HeldSpeed(ahead, run, block, cruise, last));
+        }
+
+        [Theory]
+        [InlineData(false, true, false, false, true, "the auto-run key")]
+        [InlineData(true, true, false, false, false, "the auto-run key again")]
+        [InlineData(true, true, true, true, false, "the auto-run key again")]
+        [InlineData(true, false, false, false, true, null)]
+        [InlineData(true, false, true, false, false, "forward pressed")]
+        [InlineData(true, false, false, true, false, "back pressed")]
+        [InlineData(true, false, true, true, false, "forward pressed")]
+        [InlineData(false, false, true, true, false, null)]
+        public void CruiseAfter_TheKeyTogglesForwardOrBackEnds(bool cruise, bool autoRun, bool forward, bool back, bool expected, string why)
+        {
+            Assert.Equal(expected, RideRules.CruiseAfter(cruise, autoRun, forward, back, out string said));
+            Assert.Equal(why, said);
+        }
+
+        [Theory]
+        [InlineData(SpeedometerUnits.KmPerHour, 36, 0, false, 0, 0, false, -1, true, true, "36<size=70%> km/h</size>")]
+        [InlineData(SpeedometerUnits.MetresPerSecond, 0, 125, false, 0, 0, false, -1, true, true, "12.5<size=70%> m/s</size>")]
+        [InlineData(SpeedometerUnits.MetresPerSecond, 0, -7, false, 0, 0, false, -1, true, true, "-0.7<size=70%> m/s</size>")]
+        [InlineData(SpeedometerUnits.Both, 45, 125, false, 0, 0, false, -1, true, true, "45<size=70%> km/h · </size>12.5<size=70%> m/s</size>")]
+        [InlineData(SpeedometerUnits.Both, 45, 125, false, 0, 0, false, -1, true, false, "45<size=70%> km/h   </size>12.5<size=70%> m/s</size>")]
+        [InlineData(SpeedometerUnits.KmPerHour, 36, 0, true, 34, 12, false, -1, true, true, "36<size=70%> km/h</size>\n<size=80%>↑ 3.4 m/s · 12 m above ground</size>")]
+        [InlineData(SpeedometerUnits.KmPerHour, 36, 0, true, -7, 5, true, -1, false, false, "36<size=70%> km/h</size>\n<size=80%>Diving 0.7 m/s   5 m above water</size>")]
+        [InlineData(SpeedometerUnits.KmPerHour, 36, 0, true, 0, 5, false, -1, true, true, "36<size=70%> km/h</size>\n<size=80%>Level · 5 m above ground</size>")]
+        [InlineData(SpeedometerUnits.KmPerHour, 36, 0, false, 0, 0, false, 40, true, true, "36<size=70%> km/h</size>\n<size=80%>Stamina 40%</size>")]
+        [InlineData(SpeedometerUnits.KmPerHour, 36, 0, false, 0, 0, false, -1, true, true, "36<", 3)]      // a short buffer takes what fits
+        [InlineData(SpeedometerUnits.KmPerHour, 1234, 0, false, 0, 0, false, -1, true, true, "<si", 3)]    // and never part of a number
+        public void SpeedReadout_Compose(SpeedometerUnits units, int kmh, int msTenths, bool flying, int climb, int height, bool water, int stamina, bool arrows, bool dot, string expected, int room = 256)
+        {
+            var shown = new SpeedReadout.Shown { Units = units, Kmh = kmh, MsTenths = msTenths, Flying = flying, ClimbTenths = climb, Height = height, OverWater = water, Stamina = stamina };
+            char[] buf = new char[room];
+            Assert.Equal(expected, new string(buf, 0, SpeedReadout.Compose(buf, shown, arrows, dot)));
+        }
+
+        [Fact]
+        public void SpeedReadout_NextSettlesWithHysteresis()
+        {
+            SpeedReadout.Shown Read(SpeedReadout.Shown last, bool have, SpeedometerUnits units, float speed, float stamina = -1f)
+                => SpeedReadout.Next(last, have, units, speed, false, 0f, 0f, false, stamina);
+
+            SpeedReadout.Shown now = Read(default, false, SpeedometerUnits.MetresPerSecond, 12.44f);
+            Assert.Equal(124, now.MsTenths);
+            Assert.Equal(124, Read(now, true, SpeedometerUnits.MetresPerSecond, 12.46f).MsTenths);
+            Assert.Equal(125, Read(now, true, SpeedometerUnits.MetresPerSecond, 12.47f).MsTenths);
+            // Other units: nothing to settle against.
+            Assert.Equal(125, Read(now, true, SpeedometerUnits.Both, 12.46f).MsTenths);
+            Assert.Equal(45, Read(now, true, SpeedometerUnits.Both, 12.46f).Kmh);
+            // No reading, or a backwards one, shows 0; stamina is capped at 100 and left out below 0.
+            Assert.Equal(0, Read(now, true, SpeedometerUnits.MetresPerSecond, float.NaN).MsTenths);
+            Assert.Equal(0, Read(now, true, SpeedometerUnits.MetresPerSecond, -3f).MsTenths);
+            Assert.Equal(100, Read(now, true, SpeedometerUnits.KmPerHour, 1f, 150f).Stamina);
+            Assert.Equal(-1, Read(now, true, SpeedometerUnits.KmPerHour, 1f, -1f).Stamina);
+            Assert.Equal(SpeedReadout.Most, SpeedReadout.Step(1e9f, 0));
+            Assert.Equal(-123, SpeedReadout.Step(-12.25f, 1));
+        }
+
+        [Theory]
+        [InlineData(850f, 40f, 1070f, 60f, true, 70f, 1)]        // the stamina bar under it: just above
+        [InlineData(0f, 40f, 300f, 200f, true, 175f, 0)]         // off to the side: its usual place
+        [InlineData(850f, 900f, 1070f, 950f, true, 175f, 0)]     // high up: not in the way at the bottom
+        [InlineData(850f, 40f, 1070f, 400f, true, 175f, 0)]      // taller than a quarter of the screen: left out
+        [InlineData(850f, 300f, 1070f, 520f, true, 486f, 1)]     // never above 45% of the screen
+        [InlineData(760f, 1000f, 1160f, 1040f, false, 90f, 1)]   // the boss bar over it: just below
+        [InlineData(850f, 40f, 1070f, 60f, false, 120f, 0)]      // low down: not in the way at the top
+        [InlineData(850f, 1075f, 1070f, 1080f, false, 24f, 1)]   // never nearer the edge than the floor
+        public void SpeedReadout_PlacedClearOfTheHud(float xMin, float yMin, float xMax, float yMax, bool bottom, float expected, int used)
+        {
+            var pieces = new[] { new SpeedReadout.Box(xMin, yMin, xMax, yMax) };
+            float at = bottom
+                ? SpeedReadout.ClearAbove(pieces, 1, 820f, 1100f, 1080f, 10f, 24f, 175f, out int mask)
+                : SpeedReadout.ClearBelow(pieces, 1, 820f, 1100f, 1080f, 10f, 24f, 120f, out mask);
+            Assert.Equal(expected, at);
+            Assert.Equal(used, mask);
+
+            // Of several, the one reaching highest counts; each one in the way is marked.
+            var several = new[] { new SpeedReadout.Box(850f, 40f, 1070f, 60f), new SpeedReadout.Box(0f, 0f, 100f, 500f), new SpeedReadout.Box(900f, 50f, 1000f, 110f) };
+            Assert.Equal(120f, SpeedReadout.ClearAbove(several, 3, 820f, 1100f, 1080f, 10f, 24f, 175f, out mask));
+            Assert.Equal(0b101, mask);
+        }
+
+        [Theory]
+        [InlineData("Auto", float.NaN, false)]
+        [InlineData(" auto ", float.NaN, false)]
+        [InlineData("", float.NaN, false)]
+        [InlineData(null, float.NaN, false)]
+        [InlineData("12,5", 12.5f, false)]
+        [InlineData("0", 0f, false)]
+        [InlineData("-3", 0f, false)]
+        [InlineData("0.5", 1f, false)]
+        [InlineData("500", 100f, false)]
+        [InlineData("far", float.NaN, true)]
+        [InlineData("NaN", float.NaN, true)]
+        [InlineData("Infinity", float.NaN, true)]
+        public void RideCamera_Parse(string text, float expected, bool bad)
+        {
+            Assert.Equal(expected, RideCamera.Parse(text, out bool wasBad));
+            Assert.Equal(bad, wasBad);
+        }
+
+        [Theory]
+        [InlineData(0f, 6f, 6f, 4f, 6f)]             // 0: the game's own
+        [InlineData(12f, 6f, 6f, 4f, 12f)]           // metres: as set
+        [InlineData(3f, 6f, 6f, 4f, 3f)]             // even below the game's own
+        [InlineData(float.NaN, 6f, 6f, 4f, 10f)]     // Auto: 2.5 times its height
+        [InlineData(float.NaN, 6f, 6f, 1f, 6f)]      // never less than the game's own
+        [InlineData(float.NaN, 6f, 6f, -3f, 6f)]
+        [InlineData(float.NaN, 6f, 6f, 20f, 30f)]    // at most 30 m while the ships' most isn't higher
+        [InlineData(float.NaN, 6f, 20f, 20f, 20f)]   // at most the ships' most when that is higher
+        [InlineData(float.NaN, 40f, 6f, 20f, 40f)]   // the game's own wins over the 30 m
+        public void RideCamera_For(float setting, float gameMax, float boatMax, float height, float expected)
+        {
+            Assert.Equal(expected, RideCamera.For(setting, gameMax, boatMax, height, out string why), 3);
+            Assert.False(string.IsNullOrEmpty(why));
+        }
+
+        [Theory]
+        [InlineData(0f, 0f, 20f, 0f, 0f, 20f, 7f, 0.25f, 0f, 0f, 12f)]      // off a fast mount: own speed and a quarter of its
+        [InlineData(0f, 0f, 8f, 0f, 0f, 8f, 7f, 0.25f, 0f, 0f, 8f)]         // never cut below what it moved
+        [InlineData(0f, 0f, 12.4f, 0f, 0f, 20f, 7f, 0.25f, 0f, 0f, 12.4f)]  // a small overshoot passes
+        [InlineData(0f, 0f, 30f, 0f, 0f, 20f, 7f, 2f, 0f, 0f, 20f)]         // the share is at most all of it
+        [InlineData(0f, 0f, 10f, 0f, 0f, 10f, -5f, 0f, 0f, 0f, 0f)]         // no own speed, no share: nothing along
+        [InlineData(3f, 5f, 4f, 3f, 5f, 4f, 7f, 0.25f, 3f, 0f, 4f)]         // never upwards
+        [InlineData(0f, -20f, 0f, 0f, -20f, 0f, 7f, 0.25f, 0f, -12f, 0f)]   // down: the same share of its dive
+        [InlineData(0f, -3f, 0f, 0f, -20f, 0f, 7f, 0.25f, 0f, -3f, 0f)]     // a slower fall stays
+        public void GetOffRules_Keep(float vx, float vy, float vz, float rx, float ry, float rz, float onFoot, float share, float ex, float ey, float ez)
+        {
+            Vector3 kept = GetOffRules.Keep(new Vector3(vx, vy, vz), new Vector3(rx, ry, rz), onFoot, share);
+            Assert.Equal(0f, Vector3.Distance(new Vector3(ex, ey, ez), kept), 3);
+        }
+
+        [Fact]
+        public void GetOffRules_OnFootMeasuredAndReal()
+        {
+            Assert.Equal(7f, GetOffRules.OnFoot(7f, 1f));
+            Assert.Equal(7f, GetOffRules.OnFoot(7f, 0f));
+            Assert.Equal(15f, GetOffRules.OnFoot(7f, 3f));
+            Assert.Equal(1f, GetOffRules.OnFoot(0.2f, 1f));
+
+            Assert.True(GetOffRules.Measured(Vector3.zero, 1f, new Vector3(0f, 0f, 2f), 1.1f, out Vector3 v));
+            Assert.Equal(20f, v.z, 3);
+            Assert.False(GetOffRules.Measured(Vector3.zero, 1f, new Vector3(0f, 0f, 2f), 1f, out v));
+            Assert.False(GetOffRules.Measured(Vector3.zero, 1f, new Vector3(0f, 0f, 100f), 2f, out v));
+            Assert.Equal(Vector3.zero, v);
+
+            Vector3 moved = new Vector3(0f, -1f, 20f), body = new Vector3(0f, -5f, 8f);
+            Assert.Equal(Vector3.zero, GetOffRules.Real(false, moved, false, body));
+            Assert.Equal(body, GetOffRules.Real(false, moved, true, body));
+            Assert.Equal(moved, GetOffRules.Real(true, moved, false, body));
+            Assert.Equal(new Vector3(0f, -1f, 8f), GetOffRules.Real(true, moved, true, body));
+        }
+
+        [Fact]
+        public void GetOffRules_FlyerBumps()
+        {
+            Assert.False(GetOffRules.SpedUp(12.5f, 10f));
+            Assert.True(GetOffRules.SpedUp(12.6f, 10f));
+
+            Vector3 back = new Vector3(0f, 0f, 1f);
+            Assert.Equal(new Vector3(1f, 0f, 12f), GetOffRules.CapBump(new Vector3(1f, 0f, 20f), back, 20f, 12f, out float cut));
+            Assert.Equal(8f, cut);
+            Assert.Equal(new Vector3(0f, 0f, 17f), GetOffRules.CapBump(new Vector3(0f, 0f, 20f), back, 3f, 12f, out cut));
+            Assert.Equal(3f, cut);
+            Assert.Equal(new Vector3(0f, 0f, -5f), GetOffRules.CapBump(new Vector3(0f, 0f, -5f), back, 20f, 12f, out cut));
+            Assert.Equal(0f, cut);
+
+            Assert.Equal(new Vector3(4f, 0f, 0f), GetOffRules.GroundExcess(new Vector3(12f, 0f, 0f), 8f));
+            Assert.Equal(Vector3.zero, GetOffRules.GroundExcess(new Vector3(6f, 0f, 0f), 8f));
+            Assert.Equal(new Vector3(6f, 0f, 0f), GetOffRules.GroundExcess(new Vector3(6f, 0f, 0f), -1f));
+        }
+
+        [Theory]
+        [InlineData(25f, 0f, false, true)]
+        [InlineData(20f, 0f, false, false)]
+        [InlineData(0f, 25f, false, true)]
+        [InlineData(0f, -25f, false, false)]
+        [InlineData(15f, -25f, false, false)]
+        [InlineData(21f, -25f, false, true)]
+        [InlineData(0f, -25f, true, true)]
+        public void GetOffRules_Spike(float along, float up, bool justOff, bool spike)
+        {
+            Assert.Equal(spike, GetOffRules.Spike(new Vector3(along, up, 0f), justOff));
+        }
+
+        // A bird-like skeleton: body, head, tail, and a wing of three bones on each side, all skinned.
+        private static Skel Bird(bool backwards)
+        {
+            var s = new Skel();
+            float f = backwards ? -1f : 1f;
+            int body = s.Add("Body", -1, true, new Vector3(0f, 1f, 0f), Quaternion.identity);
+            s.Add("Head", body, true, new Vector3(0f, 1.2f, f), Quaternion.identity);
+            s.Add("Tail", body, true, new Vector3(0f, 1f, -1.5f * f), Quaternion.identity);
+            foreach (string side in new[] { "L", "R" })
+            {
+                float x = side == "L" ? -1f : 1f;
+                int at = body;
+                float[] reach = { 0.3f, 1.5f, 3f };
+                for (int i = 0; i < reach.Length; i++)
+                    at = s.Add("Wing" + (i == 0 ? "" : i.ToString()) + "." + side, at, true, new Vector3(x * reach[i], 1.2f, 0f), Quaternion.identity);
+            }
+            s.Done();
+            return s;
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void WingMath_FoldPoseSweepsEachBoneBackAlongItsSide(bool backwards)
+        {
+            Skel s = Bird(backwards);
+            List<WingPlan> wings = WingMath.FindWings(s, true, out string why);
+            Assert.Equal(2, wings.Count);
+            WingMath.Orient(s, wings, WingMath.Facing(s), i => s.Pos[i]);
+            List<FoldBone> pose = WingMath.FoldPose(s, wings);
+            Assert.Equal(6, pose.Count);
+
+            // Each folded bone, put on its folded parent (the creature for a wing's root), points where it aims:
+            // out to its own side a little, the upper arm and the hand back towards the tail, the forearm forward.
+            var world = new Quaternion[pose.Count];
+            float tail = backwards ? 1f : -1f;
+            for (int i = 0; i < pose.Count; i++)
+            {
+                FoldBone b = pose[i];
+                Assert.True(b.Root ? b.Parent == -1 : b.Parent >= 0 && b.Parent < i);
+                world[i] = b.Root ? b.Pose : world[b.Parent] * b.Pose;
+                Assert.InRange(Vector3.Angle(world[i] * b.Axis, b.Aim), 0f, 1f);
+                Assert.Equal(Math.Sign(s.Pos[b.Index].x), Math.Sign(b.Aim.x));
+                bool forearm = s.Names[b.Index].StartsWith("Wing1");
+                Assert.True(b.Aim.z * (forearm ? -tail : tail) > 0.8f);
+            }
+        }
+
+        // ---------------------------------------------------------------- MountPace's branches on top of RideRules
+
+        [Theory]
+        [InlineData("Lox(Clone)", "Lox=2", 2f)]
+        [InlineData("Lox(Clone)", "$enemy_lox=3", 3f)]
+        [InlineData("Lox(Clone)", "$enemy_lox=3, Lox=2", 2f)]
+        [InlineData("Lox_calf(Clone)", "Lox=2, $enemy_lox=3", 2f)]
+        [InlineData("Lox(Clone)", "Wolf=4", 1.5f)]
+        [InlineData("Lox(Clone)", "", 1.5f)]
+        public void MountPace_SpeedListedByPrefabBeforeName(string objectName, string list, float expected)
+        {
+            using var scene = new Scene();
+            Character lox = scene.Lox();
+            lox.gameObject.name = objectName;
+            MountPace.MountSpeed.Value = 1.5f;
+            MountPace.PerCreature.Value = list;
+            try
+            {
+                Assert.Equal(expected, MountPace.SpeedFactorOf(lox), 3);
+            }
+            finally
+            {
+                MountPace.MountSpeed.Value = 1f;
+                MountPace.PerCreature.Value = "";
+            }
+        }
+
+        [Fact]
+        public void MountPace_GlideEndsWithAReasonOnlyWhileRolling()
+        {
+            using var scene = new Scene();
+            Character lox = scene.Lox(saddled: true);
+            scene.Ride(lox);
+            Drive(scene, Vector3.forward, 100);
+            Drive(scene, Vector3.zero);
+            Assert.True(MountPace.Gliding(lox));
+            MountPace.EndGlide("you pressed back");
+            Assert.False(MountPace.Gliding(lox));
+            Assert.Equal("you pressed back", MountPace.GlideEnded);
+
+            // A fresh stop clears the reason; a roll that came to a stop by itself has none to end with.
+            MountPace.EndGlide(null);
+            Assert.Null(MountPace.GlideEnded);
+            Drive(scene, Vector3.forward, 100);
+            Drive(scene, Vector3.zero, 100);
+            Assert.False(MountPace.Gliding(lox));
+            Assert.True(MountPace.GlideSteps > 0);
+            MountPace.EndGlide("you got off");
+            Assert.Null(MountPace.GlideEnded);
+        }
+
+        [Fact]
+        public void MountPace_StartGlideDeclines()
+        {
+            using var scene = new Scene();
+            Character lox = scene.Lox();
+            try
+            {
+                lox.m_currentVel = lox.transform.forward * 0.2f;
+                Assert.False(MountPace.StartGlide(lox));
+                lox.m_currentVel = -lox.transform.forward * 6f;
+                Assert.False(MountPace.StartGlide(lox));
+                lox.m_currentVel = lox.transform.forward * 6f;
+                MountPace.Stop.Value = 0f;
+                Assert.False(MountPace.StartGlide(lox));
+                Assert.False(MountPace.Gliding(lox));
+                MountPace.Stop.Value = 0.6f;
+                Assert.True(MountPace.StartGlide(lox));
+                Assert.Equal(6f, MountPace.GlideFrom, 3);
+            }
+            finally
+            {
+                MountPace.Stop.Value = 0.6f;
+                MountPace.EndGlide(null);
+            }
+        }
+
+        [Theory]
+        [InlineData(false, false)]
+        [InlineData(true, true)]
+        public void MountPace_SwimsWithoutTiringOnlyAtHomeInWater(bool avoidWater, bool tires)
+        {
+            using var scene = new Scene();
+            GameObject seabed = scene.Keep(new GameObject("seabed"));
+            seabed.layer = LayerMask.NameToLayer("terrain");
+            seabed.AddComponent<BoxCollider>().size = new Vector3(200f, 1f, 200f);
+            seabed.transform.position = new Vector3(0f, -10f, 0f);
+            Character lox = scene.Lox(saddled: true);
+            lox.GetBaseAI().m_avoidWater = avoidWater;
+            Sadle sadle = lox.GetComponent<Tameable>().m_saddle;
+            scene.Ride(lox);
+            Drive(scene, Vector3.zero, 2);
+            Assert.True(lox.IsSwimming());
+            float was = sadle.GetStamina();
+            Drive(scene, Vector3.zero, 50);
+            Assert.Equal(tires, sadle.GetStamina() < was);
+        }
+
+        [Theory]
+        [InlineData(1.5f, 0.6f, true, true)]     // overstated on a creature drawn bigger: the true slope
+        [InlineData(1f, 0.6f, true, false)]      // at its own size: as the game reads it
+        [InlineData(1.5f, 1f, true, false)]      // not overstated
+        [InlineData(1.5f, 0.6f, false, false)]   // the setting off
+        public void MountPace_TrueSlopeForAnOverstatedTiltOnABiggerCreature(float scale, float tiltLength, bool on, bool trued)
+        {
+            using var scene = new Scene();
+            Character lox = scene.Lox(saddled: true);
+            lox.transform.localScale = Vector3.one * scale;
+            Vector3 tilt = new Vector3(0f, 0.8f, 0.6f) * tiltLength;
+            MountPace.TrueSlope.Value = on;
+            try
+            {
+                scene.Ride(lox);
+                lox.m_groundTiltNormal = tilt;
+                scene.Frames(1);
+                Assert.Equal(trued ? 1f : tiltLength, lox.m_groundTiltNormal.magnitude, 3);
+                Assert.Equal(0f, Vector3.Angle(tilt, lox.m_groundTiltNormal), 2);
+            }
+            finally
+            {
+                MountPace.TrueSlope.Value = true;
+            }
         }
     }
 }
