@@ -20,6 +20,8 @@ namespace PackBeasts.Tests
         {
             Player.transform.position = Vector3.zero;
             Player.transform.rotation = Quaternion.identity;
+            Player.m_lookPitch = 0f;
+            Player.SetLookDir(Vector3.forward);
         }
 
         // A copy of one of the game's prefabs, placed as the game spawns it.
