@@ -126,7 +126,9 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
         if (IsFlying()) UpdateFlying(dt);
         else if (IsSwimming()) UpdateSwimming(dt);
         else UpdateWalking(dt);
-        if (m_moveDir.sqrMagnitude > 0.0001f || AlwaysRotateCamera()) UpdateRotation(GetTurnSpeed(), dt);
+        // A creature turns to where it looks even standing (a talker to a player, a turn on the spot); a
+        // player's body only while it moves or always faces the camera.
+        if (m_moveDir.sqrMagnitude > 0.0001f || AlwaysRotateCamera() || !IsPlayer()) UpdateRotation(GetTurnSpeed(), dt);
         UpdateBodyVelocity(dt);
     }
 

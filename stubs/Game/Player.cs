@@ -299,10 +299,11 @@ public partial class Player : Humanoid
         m_lookDir = m_lookYaw * Quaternion.Euler(m_lookPitch, 0f, 0f) * Vector3.forward;
     }
 
+    // Nothing is looked at while dead or while controlling something (riding, steering).
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateHover()
     {
-        if (IsDead())
+        if (IsDead() || m_doodadController != null)
         {
             m_hovering = null;
             m_hoveringCreature = null;
