@@ -31,6 +31,13 @@ public static class StandInGame
             costs.Add(MakeItem(material, "$item_" + material.ToLowerInvariant(), ItemDrop.ItemData.ItemType.Material, 50, 0.5f, Color.white));
         GameObject bite = MakeLoxBite();
         GameObject lox = MakeLox(saddle, bite);
+        GameObject[] trollWeapons =
+        {
+            MakeWeapon("troll_punch", 2f, 50f),
+            MakeWeapon("troll_log_swing_h", 2f, 70f),
+            MakeWeapon("troll_log_swing_v", 4f, 90f),
+        };
+        GameObject troll = MakeTroll(trollWeapons[0]);
         GameObject stand = MakePiece("itemstand", "$piece_itemstand");
         stand.AddComponent<ItemStand>();
         GameObject chest = MakePiece("piece_chest_wood", "$piece_chest_wood");
@@ -50,8 +57,10 @@ public static class StandInGame
         db.m_items.AddRange(gems);
         db.m_items.AddRange(costs);
         db.m_items.Add(bite);
+        db.m_items.AddRange(trollWeapons);
         scene.m_prefabs.AddRange(db.m_items);
         scene.m_prefabs.Add(lox);
+        scene.m_prefabs.Add(troll);
         scene.m_prefabs.Add(stand);
         scene.m_prefabs.Add(chest);
         main.SetActive(true);
@@ -226,6 +235,46 @@ public static class StandInGame
         tameable.m_saddleItem = saddleItem.GetComponent<ItemDrop>();
         tameable.m_dropSaddleOnDeath = true;
         tameable.m_tamingTime = 1800f;
+        return go;
+    }
+
+    // A creature's melee weapon: hits enemies in front of it every interval seconds.
+    private static GameObject MakeWeapon(string name, float interval, float blunt)
+    {
+        GameObject go = Prefab(name);
+        ItemDrop drop = go.AddComponent<ItemDrop>();
+        ItemDrop.ItemData.SharedData shared = drop.m_itemData.m_shared;
+        shared.m_name = name;
+        shared.m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon;
+        shared.m_attack = new Attack { m_attackType = Attack.AttackType.Horizontal, m_attackAnimation = "attack" };
+        shared.m_damages.m_blunt = blunt;
+        shared.m_aiTargetType = ItemDrop.ItemData.AiTarget.Enemy;
+        shared.m_aiAttackRange = 3f;
+        shared.m_aiAttackInterval = interval;
+        drop.m_itemData.m_dropPrefab = go;
+        return go;
+    }
+
+    // A troll: a tameable humanoid with a monster's mind that punches; no saddle of its own.
+    private static GameObject MakeTroll(GameObject punch)
+    {
+        GameObject go = Prefab("Troll");
+        go.AddComponent<ZNetView>();
+        go.AddComponent<Rigidbody>();
+        go.AddComponent<ZSyncTransform>();
+        CapsuleCollider body = go.AddComponent<CapsuleCollider>();
+        body.radius = 1f;
+        body.height = 4.5f;
+        body.center = new Vector3(0f, 2.25f, 0f);
+        GameObject visual = Child(go, "Visual", Vector3.zero);
+        Look(visual, "body", new Vector3(0f, 2.25f, 0f), new Vector3(2f, 4.5f, 1.5f), MakeMaterial("troll_mat", "Standard"));
+
+        Humanoid humanoid = go.AddComponent<Humanoid>();
+        humanoid.m_name = "$enemy_troll";
+        humanoid.m_health = 600f;
+        humanoid.m_defaultItems = new[] { punch };
+        go.AddComponent<MonsterAI>();
+        go.AddComponent<Tameable>();
         return go;
     }
 }
