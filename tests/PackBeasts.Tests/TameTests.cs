@@ -129,7 +129,8 @@ namespace PackBeasts.Tests
             Player p = scene.Player;
             Character healer = Creature(scene, new Vector3(0f, 0f, 2.5f), tamed: true);
             healer.transform.rotation = Quaternion.Euler(0f, 180f, 0f); // facing the player
-            healer.GetComponent<MonsterAI>().m_randomMoveRange = 0f; // and standing there (it turns only as it walks)
+            healer.SetLookDir(Vector3.back);
+            healer.GetComponent<MonsterAI>().m_randomMoveRange = 0f; // and standing there
             var spell = new ItemDrop.ItemData();
             spell.m_shared.m_name = "heal_spell";
             spell.m_shared.m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon;
