@@ -240,8 +240,9 @@ namespace UnityEngine
                 g.wasActive = false;
                 EngineLoop.Objects.Remove(g);
             }
+            // Compared as a plain reference: the transform already counts as destroyed here.
             Transform t = root.transformRef;
-            if (t != null && t.parentRef != null)
+            if ((object)t != null && t.parentRef != null)
             {
                 t.parentRef.children.Remove(t);
                 t.parentRef = null;
