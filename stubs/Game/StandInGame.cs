@@ -76,6 +76,7 @@ public static class StandInGame
         hud.AddComponent<Chat>();
 
         GameObject me = new GameObject("Player");
+        me.layer = LayerMask.NameToLayer("character");
         me.AddComponent<ZNetView>();
         me.AddComponent<Rigidbody>();
         me.AddComponent<CapsuleCollider>();
@@ -139,6 +140,8 @@ public static class StandInGame
         Material material = MakeMaterial(name.ToLowerInvariant() + "_mat", "Standard");
         material.SetColor("_Color", colour);
         Look(Child(go, "attach", Vector3.zero), "model", Vector3.zero, new Vector3(0.3f, 0.2f, 0.3f), material);
+        // Things lying about are on the items' layer, where creatures look for food.
+        foreach (Transform t in go.GetComponentsInChildren<Transform>(true)) t.gameObject.layer = LayerMask.NameToLayer("item");
         return go;
     }
 
@@ -226,6 +229,8 @@ public static class StandInGame
         tameable.m_saddleItem = saddleItem.GetComponent<ItemDrop>();
         tameable.m_dropSaddleOnDeath = true;
         tameable.m_tamingTime = 1800f;
+        // Creatures are on the characters' layer, as players are.
+        foreach (Transform t in go.GetComponentsInChildren<Transform>(true)) t.gameObject.layer = LayerMask.NameToLayer("character");
         return go;
     }
 }
