@@ -501,10 +501,11 @@ internal static class TameControls {
             if (grown != null) {
                 harmony.Patch(grown, postfix: new HarmonyMethod(AccessTools.Method(typeof(TameControls), nameof(Grown))));
             }
-            // SaveCreatureToItem(Character, ItemData) -> bool: true after a successful capture.
+            // SaveCreatureToItem(Character, ItemData) -> bool: the creature is gone once it returns, so
+            // its leash comes off before.
             var save = AccessTools.Method(t, "SaveCreatureToItem", new[] { typeof(Character), typeof(ItemDrop.ItemData) });
             if (save != null && save.ReturnType == typeof(bool)) {
-                harmony.Patch(save, postfix: new HarmonyMethod(AccessTools.Method(typeof(TameControls), nameof(Caught))));
+                harmony.Patch(save, prefix: new HarmonyMethod(AccessTools.Method(typeof(TameControls), nameof(Caught))));
             }
             FileLog.Info(PackBeastsPlugin.Log, $"Portable Pals found: released creatures {(release != null ? "are calm and follow you" : "(release not found)")}{(grown != null ? "" : " (grown not found)")}.");
         } catch (Exception e) {
@@ -512,11 +513,9 @@ internal static class TameControls {
         }
     }
 
-    /// <summary>Portable Pals caught a creature into a stone: pass it on to the leashes.</summary>
-    private static void Caught(Character __0, bool __result) {
-        if (__result) {
-            Leashes.Caught(__0);
-        }
+    /// <summary>Portable Pals is catching a creature into a stone: pass it on to the leashes.</summary>
+    private static void Caught(Character __0) {
+        Leashes.Caught(__0);
     }
 
     private static void Released(Player __0, Character __result) {

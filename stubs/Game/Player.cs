@@ -278,14 +278,20 @@ public partial class Player : Humanoid
         if (!m_teleporting) return;
         m_teleportTimer += dt;
         if (m_teleportTimer < m_teleportTime) return;
-        transform.position = m_teleportTargetPos;
-        transform.rotation = m_teleportTargetRot;
-        if (m_body != null)
+        if (transform.position != m_teleportTargetPos)
         {
-            m_body.position = m_teleportTargetPos;
-            m_body.linearVelocity = Vector3.zero;
+            transform.position = m_teleportTargetPos;
+            transform.rotation = m_teleportTargetRot;
+            if (m_body != null)
+            {
+                m_body.position = m_teleportTargetPos;
+                m_body.linearVelocity = Vector3.zero;
+            }
+            SetLookDir(m_teleportTargetRot * Vector3.forward, 0f);
+            return;
         }
-        SetLookDir(m_teleportTargetRot * Vector3.forward, 0f);
+        // Arrived: the travel ends once the place around the target is loaded.
+        if (ZoneSystem.instance != null && !ZoneSystem.instance.IsZoneLoaded(m_teleportTargetPos)) return;
         m_teleporting = false;
         m_teleportTimer = 0f;
     }
