@@ -66,7 +66,7 @@ public static class StandInGame
         world.AddComponent<ZoneSystem>();
         world.AddComponent<EnvMan>();
         world.AddComponent<Pathfinding>();
-        new GameObject("_GameCamera").AddComponent<GameCamera>();
+        new GameObject("_GameCamera").AddComponent<GameCamera>().gameObject.AddComponent<Camera>();
         GameObject hud = new GameObject("_Hud");
         hud.AddComponent<Hud>();
         hud.AddComponent<EnemyHud>();

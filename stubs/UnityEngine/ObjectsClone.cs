@@ -55,7 +55,8 @@ namespace UnityEngine
 
     // Copies a game object tree: every object and component copied field by field, then every reference into the
     // source tree (also inside arrays, lists, [Serializable] data objects, structs and delegate targets) pointed at
-    // its copy. Arrays and lists are always copied, [Serializable] data objects too; anything else is shared.
+    // its copy. Arrays and lists are always copied, [Serializable] data objects too; dictionaries and sets start empty;
+    // anything else is shared.
     internal static class Cloner
     {
         private sealed class SameObject : IEqualityComparer<object>
@@ -170,6 +171,9 @@ namespace UnityEngine
                 foreach (object item in list) copy.Add(Remap(item, map));
                 return copy;
             }
+            // Dictionaries and sets aren't kept by the engine's copy: the copy starts with empty ones of its own.
+            if (value is IDictionary || (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(HashSet<>)))
+                return Activator.CreateInstance(type);
             if (type.IsDefined(typeof(SerializableAttribute), false) && !IsSystemType(type))
             {
                 object copy = s_memberwiseClone.Invoke(value, null);

@@ -28,6 +28,16 @@ namespace PackBeasts.Tests
             return p.GetInventory().GetAllItems().First(Leashes.IsLeashItem);
         }
 
+        // Puts back what a test changed on the player.
+        private static void Clean(Player p)
+        {
+            TakeLeashes(p);
+            TakeDropped();
+            LookAhead(p);
+            p.transform.position = Vector3.zero;
+            p.m_stamina = p.m_maxStamina;
+        }
+
         private static void TakeLeashes(Player p)
         {
             foreach (ItemDrop.ItemData item in p.GetInventory().GetAllItems().Where(Leashes.IsLeashItem).ToList())
@@ -118,7 +128,7 @@ namespace PackBeasts.Tests
                 Assert.Equal(Leashes.ModeNone, Mode(lox));
                 Assert.Equal(1, Leashes_(p));
             }
-            finally { TakeLeashes(p); LookAhead(p); }
+            finally { Clean(p); }
         }
 
         // Leads the creature as the Leash from the hotbar does.
@@ -177,7 +187,7 @@ namespace PackBeasts.Tests
                 Assert.Equal(ZDOID.None, Post(lox));
                 Assert.Equal(0f, Zdo(lox).GetVec3(Leashes.KeyAt, Vector3.one).y, 2);
             }
-            finally { TakeLeashes(p); LookAhead(p); }
+            finally { Clean(p); }
         }
     
         // Leashes lying on the ground.
@@ -224,7 +234,7 @@ namespace PackBeasts.Tests
                 Assert.Single(Dropped());
                 Assert.InRange(Vector3.Distance(Dropped()[0].transform.position, stood), 0f, 1f);
             }
-            finally { TakeLeashes(p); TakeDropped(); p.transform.position = Vector3.zero; }
+            finally { Clean(p); }
         }
 
         [Fact]
@@ -253,9 +263,167 @@ namespace PackBeasts.Tests
             {
                 harmony.UnpatchSelf();
                 Chainloader.PluginInfos.Remove(PortablePals.PortablePalsPlugin.Guid);
-                TakeLeashes(p);
-                TakeDropped();
+                Clean(p);
             }
+        }
+    
+        [Fact]
+        public void L5_WildOnesOnALeash()
+        {
+            using var scene = new Scene();
+            Player p = scene.Player;
+            Ground(scene);
+            Character lox = scene.Lox(tamed: false);
+            lox.m_faction = Character.Faction.Dvergr;
+            MonsterAI ai = lox.GetComponent<MonsterAI>();
+            ai.m_despawnInDay = true;
+            ai.m_eventCreature = true;
+            Tameable tame = lox.GetComponent<Tameable>();
+            try
+            {
+                Assert.Same(p, ai.FindEnemy());
+                Lead(scene, lox);
+                scene.Frames(2);
+                // Calm: it looks for no enemy; it neither despawns nor leaves with its event.
+                Assert.Null(ai.FindEnemy());
+                Assert.False(ai.m_despawnInDay);
+                Assert.False(ai.m_eventCreature);
+                lox.m_faction = Character.Faction.Players;   // no fight once it breaks free below
+
+                // Fed, it still doesn't tame on the leash.
+                Zdo(lox).Set(ZDOVars.s_tameLastFeeding, ZNet.instance.GetTime().Ticks);
+                tame.TamingUpdate();
+                Assert.Equal(tame.m_tamingTime, Zdo(lox).GetFloat(ZDOVars.s_tameTimeLeft, tame.m_tamingTime));
+
+                // Dragged on a tight rope it costs stamina; a second at empty and it breaks free.
+                p.m_stamina = 1f;
+                p.transform.position = new Vector3(0f, 0f, -6f);
+                scene.Frames(40);
+                Assert.Equal(0f, p.GetStamina());
+                Assert.Equal(Leashes.ModeLead, Mode(lox));
+                scene.Frames(60);
+                Assert.Equal(Leashes.ModeNone, Mode(lox));
+                Assert.Single(Dropped());
+                Assert.EndsWith("broke free", MessageHud.instance.m_lastText);
+            }
+            finally { Clean(p); }
+        }
+    
+        // A lox led, then tied (as the Leash key's tie arrives) to a chest up on a beam 6 m high, higher than its
+        // rope is long (Tie length 2 m), with nothing under it: the rope lifts it off its feet.
+        private static Character HungLox(Scene scene, out GameObject post)
+        {
+            Character lox = scene.Lox();
+            lox.gameObject.AddComponent<ZSyncAnimation>();
+            // Its look gets meshes, the size of each part's box (the stand-in's parts carry none).
+            foreach (MeshFilter filter in lox.GetComponentsInChildren<MeshFilter>(true))
+                filter.sharedMesh = new Mesh { name = filter.name, bounds = new Bounds(Vector3.zero, filter.GetComponent<BoxCollider>().size) };
+            Lead(scene, lox);
+            post = scene.Spawn("piece_chest_wood", new Vector3(0f, 6f, 2f));
+            lox.GetComponent<LeashLink>().Send(Leashes.ActTie, 0L, "", new Vector3(0f, 6f, 2f), false, post.GetComponent<ZNetView>().GetZDO().m_uid, 0);
+            return lox;
+        }
+
+        [Fact]
+        public void L6_HangingFromItsRope()
+        {
+            using var scene = new Scene();
+            Player p = scene.Player;
+            Leashes.TieLength.Value = 2f;
+            Character lox = HungLox(scene, out _);
+            LeashLink link = lox.GetComponent<LeashLink>();
+            MonsterAI ai = lox.GetComponent<MonsterAI>();
+            try
+            {
+                scene.Frames(60);
+                Assert.Contains(ai, Leashes.Hanging);
+                // Its mind is skipped and its animation stilled.
+                lox.SetMoveDir(Vector3.forward);
+                Assert.True(ai.UpdateAI(0.02f));
+                Assert.Equal(Vector3.zero, lox.GetMoveDir());
+                Assert.Equal(0f, lox.GetComponent<ZSyncAnimation>().m_speed);
+                // It hangs as a ragdoll built from its skeleton, its own body hidden.
+                Assert.NotNull(link.Doll);
+                Assert.All(lox.GetComponentsInChildren<MeshRenderer>(), r => Assert.False(r.enabled));
+                // Its name tag stays over the ragdoll's head.
+                Assert.Equal(link.Doll.RopeEnd + Vector3.up * 0.45f, lox.GetTopPoint());
+            }
+            finally { Clean(p); Leashes.TieLength.Value = 5f; }
+        }
+    
+        [Fact]
+        public void L7_LeashLinesInTheHoverText()
+        {
+            using var scene = new Scene();
+            Player p = scene.Player;
+            Character lox = scene.Lox(saddled: true);
+            lox.transform.position = new Vector3(10f, 0f, 10f);   // out of the way of the wild one
+            Tameable tame = lox.GetComponent<Tameable>();
+            LeashLink link = lox.GetComponent<LeashLink>();
+            Character wild = scene.Lox(tamed: false);
+            Object.DestroyImmediate(wild.GetComponent<Tameable>());
+            try
+            {
+                Assert.DoesNotContain("leash", tame.GetHoverText());
+                GiveLeash(p);
+                Assert.Contains("\n[<color=yellow><b>T</b></color>] Put a leash on", tame.GetHoverText());
+                Lead(scene, lox);
+                Assert.Contains("] Take the leash off", tame.GetHoverText());
+                Assert.Contains("] Take the leash off", tame.m_saddle.GetHoverText());
+                link.Send(Leashes.ActLead, 99L, "Ann", Vector3.zero, false, ZDOID.None, 0);
+                Assert.Contains("\n<color=#c0c0c0>Led by Ann</color>", tame.GetHoverText());
+                link.Send(Leashes.ActTie, 0L, "", lox.transform.position, true, ZDOID.None, 0);
+                Assert.Contains("] Untie and lead", tame.GetHoverText());
+
+                // A creature without taming gets its name and the line.
+                GiveLeash(p);
+                LookAt(scene, wild.GetCenterPoint());
+                Press(scene, KeyCode.T);
+                Assert.Equal("$enemy_lox\n[<color=yellow><b>T</b></color>] Take the leash off", wild.GetHoverText());
+            }
+            finally { Clean(p); }
+        }
+
+        [Fact]
+        public void L8_TheRopeIsDrawnAndThePeg()
+        {
+            using var scene = new Scene();
+            Player p = scene.Player;
+            Ground(scene);
+            Character lox = scene.Lox();
+            lox.transform.position = new Vector3(0f, 0f, -3f);   // behind the player, out of the line of sight
+            LeashLink link = lox.GetComponent<LeashLink>();
+            try
+            {
+                // Led, near the camera: the rope is the simulated one, from the hand to the collar.
+                Lead(scene, lox);
+                scene.Frames(2);
+                LineRenderer line = lox.transform.Find("sylero_leash_rope").GetComponent<LineRenderer>();
+                Assert.True(line.enabled);
+                Assert.Equal(11, line.positionCount);   // 3 m of rope, a point every 0.3 m
+                Assert.InRange(Vector3.Distance(p.GetCenterPoint(), line.GetPosition(0)), 0f, 0.001f);
+                Assert.InRange(Vector3.Distance(link.Collar(), line.GetPosition(line.positionCount - 1)), 0f, 0.001f);
+                Assert.Equal(Leashes.RopeThickness.Value, line.widthMultiplier);
+
+                // Tied to a peg in the ground: the peg stands there.
+                LookAt(scene, new Vector3(-3f, 0f, 0f));
+                Press(scene, KeyCode.T);
+                Assert.True(Zdo(lox).GetBool(Leashes.KeyPeg, false));
+                Vector3 at = Zdo(lox).GetVec3(Leashes.KeyAt, Vector3.zero);
+                GameObject peg = Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Select(t => t.gameObject).Single(g => g.name == "sylero_leash_peg" && g.transform.parent == null);
+                Assert.True(peg.activeSelf);
+                Assert.Equal(at, peg.transform.position);
+                Assert.Equal(2, peg.GetComponentsInChildren<MeshRenderer>().Count(r => r.sharedMaterial != null));
+
+                // More than 60 m from the camera it is drawn as a plain curve of 12 points, sagging between its ends.
+                p.transform.position = new Vector3(0f, 0f, -100f);
+                scene.Frames(2);
+                Assert.Equal(12, line.positionCount);
+                Vector3 knot = RopeLook.PegKnot(at), collar = link.Collar();
+                Assert.InRange(Vector3.Distance(knot, line.GetPosition(11)), 0f, 0.001f);
+                Assert.True(line.GetPosition(5).y < Vector3.Lerp(collar, knot, 5f / 11f).y - 0.1f);
+            }
+            finally { Clean(p); }
         }
     }
 }
