@@ -14,13 +14,14 @@ public partial class Fire : UnityEngine.MonoBehaviour
         InvokeRepeating("Dot", m_dotInterval, m_dotInterval);
     }
 
-    // One tick: every collider in the fire that belongs to something destructible is hit.
+    // One tick: every collider in the fire whose hit counts for something destructible is hit.
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void Dot()
     {
         foreach (Collider collider in Physics.OverlapSphere(transform.position, m_radius, ~0))
         {
-            IDestructible toHit = collider != null ? collider.GetComponentInParent<IDestructible>() : null;
+            GameObject go = collider != null ? Projectile.FindHitObject(collider) : null;
+            IDestructible toHit = go != null ? go.GetComponent<IDestructible>() : null;
             if (toHit != null)
             {
                 DoDamage(toHit, collider);

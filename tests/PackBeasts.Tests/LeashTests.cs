@@ -425,5 +425,103 @@ namespace PackBeasts.Tests
             }
             finally { Clean(p); }
         }
+    
+        // The game's collision matrix, as far as hanging ragdolls go: its ragdolls' layer passes through characters and other ragdolls.
+        private static readonly (int, int)[] s_apart =
+        {
+            Pair("effect", "character"), Pair("effect", "character_net"), Pair("effect", "character_noenv"), Pair("effect", "effect"),
+        };
+
+        private static (int, int) Pair(string a, string b)
+        {
+            int x = LayerMask.NameToLayer(a), y = LayerMask.NameToLayer(b);
+            return (Mathf.Min(x, y), Mathf.Max(x, y));
+        }
+
+        [Fact]
+        public void L16_RagdollsBumpLieStillAndTakeHits()
+        {
+            using var scene = new Scene();
+            Player p = scene.Player;
+            Leashes.TieLength.Value = 2f;
+            foreach ((int, int) pair in s_apart) Physics.ignoredLayerPairs.Add(pair);
+            try
+            {
+                Character lox = HungLox(scene, out _);
+                scene.Frames(60);
+                HangDoll doll = lox.GetComponent<LeashLink>().Doll;
+                Assert.NotNull(doll);
+                Collider[] parts = doll.Colliders.Where(c => !c.isTrigger).ToArray();
+                Assert.NotEmpty(parts);
+                int effect = LayerMask.NameToLayer("effect");
+                int taken = LayerMask.GetMask("character", "character_net", "character_noenv", "effect");
+                foreach (Collider part in parts)
+                {
+                    // It bumps into characters and other ragdolls.
+                    Assert.Equal(effect, part.gameObject.layer);
+                    Assert.Equal(taken, part.includeLayers.value);
+                    // It lies still: contacts felt 3 cm early, 20/8 solver steps, pushed out at 1 m/s at most.
+                    Assert.Equal(0.03f, part.contactOffset);
+                    Rigidbody body = part.attachedRigidbody;
+                    Assert.Equal(20, body.solverIterations);
+                    Assert.Equal(8, body.solverVelocityIterations);
+                    Assert.Equal(1f, body.maxDepenetrationVelocity);
+                    // Its hit copy, on the hitbox layer, never touches anything.
+                    Collider copy = part.transform.Find("sylero_hangdoll_hitbox").GetComponent<Collider>();
+                    Assert.Equal(LayerMask.NameToLayer("hitbox"), copy.gameObject.layer);
+                    Assert.Equal(-1, copy.excludeLayers.value);
+                }
+                Assert.True(doll.TakesHits);
+
+                // An arrow in a ragdoll part hits the creature.
+                Assert.Same(lox.gameObject, Projectile.FindHitObject(parts[0]));
+                // A fire over the ragdoll and the hidden body burns it once a tick.
+                Fire fire = scene.Keep(new GameObject("fire")).AddComponent<Fire>();
+                fire.transform.position = doll.RopeEnd;
+                fire.m_radius = 6f;
+                fire.m_damage.m_fire = 10f;
+                float health = lox.GetHealth();
+                scene.Frames(55);
+                Assert.Equal(health - 10f, lox.GetHealth());
+            }
+            finally
+            {
+                foreach ((int, int) pair in s_apart) Physics.ignoredLayerPairs.Remove(pair);
+                Leashes.TieLength.Value = 5f;
+                Clean(p);
+            }
+        }
+    
+        [Fact]
+        public void L17_LookingAtTheRagdollHoversTheCreature()
+        {
+            using var scene = new Scene();
+            Player p = scene.Player;
+            Leashes.TieLength.Value = 2f;
+            try
+            {
+                Character lox = HungLox(scene, out _);
+                scene.Frames(60);
+                HangDoll doll = lox.GetComponent<LeashLink>().Doll;
+                // The ragdoll has swung well aside of its hidden body; the player stands beside it.
+                doll.transform.position += new Vector3(-2.5f, 0f, 4f);
+                p.transform.position = new Vector3(-6f, 0f, 5.5f);
+                Vector3 part = doll.Colliders.First(c => !c.isTrigger).bounds.center;
+                LookAt(scene, part);
+                Assert.Same(lox.gameObject, p.GetHoverObject());
+                Assert.Same(lox, p.GetHoverCreature());
+
+                // Off: the game looks through it.
+                DollHover.Setting.Value = false;
+                scene.Frames(1);
+                Assert.Null(p.GetHoverCreature());
+            }
+            finally
+            {
+                DollHover.Setting.Value = true;
+                Leashes.TieLength.Value = 5f;
+                Clean(p);
+            }
+        }
     }
 }
