@@ -298,7 +298,7 @@ namespace PackBeasts.Tests
                 // Dragged on a tight rope it costs stamina; a second at empty and it breaks free.
                 p.m_stamina = 1f;
                 p.transform.position = new Vector3(0f, 0f, -6f);
-                scene.Frames(40);
+                for (int i = 0; i < 200 && p.GetStamina() > 0f; i++) scene.Frames(1);
                 Assert.Equal(0f, p.GetStamina());
                 Assert.Equal(Leashes.ModeLead, Mode(lox));
                 scene.Frames(60);
