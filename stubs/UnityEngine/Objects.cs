@@ -240,8 +240,9 @@ namespace UnityEngine
                 g.wasActive = false;
                 EngineLoop.Objects.Remove(g);
             }
+            // The transform already counts as destroyed here, so it is tested as a plain reference.
             Transform t = root.transformRef;
-            if (t != null && t.parentRef != null)
+            if ((object)t != null && (object)t.parentRef != null)
             {
                 t.parentRef.children.Remove(t);
                 t.parentRef = null;

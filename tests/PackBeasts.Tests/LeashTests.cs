@@ -523,5 +523,114 @@ namespace PackBeasts.Tests
                 Clean(p);
             }
         }
+    
+        // ---- The rules the jobs rest on ----
+
+        // The spots a stuck creature may be put at: every one within the rope's reach, nearest to its neck first; ten
+        // turns at four lengths, twice over for a steep rope, and only straight along a rope that runs up and down.
+        [Theory]
+        [InlineData(1f, 0f, 40)]
+        [InlineData(1f, -1f, 80)]
+        [InlineData(0f, -1f, 4)]
+        public void RopeSpots_WithinReachNearestFirst(float x, float y, int count)
+        {
+            Vector3 anchor = new Vector3(1f, 5f, 2f), neck = anchor + new Vector3(2f, -1f, 1f);
+            List<Vector3> spots = Leashes.RopeSpots(anchor, new Vector3(x, y, 0f).normalized, 3f, neck);
+            Assert.Equal(count, spots.Count);
+            Assert.All(spots, s => Assert.InRange(Vector3.Distance(s, anchor), 0.1f, 2.95f + 1e-4f));
+            for (int i = 1; i < spots.Count; i++)
+                Assert.True((spots[i - 1] - neck).sqrMagnitude <= (spots[i] - neck).sqrMagnitude);
+        }
+
+        // How long a tied creature's rope is and where it is fixed: a peg's knot and the Tie length; a ring's own rope
+        // point, and its own length once set (held within 0.5..30 m); a piece where it was tied.
+        [Theory]
+        [InlineData("peg", 0f, 5f)]
+        [InlineData("ring", 0f, 5f)]
+        [InlineData("ring", 12f, 12f)]
+        [InlineData("ring", 99f, 30f)]
+        [InlineData("piece", 0f, 5f)]
+        public void TiedRope_LengthAndAnchorByWhatItIsTiedTo(string to, float ringLength, float length)
+        {
+            using var scene = new Scene();
+            Character lox = scene.Lox();
+            LeashLink link = lox.GetComponent<LeashLink>();
+            Vector3 at = new Vector3(3f, 0f, 0f), anchor = at;
+            ZDOID post = ZDOID.None;
+            if (to == "ring")
+            {
+                TieRing ring = scene.Spawn(TieRings.PiecePrefab, at).GetComponent<TieRing>();
+                ring.GetComponent<ZNetView>().GetZDO().Set(TieRings.KeyLength, ringLength);
+                post = ring.Id;
+                anchor = ring.RopePoint;
+            }
+            else if (to == "piece") post = scene.Spawn("piece_chest_wood", at).GetComponent<ZNetView>().GetZDO().m_uid;
+            else anchor = RopeLook.PegKnot(at);
+            link.Send(Leashes.ActTie, 0L, "", at, to == "peg", post, 0);
+            Assert.True(link.RopeNow(out Vector3 fixedAt, out float rope, out _, out _));
+            Assert.Equal(anchor, fixedAt);
+            Assert.Equal(length, rope);
+        }
+
+        // A tied creature past its rope: left alone within it and up to 2 cm over; drawn back to its length when
+        // further; more than 8 m over, put back where it last stood free. (A flyer, so nothing holds it but the rope.)
+        [Theory]
+        [InlineData(-0.5f, "stays")]
+        [InlineData(0.01f, "stays")]
+        [InlineData(1f, "drawn back")]
+        [InlineData(10f, "put back")]
+        public void TiedCreature_HeldByItsRope(float over, string outcome)
+        {
+            using var scene = new Scene();
+            Character lox = scene.Lox();
+            lox.m_flying = true;
+            LeashLink link = lox.GetComponent<LeashLink>();
+            link.Send(Leashes.ActTie, 0L, "", Vector3.zero, true, ZDOID.None, 0);
+            scene.Frames(2);
+            Vector3 stood = lox.transform.position, knot = RopeLook.PegKnot(Vector3.zero);
+            Vector3 rel = link.Collar() - stood;
+            Vector3 to = knot + (link.Collar() - knot).normalized * (Leashes.TieLength.Value + over) - rel;
+            lox.transform.position = to;
+            scene.Frames(1);
+            if (outcome == "stays") Assert.Equal(to, lox.transform.position);
+            else if (outcome == "drawn back") Assert.Equal(Leashes.TieLength.Value, Vector3.Distance(link.Collar(), knot), 2);
+            else Assert.Equal(stood + Vector3.up * 0.1f, lox.transform.position);
+        }
+
+        // The hanging test: tied, at its rope's end below where it is tied, feet off the ground, not flying. A led
+        // one isn't lifted by the hand (Led creatures stay on the ground).
+        [Theory]
+        [InlineData("tied high", true)]
+        [InlineData("slack rope", false)]
+        [InlineData("feet on the ground", false)]
+        [InlineData("flying", false)]
+        [InlineData("led, the hand high", false)]
+        public void Hanging_OnlyAtTheRopesEndOffTheGround(string how, bool hangs)
+        {
+            using var scene = new Scene();
+            Leashes.TieLength.Value = how == "slack rope" ? 8f : 2f;
+            try
+            {
+                Character lox;
+                if (how == "led, the hand high")
+                {
+                    lox = scene.Lox();
+                    Lead(scene, lox);
+                    scene.Player.transform.position = new Vector3(0f, 6f, 0f);
+                }
+                else lox = HungLox(scene, out _);
+                if (how == "flying") lox.m_flying = true;
+                if (how == "feet on the ground")
+                {
+                    // A floor under it, just where the rope lifts it to.
+                    GameObject floor = scene.Keep(new GameObject("test_floor") { layer = LayerMask.NameToLayer("static_solid") });
+                    floor.AddComponent<BoxCollider>().size = new Vector3(20f, 1f, 20f);
+                    floor.transform.position = new Vector3(0f, 1.05f, 0f);
+                }
+                scene.Frames(30);
+                Assert.Equal(hangs, Leashes.Hanging.Contains(lox.GetComponent<MonsterAI>()));
+            }
+            finally { Leashes.TieLength.Value = 5f; Clean(scene.Player); }
+        }
     }
 }
