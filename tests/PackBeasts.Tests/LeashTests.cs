@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using BepInEx;
 using BepInEx.Bootstrap;
+using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
 using Xunit;
@@ -311,9 +312,10 @@ namespace PackBeasts.Tests
     
         // A lox led, then tied (as the Leash key's tie arrives) to a chest up on a beam 6 m high, higher than its
         // rope is long (Tie length 2 m), with nothing under it: the rope lifts it off its feet.
-        private static Character HungLox(Scene scene, out GameObject post)
+        private static Character HungLox(Scene scene, out GameObject post, System.Action<Character> first = null)
         {
             Character lox = scene.Lox();
+            first?.Invoke(lox);
             lox.gameObject.AddComponent<ZSyncAnimation>();
             // Its look gets meshes, the size of each part's box (the stand-in's parts carry none).
             foreach (MeshFilter filter in lox.GetComponentsInChildren<MeshFilter>(true))
@@ -631,6 +633,206 @@ namespace PackBeasts.Tests
                 Assert.Equal(hangs, Leashes.Hanging.Contains(lox.GetComponent<MonsterAI>()));
             }
             finally { Leashes.TieLength.Value = 5f; Clean(scene.Player); }
+        }
+    
+        // Where the Leash key ties the creature you lead: to the piece you look at, to a peg in the ground, to a Tie-up
+        // ring at its rope point, to the end of a ring's hanging rope; nothing further than 5 m (8 m for rings).
+        [Theory]
+        [InlineData("piece", "Lox is tied up here")]
+        [InlineData("ground", "Lox is tied to a peg")]
+        [InlineData("ring", "Lox is tied to the ring (rope 5 m)")]
+        [InlineData("ring's rope", "Lox is tied to the end of the rope")]
+        [InlineData("piece too far", "Look at a post or the ground close by to tie it up")]
+        public void TieKey_TiesToWhatYouLookAt(string what, string said)
+        {
+            using var scene = new Scene();
+            Player p = scene.Player;
+            Ground(scene);
+            Character lox = scene.Lox();
+            lox.transform.position = new Vector3(0f, 0f, -3f);   // behind the player, out of the line of sight
+            lox.GetComponent<Tameable>().SetText("Lox");
+            try
+            {
+                Lead(scene, lox);
+                Vector3 look = new Vector3(3f, 0f, 0f);
+                ZDOID post = ZDOID.None;
+                Vector3 at = Vector3.zero;
+                int rope = 0;
+                if (what.StartsWith("piece"))
+                {
+                    GameObject chest = scene.Spawn("piece_chest_wood", what == "piece" ? look : new Vector3(7f, 0f, 0f));
+                    post = chest.GetComponent<ZNetView>().GetZDO().m_uid;
+                    look = chest.transform.position + Vector3.up * 0.5f;
+                }
+                else if (what.StartsWith("ring"))
+                {
+                    TieRing ring = scene.Spawn(TieRings.PiecePrefab, new Vector3(3f, 2f, 0f)).GetComponent<TieRing>();
+                    if (what == "ring's rope")
+                    {
+                        rope = 1;
+                        ring.GetComponent<ZNetView>().GetZDO().Set(Ropes.KeyRopes, Ropes.Write(new List<Ropes.Entry>
+                        {
+                            new Ropes.Entry { Id = 1, Length = 1.5f, Point = ring.RopePoint + Vector3.down * 1.5f },
+                        }));
+                    }
+                    scene.Frames(2);
+                    post = ring.Id;
+                    at = ring.RopePoint;
+                    look = what == "ring" ? ring.transform.position : ring.RopePoint + Vector3.down * 0.8f;
+                }
+                LookAt(scene, look);
+                Press(scene, KeyCode.T);
+                Assert.Equal(said, MessageHud.instance.m_lastText);
+                if (what == "piece too far") { Assert.Equal(Leashes.ModeLead, Mode(lox)); return; }
+                Assert.Equal(Leashes.ModeTied, Mode(lox));
+                Assert.Equal(what == "ground", Zdo(lox).GetBool(Leashes.KeyPeg, false));
+                Assert.Equal(post, Post(lox));
+                Assert.Equal(rope, Zdo(lox).GetInt(Leashes.KeyRope, -1));
+                if (what.StartsWith("ring")) Assert.Equal(at, Zdo(lox).GetVec3(Leashes.KeyAt, Vector3.zero));
+            }
+            finally { Clean(p); }
+        }
+    
+        // Without a ragdoll (Ragdoll when hanging off, or none built for creatures that have none of their own), a
+        // hanging creature goes limp and tilts below its neck along the rope.
+        [Theory]
+        [InlineData("Ragdoll when hanging")]
+        [InlineData("Ragdoll for every creature")]
+        public void Hanging_WithoutARagdollItTilts(string off)
+        {
+            using var scene = new Scene();
+            Leashes.TieLength.Value = 2f;
+            ConfigEntry<bool> setting = off == "Ragdoll when hanging" ? Leashes.HangDolls : Leashes.EveryDoll;
+            setting.Value = false;
+            try
+            {
+                Character lox = HungLox(scene, out _);
+                scene.Frames(60);
+                LeashLink link = lox.GetComponent<LeashLink>();
+                Assert.Null(link.Doll);
+                Assert.True(Quaternion.Angle(lox.transform.rotation, lox.GetVisual().transform.rotation) > 10f);
+                Assert.Equal(0f, lox.GetComponent<ZSyncAnimation>().m_speed);
+                Assert.Equal(link.TagPoint(), lox.GetTopPoint());
+            }
+            finally { setting.Value = true; Leashes.TieLength.Value = 5f; Clean(scene.Player); }
+        }
+
+        // A creature whose death leaves a ragdoll of its own hangs as a copy of it, posed as it is, its behaviours
+        // stripped; to lie still, its joints are no longer snapped back and their limits are felt a little early.
+        [Fact]
+        public void Hanging_AsItsOwnRagdollJointsEased()
+        {
+            using var scene = new Scene();
+            Leashes.TieLength.Value = 2f;
+            GameObject shelf = scene.Keep(new GameObject("prefabs"));   // kept asleep, as the game's prefabs are
+            shelf.SetActive(false);
+            GameObject rag = new GameObject("Lox_ragdoll");
+            rag.transform.SetParent(shelf.transform, false);
+            rag.AddComponent<Ragdoll>();
+            Transform parent = rag.transform;
+            Rigidbody above = null;
+            foreach ((string name, Vector3 at) in new[] { ("Hips", new Vector3(0f, 2f, -1f)), ("Spine", new Vector3(0f, 0.2f, 0.6f)),
+                ("Spine1", new Vector3(0f, 0.1f, 0.6f)), ("Neck", new Vector3(0f, 0.2f, 0.7f)), ("Neck1", new Vector3(0f, 0.1f, 0.4f)), ("Head", new Vector3(0f, -0.1f, 0.4f)) })
+            {
+                GameObject bone = new GameObject(name) { layer = LayerMask.NameToLayer("effect") };
+                bone.transform.SetParent(parent, false);
+                bone.transform.localPosition = at;
+                Rigidbody body = bone.AddComponent<Rigidbody>();
+                bone.AddComponent<CapsuleCollider>().radius = 0.2f;
+                if (above != null)
+                {
+                    CharacterJoint joint = bone.AddComponent<CharacterJoint>();
+                    joint.connectedBody = above;
+                    joint.lowTwistLimit = new SoftJointLimit { limit = -8f };
+                    joint.highTwistLimit = new SoftJointLimit { limit = 8f };
+                    joint.swing1Limit = new SoftJointLimit { limit = 6f };
+                    joint.swing2Limit = new SoftJointLimit { limit = 40f };
+                }
+                parent = bone.transform;
+                above = body;
+            }
+            try
+            {
+                // Another kind of beast than the plain Lox (the look-up is kept per kind), whose death leaves that ragdoll.
+                Character lox = HungLox(scene, out _, c =>
+                {
+                    c.gameObject.name = "RagdollLox(Clone)";
+                    c.m_deathEffects = new EffectList { m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = rag } } };
+                });
+                scene.Frames(60);
+                HangDoll doll = lox.GetComponent<LeashLink>().Doll;
+                Assert.NotNull(doll);
+                Assert.Null(doll.GetComponentInChildren<Ragdoll>(true));
+                Transform neck = doll.GetComponentsInChildren<Transform>().Single(t => t.name == "Neck1");
+                Assert.InRange(Vector3.Distance(lox.GetComponentsInChildren<Transform>().Single(t => t.name == "Neck1").position, neck.position), 0f, 1e-3f);
+                CharacterJoint[] joints = doll.GetComponentsInChildren<CharacterJoint>();
+                Assert.Equal(5, joints.Length);
+                foreach (CharacterJoint joint in joints)
+                {
+                    Assert.False(joint.enableProjection);
+                    Assert.Equal((4f, 4f, 3f, 5f), (joint.lowTwistLimit.contactDistance, joint.highTwistLimit.contactDistance,
+                        joint.swing1Limit.contactDistance, joint.swing2Limit.contactDistance));
+                }
+            }
+            finally { Leashes.TieLength.Value = 5f; Clean(scene.Player); }
+        }
+    
+        // Using a Leash on a creature that can't take one (a boss; a wild one with Leash wild creatures off) or that has
+        // one on already is refused, and the Leash stays in the inventory.
+        [Theory]
+        [InlineData("boss", "A leash doesn't fit this creature")]
+        [InlineData("wild, wild ones off", "Only tamed creatures can be leashed here")]
+        [InlineData("led by Ann", "Ann is leading it already")]
+        [InlineData("tied", "It's on a leash already: press T on it to lead it")]
+        public void PutOn_Refused(string what, string said)
+        {
+            using var scene = new Scene();
+            Player p = scene.Player;
+            Character lox = scene.Lox(tamed: what != "wild, wild ones off", saddled: true);
+            LeashLink link = lox.GetComponent<LeashLink>();
+            try
+            {
+                if (what == "boss") lox.m_boss = true;
+                if (what == "wild, wild ones off") Leashes.LeashWild.Value = false;
+                if (what == "led by Ann") link.Send(Leashes.ActLead, 99L, "Ann", Vector3.zero, false, ZDOID.None, 0);
+                if (what == "tied") link.Send(Leashes.ActTie, 0L, "", lox.transform.position, true, ZDOID.None, 0);
+                int mode = Mode(lox);
+                Assert.True(lox.GetComponent<Tameable>().m_saddle.UseItem(p, GiveLeash(p)));
+                Assert.Equal(said, MessageHud.instance.m_lastText);
+                Assert.Equal(mode, Mode(lox));
+                Assert.Equal(1, Leashes_(p));
+            }
+            finally { Leashes.LeashWild.Value = true; Clean(p); }
+        }
+    
+        // Led by someone who is gone (not seen for 8 s) or dead: it is tied to a peg where it stands.
+        [Theory]
+        [InlineData("gone", 450)]
+        [InlineData("dead", 2)]
+        public void HolderGoneOrDead_TiedWhereItStands(string holder, int frames)
+        {
+            using var scene = new Scene();
+            Character lox = scene.Lox();
+            GameObject other = scene.Keep(new GameObject("Bo"));
+            other.AddComponent<ZNetView>();
+            other.AddComponent<Rigidbody>();
+            other.AddComponent<CapsuleCollider>();
+            Player bo = other.AddComponent<Player>();
+            bo.m_playerID = 77L;
+            bo.m_playerName = "Bo";
+            try
+            {
+                lox.GetComponent<LeashLink>().Send(Leashes.ActLead, holder == "gone" ? 78L : 77L, "Bo", Vector3.zero, false, ZDOID.None, 0);
+                scene.Frames(2);
+                Assert.Equal(Leashes.ModeLead, Mode(lox));
+                if (holder == "dead") bo.Damage(new HitData { m_damage = new HitData.DamageTypes { m_damage = 5000f } });
+                Vector3 stood = lox.transform.position;
+                scene.Frames(frames);
+                Assert.Equal(Leashes.ModeTied, Mode(lox));
+                Assert.True(Zdo(lox).GetBool(Leashes.KeyPeg, false));
+                Assert.Equal(stood, Zdo(lox).GetVec3(Leashes.KeyAt, Vector3.zero));
+            }
+            finally { Clean(scene.Player); }
         }
     }
 }
