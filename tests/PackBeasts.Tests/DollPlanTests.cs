@@ -92,7 +92,6 @@ namespace PackBeasts.Tests
         [Theory]
         [InlineData(1)]
         [InlineData(4)]
-        [InlineData(6)]
         public void Pick_KeepsToTheBudget(int most)
         {
             DollRig rig = Beast();

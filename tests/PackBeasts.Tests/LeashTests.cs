@@ -12,15 +12,13 @@ namespace PackBeasts.Tests
     [Collection("Game")]
     public class LeashTests
     {
-        private readonly GameFixture m_game;
-
-        public LeashTests(GameFixture game) { m_game = game; }
+        public LeashTests(GameFixture game) { }
 
         private static ZDO Zdo(Character c) => c.GetComponent<ZNetView>().GetZDO();
 
         private static int Mode(Character c) => Zdo(c).GetInt(Leashes.KeyMode, Leashes.ModeNone);
 
-        private static int Leashes_(Player p) => p.GetInventory().GetAllItems().Where(Leashes.IsLeashItem).Sum(i => i.m_stack);
+        private static int Carried(Player p) => p.GetInventory().GetAllItems().Where(Leashes.IsLeashItem).Sum(i => i.m_stack);
 
         // A Leash in the player's inventory.
         private static ItemDrop.ItemData GiveLeash(Player p)
@@ -80,6 +78,56 @@ namespace PackBeasts.Tests
             scene.Frames(1);
         }
 
+        // Leads the creature as the Leash from the hotbar does.
+        private static void Lead(Scene scene, Character c)
+        {
+            Assert.True(c.GetComponent<Tameable>().UseItem(scene.Player, GiveLeash(scene.Player)));
+            Assert.Equal(Leashes.ModeLead, Mode(c));
+        }
+
+        private static ZDOID Post(Character c)
+        {
+            ZDO zdo = Zdo(c);
+            return new ZDOID(zdo.GetLong(Leashes.KeyPostUser, 0L), (uint)zdo.GetLong(Leashes.KeyPostId, 0L));
+        }
+
+        // Leashes lying on the ground.
+        private static List<ItemDrop> Dropped() =>
+            Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Where(d => d.gameObject.activeInHierarchy && Leashes.IsLeashItem(d.m_itemData)).ToList();
+
+        private static void TakeDropped()
+        {
+            foreach (ItemDrop drop in Dropped()) Object.Destroy(drop.gameObject);
+        }
+
+        // A lox led, then tied (as the Leash key's tie arrives) to a chest up on a beam 6 m high, higher than its
+        // rope is long (Tie length 2 m), with nothing under it: the rope lifts it off its feet.
+        private static Character HungLox(Scene scene, out GameObject post, System.Action<Character> first = null)
+        {
+            Character lox = scene.Lox();
+            first?.Invoke(lox);
+            lox.gameObject.AddComponent<ZSyncAnimation>();
+            // Its look gets meshes, the size of each part's box (the stand-in's parts carry none).
+            foreach (MeshFilter filter in lox.GetComponentsInChildren<MeshFilter>(true))
+                filter.sharedMesh = new Mesh { name = filter.name, bounds = new Bounds(Vector3.zero, filter.GetComponent<BoxCollider>().size) };
+            Lead(scene, lox);
+            post = scene.Spawn("piece_chest_wood", new Vector3(0f, 6f, 2f));
+            lox.GetComponent<LeashLink>().Send(Leashes.ActTie, 0L, "", new Vector3(0f, 6f, 2f), false, post.GetComponent<ZNetView>().GetZDO().m_uid, 0);
+            return lox;
+        }
+
+        // The game's collision matrix, as far as hanging ragdolls go: its ragdolls' layer passes through characters and other ragdolls.
+        private static readonly (int, int)[] s_apart =
+        {
+            Pair("effect", "character"), Pair("effect", "character_net"), Pair("effect", "character_noenv"), Pair("effect", "effect"),
+        };
+
+        private static (int, int) Pair(string a, string b)
+        {
+            int x = LayerMask.NameToLayer(a), y = LayerMask.NameToLayer(b);
+            return (Mathf.Min(x, y), Mathf.Max(x, y));
+        }
+
         [Fact]
         public void L1_LeashItemMadeOnThePrefabsEvent()
         {
@@ -114,7 +162,7 @@ namespace PackBeasts.Tests
                 Assert.True(lox.GetComponent<Tameable>().UseItem(p, leash));
                 Assert.Equal(Leashes.ModeLead, Mode(lox));
                 Assert.Equal(p.GetPlayerID(), Zdo(lox).GetLong(Leashes.KeyHolder, -1L));
-                Assert.Equal(0, Leashes_(p));
+                Assert.Equal(0, Carried(p));
 
                 // The player walks off; the rope draws the lox back within Lead length of the hand.
                 p.transform.position = new Vector3(0f, 0f, -10f);
@@ -127,22 +175,9 @@ namespace PackBeasts.Tests
                 LookAt(scene, lox.GetCenterPoint());
                 Press(scene, KeyCode.T);
                 Assert.Equal(Leashes.ModeNone, Mode(lox));
-                Assert.Equal(1, Leashes_(p));
+                Assert.Equal(1, Carried(p));
             }
             finally { Clean(p); }
-        }
-
-        // Leads the creature as the Leash from the hotbar does.
-        private static void Lead(Scene scene, Character c)
-        {
-            Assert.True(c.GetComponent<Tameable>().UseItem(scene.Player, GiveLeash(scene.Player)));
-            Assert.Equal(Leashes.ModeLead, Mode(c));
-        }
-
-        private static ZDOID Post(Character c)
-        {
-            ZDO zdo = Zdo(c);
-            return new ZDOID(zdo.GetLong(Leashes.KeyPostUser, 0L), (uint)zdo.GetLong(Leashes.KeyPostId, 0L));
         }
 
         [Fact]
@@ -189,15 +224,6 @@ namespace PackBeasts.Tests
                 Assert.Equal(0f, Zdo(lox).GetVec3(Leashes.KeyAt, Vector3.one).y, 2);
             }
             finally { Clean(p); }
-        }
-    
-        // Leashes lying on the ground.
-        private static List<ItemDrop> Dropped() =>
-            Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Where(d => d.gameObject.activeInHierarchy && Leashes.IsLeashItem(d.m_itemData)).ToList();
-
-        private static void TakeDropped()
-        {
-            foreach (ItemDrop drop in Dropped()) Object.Destroy(drop.gameObject);
         }
 
         [Fact]
@@ -267,7 +293,7 @@ namespace PackBeasts.Tests
                 Clean(p);
             }
         }
-    
+
         [Fact]
         public void L5_WildOnesOnALeash()
         {
@@ -309,22 +335,6 @@ namespace PackBeasts.Tests
             }
             finally { Clean(p); }
         }
-    
-        // A lox led, then tied (as the Leash key's tie arrives) to a chest up on a beam 6 m high, higher than its
-        // rope is long (Tie length 2 m), with nothing under it: the rope lifts it off its feet.
-        private static Character HungLox(Scene scene, out GameObject post, System.Action<Character> first = null)
-        {
-            Character lox = scene.Lox();
-            first?.Invoke(lox);
-            lox.gameObject.AddComponent<ZSyncAnimation>();
-            // Its look gets meshes, the size of each part's box (the stand-in's parts carry none).
-            foreach (MeshFilter filter in lox.GetComponentsInChildren<MeshFilter>(true))
-                filter.sharedMesh = new Mesh { name = filter.name, bounds = new Bounds(Vector3.zero, filter.GetComponent<BoxCollider>().size) };
-            Lead(scene, lox);
-            post = scene.Spawn("piece_chest_wood", new Vector3(0f, 6f, 2f));
-            lox.GetComponent<LeashLink>().Send(Leashes.ActTie, 0L, "", new Vector3(0f, 6f, 2f), false, post.GetComponent<ZNetView>().GetZDO().m_uid, 0);
-            return lox;
-        }
 
         [Fact]
         public void L6_HangingFromItsRope()
@@ -332,11 +342,11 @@ namespace PackBeasts.Tests
             using var scene = new Scene();
             Player p = scene.Player;
             Leashes.TieLength.Value = 2f;
-            Character lox = HungLox(scene, out _);
-            LeashLink link = lox.GetComponent<LeashLink>();
-            MonsterAI ai = lox.GetComponent<MonsterAI>();
             try
             {
+                Character lox = HungLox(scene, out _);
+                LeashLink link = lox.GetComponent<LeashLink>();
+                MonsterAI ai = lox.GetComponent<MonsterAI>();
                 scene.Frames(60);
                 Assert.Contains(ai, Leashes.Hanging);
                 // Its mind is skipped and its animation stilled.
@@ -352,7 +362,7 @@ namespace PackBeasts.Tests
             }
             finally { Clean(p); Leashes.TieLength.Value = 5f; }
         }
-    
+
         [Fact]
         public void L7_LeashLinesInTheHoverText()
         {
@@ -427,18 +437,6 @@ namespace PackBeasts.Tests
             }
             finally { Clean(p); }
         }
-    
-        // The game's collision matrix, as far as hanging ragdolls go: its ragdolls' layer passes through characters and other ragdolls.
-        private static readonly (int, int)[] s_apart =
-        {
-            Pair("effect", "character"), Pair("effect", "character_net"), Pair("effect", "character_noenv"), Pair("effect", "effect"),
-        };
-
-        private static (int, int) Pair(string a, string b)
-        {
-            int x = LayerMask.NameToLayer(a), y = LayerMask.NameToLayer(b);
-            return (Mathf.Min(x, y), Mathf.Max(x, y));
-        }
 
         [Fact]
         public void L16_RagdollsBumpLieStillAndTakeHits()
@@ -446,7 +444,7 @@ namespace PackBeasts.Tests
             using var scene = new Scene();
             Player p = scene.Player;
             Leashes.TieLength.Value = 2f;
-            foreach ((int, int) pair in s_apart) Physics.ignoredLayerPairs.Add(pair);
+            List<(int, int)> added = s_apart.Where(pair => Physics.ignoredLayerPairs.Add(pair)).ToList();
             try
             {
                 Character lox = HungLox(scene, out _);
@@ -488,12 +486,12 @@ namespace PackBeasts.Tests
             }
             finally
             {
-                foreach ((int, int) pair in s_apart) Physics.ignoredLayerPairs.Remove(pair);
+                foreach ((int, int) pair in added) Physics.ignoredLayerPairs.Remove(pair);
                 Leashes.TieLength.Value = 5f;
                 Clean(p);
             }
         }
-    
+
         [Fact]
         public void L17_LookingAtTheRagdollHoversTheCreature()
         {
@@ -525,7 +523,7 @@ namespace PackBeasts.Tests
                 Clean(p);
             }
         }
-    
+
         // ---- The rules the jobs rest on ----
 
         // The spots a stuck creature may be put at: every one within the rope's reach, nearest to its neck first; ten
@@ -634,7 +632,7 @@ namespace PackBeasts.Tests
             }
             finally { Leashes.TieLength.Value = 5f; Clean(scene.Player); }
         }
-    
+
         // Where the Leash key ties the creature you lead: to the piece you look at, to a peg in the ground, to a Tie-up
         // ring at its rope point, to the end of a ring's hanging rope; nothing further than 5 m (8 m for rings).
         [Theory]
@@ -692,7 +690,7 @@ namespace PackBeasts.Tests
             }
             finally { Clean(p); }
         }
-    
+
         // Without a ragdoll (Ragdoll when hanging off, or none built for creatures that have none of their own), a
         // hanging creature goes limp and tilts below its neck along the rope.
         [Theory]
@@ -776,7 +774,7 @@ namespace PackBeasts.Tests
             }
             finally { Leashes.TieLength.Value = 5f; Clean(scene.Player); }
         }
-    
+
         // Using a Leash on a creature that can't take one (a boss; a wild one with Leash wild creatures off) or that has
         // one on already is refused, and the Leash stays in the inventory.
         [Theory]
@@ -800,11 +798,11 @@ namespace PackBeasts.Tests
                 Assert.True(lox.GetComponent<Tameable>().m_saddle.UseItem(p, GiveLeash(p)));
                 Assert.Equal(said, MessageHud.instance.m_lastText);
                 Assert.Equal(mode, Mode(lox));
-                Assert.Equal(1, Leashes_(p));
+                Assert.Equal(1, Carried(p));
             }
             finally { Leashes.LeashWild.Value = true; Clean(p); }
         }
-    
+
         // Led by someone who is gone (not seen for 8 s) or dead: it is tied to a peg where it stands.
         [Theory]
         [InlineData("gone", 450)]

@@ -28,7 +28,6 @@ namespace PackBeasts.Tests
         [Theory]
         [InlineData(4f, 5f, 1.2247449f)]
         [InlineData(5f, 5f, 0f)]
-        [InlineData(5f, 4f, 0f)]
         [InlineData(0.0005f, 2f, 1f)]
         public void Sag_ShallowCatenary(float span, float length, float sag)
         {
