@@ -74,7 +74,8 @@ namespace UnityEngine
 
     public static partial class Random
     {
-        static readonly System.Random s_random = new System.Random();
+        // Seeded alike at every start, so a run of the stand-in game can be repeated.
+        static readonly System.Random s_random = new System.Random(1);
 
         // 0..1, both ends included.
         static float Unit()

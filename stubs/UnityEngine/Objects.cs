@@ -240,9 +240,9 @@ namespace UnityEngine
                 g.wasActive = false;
                 EngineLoop.Objects.Remove(g);
             }
-            // Compared as a plain reference: the transform already counts as destroyed here.
+            // The transform already counts as destroyed here, so it is tested as a plain reference.
             Transform t = root.transformRef;
-            if ((object)t != null && t.parentRef != null)
+            if ((object)t != null && (object)t.parentRef != null)
             {
                 t.parentRef.children.Remove(t);
                 t.parentRef = null;
