@@ -43,7 +43,6 @@ public partial class LevelEffects : MonoBehaviour
     [Serializable]
     public partial class LevelSetup
     {
-        public float m_scale = 1f;
         public float m_hue;
         public float m_saturation;
         public float m_value;

@@ -54,12 +54,6 @@ public static partial class ZInput
         return m_buttons.TryGetValue(name, out ButtonState state) && state.m_down && Time.frameCount == state.m_downFrame + 1;
     }
 
-    // True in the first frame after it was let go.
-    public static bool GetButtonUp(string name)
-    {
-        return m_buttons.TryGetValue(name, out ButtonState state) && !state.m_down && Time.frameCount == state.m_upFrame + 1;
-    }
-
     // How long it has been held, 0 when it is up.
     public static float GetButtonPressedTimer(string name)
     {

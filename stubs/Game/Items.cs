@@ -270,10 +270,6 @@ public partial class Inventory
         Changed();
     }
 
-    public bool HaveItem(string name) => m_inventory.Any(i => i.m_shared.m_name == name);
-
-    public int CountItems(string name) => m_inventory.Where(i => i.m_shared.m_name == name).Sum(i => i.m_stack);
-
     public void Changed() => m_onChanged?.Invoke();
 }
 

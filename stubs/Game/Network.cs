@@ -166,8 +166,6 @@ public partial struct ZDOID : IEquatable<ZDOID>
         ID = id;
     }
 
-    public bool IsNone() => UserID == 0L && ID == 0u;
-
     public bool Equals(ZDOID other) => UserID == other.UserID && ID == other.ID;
     public override bool Equals(object obj) => obj is ZDOID other && Equals(other);
     public override int GetHashCode() => UserID.GetHashCode() * 397 ^ ID.GetHashCode();
@@ -205,7 +203,6 @@ public partial class ZPackage
     public void Write(ZDOID id) { m_writer.Write(id.UserID); m_writer.Write(id.ID); }
 
     public int ReadInt() => m_reader.ReadInt32();
-    public uint ReadUInt() => m_reader.ReadUInt32();
     public long ReadLong() => m_reader.ReadInt64();
     public float ReadSingle() => m_reader.ReadSingle();
     public bool ReadBool() => m_reader.ReadBoolean();
@@ -222,7 +219,6 @@ public partial class ZPackage
     }
 
     public int GetPos() => (int)m_stream.Position;
-    public void SetPos(int pos) => m_stream.Position = pos;
     public int Size() => (int)m_stream.Length;
     public byte[] GetArray() => m_stream.ToArray();
 }
@@ -243,8 +239,6 @@ public partial class ZNet : UnityEngine.MonoBehaviour
     }
 
     private void Update() => m_netTime += Time.deltaTime;
-
-    public bool IsServer() => true;
 
     public DateTime GetTime() => new DateTime((long)(m_netTime * TimeSpan.TicksPerSecond));
 }

@@ -128,7 +128,6 @@ public partial class Player : Humanoid
     // Stamina.
     public float GetStamina() => m_stamina;
     public float GetMaxStamina() => m_maxStamina;
-    public bool HaveStamina(float amount = 0f) => m_stamina > amount;
 
     public void UseStamina(float v)
     {

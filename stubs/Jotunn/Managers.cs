@@ -292,9 +292,5 @@ namespace Jotunn.Managers
     {
         public static event EventHandler<ConfigurationSynchronizationEventArgs> OnConfigurationSynchronized;
 
-        public static void RaiseConfigurationSynchronized(bool initialSynchronization)
-        {
-            OnConfigurationSynchronized?.Invoke(null, new ConfigurationSynchronizationEventArgs(initialSynchronization));
-        }
     }
 }

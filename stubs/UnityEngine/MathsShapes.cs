@@ -29,10 +29,6 @@ namespace UnityEngine
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "RGBA({0:F3}, {1:F3}, {2:F3}, {3:F3})", r, g, b, a);
     }
 
-    public partial struct Color32
-    {
-    }
-
     // An axis-aligned box held as its centre and half-size.
     public partial struct Bounds
     {

@@ -43,11 +43,6 @@ namespace UnityEngine
             m_pixels = (Color[])colors.Clone();
         }
 
-        public Color[] GetPixels()
-        {
-            return (Color[])m_pixels.Clone();
-        }
-
         // Nothing is uploaded anywhere: the pixels held are what there is.
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
         {
