@@ -758,8 +758,13 @@ namespace PackBeasts.Tests
                     c.gameObject.name = "RagdollLox(Clone)";
                     c.m_deathEffects = new EffectList { m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = rag } } };
                 });
-                scene.Frames(60);
-                HangDoll doll = lox.GetComponent<LeashLink>().Doll;
+                // Read the frame it is made: its hidden body goes on turning to where it looks (a wander picked at random).
+                HangDoll doll = null;
+                for (int f = 0; f < 60 && doll == null; f++)
+                {
+                    scene.Frames(1);
+                    doll = lox.GetComponent<LeashLink>().Doll;
+                }
                 Assert.NotNull(doll);
                 Assert.Null(doll.GetComponentInChildren<Ragdoll>(true));
                 Transform neck = doll.GetComponentsInChildren<Transform>().Single(t => t.name == "Neck1");
