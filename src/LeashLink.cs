@@ -17,7 +17,7 @@ public class LeashLink : MonoBehaviour
     internal static readonly List<LeashLink> All = new();
 
     internal Character Character;
-    internal int Mode;              // Leashes.ModeNone / Held / Tied
+    internal int Mode;              // Leashes.ModeNone / ModeLead / ModeTied
     internal long Holder;
     internal string HolderName = "";
     internal Vector3 At;
