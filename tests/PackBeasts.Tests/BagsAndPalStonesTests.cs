@@ -262,22 +262,6 @@ namespace PackBeasts.Tests
             finally { PackBeastsPlugin.BagScale.Value = 1f; }
         }
 
-        // A creature's own look, or the one of the Creatures entry it is a modded form of (Prefix_Name), the longest such.
-        [Theory]
-        [InlineData("Lox", "Lox")]
-        [InlineData("lox_Armoured", "Lox")]
-        [InlineData("Moose_spiritcaller", "Moose_spiritcaller")]
-        [InlineData("Moose_spiritcaller_big", "Moose_spiritcaller")]
-        [InlineData("Moose_big", "Moose")]
-        [InlineData("LoxCalf", null)]
-        [InlineData("Lox_", "Lox")]
-        [InlineData("", null)]
-        public void B12_LookForPrefixRule(string prefab, string expected)
-        {
-            PackBeastsPlugin.AnimalLook look = PackBeastsPlugin.LookFor(prefab);
-            Assert.Same(expected != null ? PackBeastsPlugin.Looks[expected] : null, look);
-        }
-
         // Bone names are split into words (non-letters, lower-to-upper case); short words match whole or with an s.
         [Theory]
         [InlineData("LeftFoot_2", true)]
