@@ -78,16 +78,20 @@ public partial class Turret : UnityEngine.MonoBehaviour
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void ShootProjectile()
     {
-        if (m_projectile == null)
+        Shoot(m_projectile, transform, m_shootVelocity);
+    }
+
+    // A copy of the shot at the weapon, flying along its forward.
+    public static void Shoot(GameObject shot, Transform from, float velocity)
+    {
+        if (shot == null)
         {
             return;
         }
-        // A copy of the shot at the weapon, flying along its forward.
-        GameObject shot = Object.Instantiate(m_projectile, transform.position, transform.rotation);
-        Projectile projectile = shot.GetComponent<Projectile>();
+        Projectile projectile = Object.Instantiate(shot, from.position, from.rotation).GetComponent<Projectile>();
         if (projectile != null)
         {
-            projectile.Setup(null, transform.forward * m_shootVelocity);
+            projectile.Setup(null, from.forward * velocity);
         }
     }
 }
@@ -100,17 +104,7 @@ public partial class Catapult : UnityEngine.MonoBehaviour
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void ShootProjectile()
     {
-        if (m_projectile == null)
-        {
-            return;
-        }
-        // A copy of the shot at the weapon, flying along its forward.
-        GameObject shot = Object.Instantiate(m_projectile, transform.position, transform.rotation);
-        Projectile projectile = shot.GetComponent<Projectile>();
-        if (projectile != null)
-        {
-            projectile.Setup(null, transform.forward * m_shootVelocity);
-        }
+        Turret.Shoot(m_projectile, transform, m_shootVelocity);
     }
 }
 
