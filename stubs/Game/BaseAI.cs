@@ -174,6 +174,7 @@ public partial class BaseAI
 
     // Enemies are on different sides: tamed creatures are on the players' side. Creatures of one
     // group (one kind) never are, tamed or wild.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public static bool IsEnemy(Character a, Character b)
     {
         if (a == null || b == null || a == b || a.IsDead() || b.IsDead()) return false;
