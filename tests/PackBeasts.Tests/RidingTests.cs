@@ -66,6 +66,16 @@ namespace PackBeasts.Tests
 
         private static Sadle SaddleOf(Character c) => c.GetComponent<Tameable>().m_saddle;
 
+        // A saddled lox on firm ground, settled for two frames, with the player on it.
+        private static Character RiddenLox(Scene scene)
+        {
+            Ground(scene);
+            Character lox = scene.Lox(saddled: true);
+            scene.Frames(2);
+            scene.Ride(lox);
+            return lox;
+        }
+
         private static FieldInfo Private(string name) => typeof(Riding).GetField(name, BindingFlags.NonPublic | BindingFlags.Static);
 
         // ------------------------------------------------------------------ jobs
@@ -74,10 +84,7 @@ namespace PackBeasts.Tests
         public void RD1_JumpAndAttackFromTheSaddle()
         {
             using var scene = new Scene();
-            Ground(scene);
-            Character lox = scene.Lox(saddled: true);
-            scene.Frames(2);
-            scene.Ride(lox);
+            Character lox = RiddenLox(scene);
             Sadle sadle = SaddleOf(lox);
             float full = sadle.GetStamina();
 
@@ -228,10 +235,7 @@ namespace PackBeasts.Tests
         public void RD5_FullWasdMovement()
         {
             using var scene = new Scene();
-            Ground(scene);
-            Character lox = scene.Lox(saddled: true);
-            scene.Frames(2);
-            scene.Ride(lox);
+            Character lox = RiddenLox(scene);
 
             Hold(scene, Vector3.right, 60, run: true);
             Assert.True(lox.m_currentVel.x > lox.m_walkSpeed * 0.9f);
@@ -397,10 +401,7 @@ namespace PackBeasts.Tests
         public void RD10_StaminaRefillAndRunningDrain()
         {
             using var scene = new Scene();
-            Ground(scene);
-            Character lox = scene.Lox(saddled: true);
-            scene.Frames(2);
-            scene.Ride(lox);
+            Character lox = RiddenLox(scene);
             Sadle sadle = SaddleOf(lox);
             float full = sadle.GetMaxStamina();
             lox.GetComponent<Tameable>().OnConsumedItem(null);
