@@ -34,6 +34,12 @@ public partial class Hud : UnityEngine.MonoBehaviour
         {
             m_rootObject = MakeRoot();
         }
+        if (m_hoverName == null)
+        {
+            GameObject hoverName = new GameObject("HoverName", typeof(RectTransform));
+            hoverName.transform.SetParent(m_rootObject.transform, false);
+            m_hoverName = hoverName.AddComponent<TextMeshProUGUI>();
+        }
     }
 
     // The HUD's root: stretched over a screen-sized canvas.

@@ -15,8 +15,11 @@ public partial class ItemDrop : UnityEngine.MonoBehaviour, Hoverable, Interactab
     private void Awake()
     {
         m_nview = GetComponent<ZNetView>();
-        if (m_itemData.m_dropPrefab == null && ObjectDB.instance != null)
-            m_itemData.m_dropPrefab = ObjectDB.instance.GetItemPrefab(Utils.GetPrefabName(gameObject));
+        // The item drops as its prefab, which the item database knows by name; a copy's data would
+        // otherwise point at the copy itself, as copying points every reference into its tree at the copy.
+        GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(Utils.GetPrefabName(gameObject)) : null;
+        if (prefab != null && (m_itemData.m_dropPrefab == null || m_itemData.m_dropPrefab == gameObject))
+            m_itemData.m_dropPrefab = prefab;
         if (m_nview != null && m_nview.IsValid())
         {
             ZDO zdo = m_nview.GetZDO();
@@ -528,14 +531,9 @@ public partial class Recipe : UnityEngine.ScriptableObject
 }
 
 // A felled log lying in the world.
-public partial class TreeLog : UnityEngine.MonoBehaviour, IDestructible, Hoverable
+public partial class TreeLog : UnityEngine.MonoBehaviour, IDestructible
 {
-    public string m_name = "Log";
     public float m_health = 60f;
-
-    public string GetHoverText() => m_name;
-
-    public string GetHoverName() => m_name;
 
     // Hits wear it down; at no health it is gone.
     public void Damage(HitData hit)

@@ -38,6 +38,7 @@ public static class StandInGame
             MakeWeapon("troll_log_swing_v", 4f, 90f),
         };
         GameObject troll = MakeTroll(trollWeapons[0]);
+        GameObject log = MakeLog();
         GameObject stand = MakePiece("itemstand", "$piece_itemstand");
         stand.AddComponent<ItemStand>();
         GameObject chest = MakePiece("piece_chest_wood", "$piece_chest_wood");
@@ -61,6 +62,7 @@ public static class StandInGame
         scene.m_prefabs.AddRange(db.m_items);
         scene.m_prefabs.Add(lox);
         scene.m_prefabs.Add(troll);
+        scene.m_prefabs.Add(log);
         scene.m_prefabs.Add(stand);
         scene.m_prefabs.Add(chest);
         main.SetActive(true);
@@ -280,6 +282,17 @@ public static class StandInGame
         humanoid.m_defaultItems = new[] { punch };
         go.AddComponent<MonsterAI>();
         go.AddComponent<Tameable>();
+        return go;
+    }
+
+    // A felled log lying in the world, as a ridden troll picks it up.
+    private static GameObject MakeLog()
+    {
+        GameObject go = Prefab("Log");
+        go.AddComponent<ZNetView>();
+        go.AddComponent<Rigidbody>();
+        go.AddComponent<TreeLog>();
+        Look(go, "model", Vector3.zero, new Vector3(1f, 1f, 3f), MakeMaterial("log_mat", "Standard"));
         return go;
     }
 }

@@ -108,8 +108,10 @@ namespace PackBeasts.Tests
             Character wide = BagsLox(scene);
             Inventory other = Bags(wide);
             other.m_width = 7;
-            ItemDrop.ItemData ruby = ObjectDB.instance.GetItemPrefab("Ruby").GetComponent<ItemDrop>().m_itemData.Clone();
-            ruby.m_dropPrefab = ObjectDB.instance.GetItemPrefab("Ruby");
+            // A ruby picked up from the world goes into them.
+            Assert.True(scene.Spawn("Ruby", new Vector3(0f, 0.1f, 1f)).GetComponent<ItemDrop>().Interact(scene.Player, false, false));
+            ItemDrop.ItemData ruby = scene.Player.GetInventory().GetAllItems().First(i => i.m_shared.m_name == "$item_ruby");
+            scene.Player.GetInventory().RemoveItem(ruby);
             Assert.True(other.AddItem(ruby, new Vector2i(6, 1)));
             ZDO to = lox.GetComponent<ZNetView>().GetZDO();
             to.Set(ZDOVars.s_items, wide.GetComponent<ZNetView>().GetZDO().GetString(ZDOVars.s_items, ""));
@@ -128,7 +130,6 @@ namespace PackBeasts.Tests
             Container wide = scene.Spawn("piece_chest_wood", new Vector3(5f, 0f, 0f)).GetComponent<Container>();
             wide.GetInventory().m_width = 8;
             ItemDrop.ItemData ruby = ObjectDB.instance.GetItemPrefab("Ruby").GetComponent<ItemDrop>().m_itemData.Clone();
-            ruby.m_dropPrefab = ObjectDB.instance.GetItemPrefab("Ruby");
             Assert.True(wide.GetInventory().AddItem(ruby, new Vector2i(7, 0)));
             chest.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_items, wide.GetComponent<ZNetView>().GetZDO().GetString(ZDOVars.s_items, ""));
             scene.Frames(1);

@@ -363,26 +363,27 @@ namespace PackBeasts.Tests
             tame.Tame();
             tame.SetSaddle(true);
             // A felled log on the ground ahead: out of the rider's own reach, within the troll's.
-            GameObject log = scene.Keep(new GameObject("log"));
-            log.transform.position = new Vector3(0f, 0.5f, 7f);
-            log.AddComponent<ZNetView>();
-            log.AddComponent<TreeLog>();
-            log.AddComponent<BoxCollider>().size = new Vector3(1f, 1f, 3f);
+            GameObject log = scene.Spawn("Log", new Vector3(0f, 0.5f, 7f));
             scene.Frames(2);
             Player p = scene.Player;
             try
             {
                 scene.Ride(troll);
+                // The HUD shows what the player looked at the frame before.
                 p.m_lookPitch = 45f;
-                scene.Frames(2);
+                scene.Frames(3);
                 Assert.Same(log, p.GetHoverObject());
                 Assert.NotNull(log.GetComponent<LogGrip>());
+                Assert.Contains(": pick up the log", Hud.instance.m_hoverName.text);
 
                 scene.Button("Use", true);
                 scene.Frames(1);
                 Assert.True(log == null);
                 Assert.Equal("troll_log_swing_h", troll.GetCurrentWeapon().m_dropPrefab.name);
                 Assert.True(troll.GetComponent<ZNetView>().GetZDO().GetBool("sylero_pb_log"));
+                scene.Spawn("Log", new Vector3(0f, 0.5f, 7f));
+                scene.Frames(3);
+                Assert.Contains(" already carries a log", Hud.instance.m_hoverName.text);
             }
             finally
             {

@@ -262,8 +262,7 @@ namespace PackBeasts.Tests
         public void L12_RopeTipsByTheCrosshair()
         {
             using var scene = new Scene();
-            TMPro.TextMeshProUGUI hover = scene.Keep(new GameObject("hover").AddComponent<TMPro.TextMeshProUGUI>());
-            Hud.instance.m_hoverName = hover;
+            TMPro.TMP_Text hover = Hud.instance.m_hoverName;
             try
             {
                 TieRing ring = Ring(scene, new Vector3(0f, 2f, 3f));
@@ -279,11 +278,7 @@ namespace PackBeasts.Tests
                 Assert.StartsWith(copper.GetComponent<ItemDrop>().GetHoverText() + "\n", hover.text);
                 Assert.Contains("Tie the rope to", hover.text);
             }
-            finally
-            {
-                Hud.instance.m_hoverName = null;
-                Reset(scene);
-            }
+            finally { Reset(scene); }
         }
 
         [Fact]

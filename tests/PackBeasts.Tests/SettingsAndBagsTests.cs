@@ -29,7 +29,6 @@ namespace PackBeasts.Tests
         private static ItemDrop.ItemData GiveBagItem(Player p)
         {
             ItemDrop.ItemData item = PackBeastsPlugin.BagItem.GetComponent<ItemDrop>().m_itemData.Clone();
-            item.m_dropPrefab = PackBeastsPlugin.BagItem;
             Assert.True(p.GetInventory().AddItem(item));
             return item;
         }
