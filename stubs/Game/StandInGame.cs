@@ -31,6 +31,7 @@ public static class StandInGame
             costs.Add(MakeItem(material, "$item_" + material.ToLowerInvariant(), ItemDrop.ItemData.ItemType.Material, 50, 0.5f, Color.white));
         GameObject bite = MakeLoxBite();
         GameObject lox = MakeLox(saddle, bite);
+        GameObject young = MakeYoungLox(lox);
         GameObject[] trollWeapons =
         {
             MakeWeapon("troll_punch", 2f, 50f),
@@ -60,6 +61,7 @@ public static class StandInGame
         db.m_items.AddRange(trollWeapons);
         scene.m_prefabs.AddRange(db.m_items);
         scene.m_prefabs.Add(lox);
+        scene.m_prefabs.Add(young);
         scene.m_prefabs.Add(troll);
         scene.m_prefabs.Add(stand);
         scene.m_prefabs.Add(chest);
@@ -90,6 +92,7 @@ public static class StandInGame
         me.AddComponent<Rigidbody>();
         me.AddComponent<CapsuleCollider>();
         Player player = me.AddComponent<Player>();
+        player.m_head = Child(me, "Head", new Vector3(0f, 1.6f, 0f)).transform;   // its head bone, which tips with it
         Player.m_localPlayer = player;
     }
 
@@ -121,12 +124,28 @@ public static class StandInGame
         return Sprite.Create(texture, new Rect(0, 0, 2, 2), new Vector2(0.5f, 0.5f));
     }
 
-    // A visible part with a box to hit.
-    private static void Look(GameObject parent, string name, Vector3 at, Vector3 size, Material material)
+    // A visible part: a box mesh, skinned to the bones when given, and the same box to hit.
+    private static void Look(GameObject parent, string name, Vector3 at, Vector3 size, Material material, Transform[] bones = null)
     {
         GameObject part = Child(parent, name, at);
-        part.AddComponent<MeshFilter>();
-        part.AddComponent<MeshRenderer>().sharedMaterial = material;
+        Mesh box = new Mesh { name = name };
+        var corners = new System.Collections.Generic.List<Vector3>();
+        for (int i = 0; i < 8; i++)
+            corners.Add(Vector3.Scale(size * 0.5f, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1)));
+        box.SetVertices(corners);
+        box.RecalculateBounds();
+        if (bones != null)
+        {
+            SkinnedMeshRenderer skin = part.AddComponent<SkinnedMeshRenderer>();
+            skin.sharedMesh = box;
+            skin.bones = bones;
+            skin.sharedMaterial = material;
+        }
+        else
+        {
+            part.AddComponent<MeshFilter>().sharedMesh = box;
+            part.AddComponent<MeshRenderer>().sharedMaterial = material;
+        }
         part.AddComponent<BoxCollider>().size = size;
     }
 
@@ -193,6 +212,7 @@ public static class StandInGame
         go.AddComponent<ZNetView>();
         go.AddComponent<Rigidbody>();
         go.AddComponent<ZSyncTransform>();
+        go.AddComponent<ZSyncAnimation>();
         CapsuleCollider body = go.AddComponent<CapsuleCollider>();
         body.radius = 1.2f;
         body.height = 3.5f;
@@ -208,8 +228,9 @@ public static class StandInGame
         GameObject neck = Child(spine1, "Neck", new Vector3(0f, 0.2f, 0.7f));
         GameObject neck1 = Child(neck, "Neck1", new Vector3(0f, 0.1f, 0.4f));
         GameObject head = Child(neck1, "Head", new Vector3(0f, -0.1f, 0.4f));
-        Child(hips, "Tail", new Vector3(0f, 0f, -0.5f));
-        Look(visual, "body", new Vector3(0f, 1.8f, 0f), new Vector3(2.2f, 2f, 3.8f), skin);
+        GameObject tail = Child(hips, "Tail", new Vector3(0f, 0f, -0.5f));
+        Transform[] bones = { hips.transform, spine.transform, spine1.transform, neck.transform, neck1.transform, head.transform, tail.transform };
+        Look(visual, "body", new Vector3(0f, 1.8f, 0f), new Vector3(2.2f, 2f, 3.8f), skin, bones);
         Look(head, "head_model", Vector3.zero, new Vector3(0.8f, 0.8f, 1f), skin);
 
         GameObject saddle = Child(spine1, "Saddle", new Vector3(0f, 0.4f, 0f));
@@ -233,12 +254,41 @@ public static class StandInGame
         humanoid.m_health = 1000f;
         humanoid.m_defaultItems = new[] { bite };
         go.AddComponent<MonsterAI>();
+        // Its looks with one star and with two: its colours shifted a little, then a little more.
+        LevelEffects levels = go.AddComponent<LevelEffects>();
+        levels.m_levelSetups.Add(new LevelEffects.LevelSetup { m_hue = 0.05f, m_saturation = 0.1f, m_value = 0.1f });
+        levels.m_levelSetups.Add(new LevelEffects.LevelSetup { m_hue = 0.1f, m_saturation = 0.2f, m_value = 0.2f });
         Tameable tameable = go.AddComponent<Tameable>();
         tameable.m_saddle = sadle;
         tameable.m_saddleItem = saddleItem.GetComponent<ItemDrop>();
         tameable.m_dropSaddleOnDeath = true;
         tameable.m_tamingTime = 1800f;
         // Creatures are on the characters' layer, as players are.
+        foreach (Transform t in go.GetComponentsInChildren<Transform>(true)) t.gameObject.layer = LayerMask.NameToLayer("character");
+        return go;
+    }
+
+    // A young lox: a small tameable beast with a monster's mind that grows up into a lox.
+    private static GameObject MakeYoungLox(GameObject lox)
+    {
+        GameObject go = Prefab("YoungLox");
+        go.AddComponent<ZNetView>();
+        go.AddComponent<Rigidbody>();
+        go.AddComponent<ZSyncTransform>();
+        go.AddComponent<ZSyncAnimation>();
+        CapsuleCollider body = go.AddComponent<CapsuleCollider>();
+        body.radius = 0.6f;
+        body.height = 1.8f;
+        body.center = new Vector3(0f, 0.9f, 0f);
+        GameObject visual = Child(go, "Visual", Vector3.zero);
+        Look(visual, "body", new Vector3(0f, 0.9f, 0f), new Vector3(1.1f, 1f, 1.9f), MakeMaterial("lox_mat", "Standard"));
+
+        Humanoid humanoid = go.AddComponent<Humanoid>();
+        humanoid.m_name = "$enemy_lox";
+        humanoid.m_health = 200f;
+        go.AddComponent<MonsterAI>();
+        go.AddComponent<Tameable>();
+        go.AddComponent<Growup>().m_grownPrefab = lox;
         foreach (Transform t in go.GetComponentsInChildren<Transform>(true)) t.gameObject.layer = LayerMask.NameToLayer("character");
         return go;
     }
@@ -267,6 +317,7 @@ public static class StandInGame
         go.AddComponent<ZNetView>();
         go.AddComponent<Rigidbody>();
         go.AddComponent<ZSyncTransform>();
+        go.AddComponent<ZSyncAnimation>();
         CapsuleCollider body = go.AddComponent<CapsuleCollider>();
         body.radius = 1f;
         body.height = 4.5f;

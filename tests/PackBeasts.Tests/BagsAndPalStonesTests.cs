@@ -209,20 +209,6 @@ namespace PackBeasts.Tests
 
         // ------------------------------------------------------------ B12: the bags' look
 
-        // The stand-in saddle's model is a box to hit and nothing to measure: give it the box as its mesh.
-        private static void ShapeSaddle(Character c)
-        {
-            Transform model = c.GetComponent<Tameable>().m_saddle.transform.Find("saddle_model");
-            Vector3 half = model.GetComponent<BoxCollider>().size * 0.5f;
-            var corners = new List<Vector3>();
-            for (int i = 0; i < 8; i++)
-                corners.Add(Vector3.Scale(half, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1)));
-            Mesh box = new Mesh();
-            box.SetVertices(corners);
-            box.RecalculateBounds();
-            model.GetComponent<MeshFilter>().sharedMesh = box;
-        }
-
         private static Transform Find(Character c, string name) =>
             c.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == name);
 
@@ -235,7 +221,6 @@ namespace PackBeasts.Tests
         {
             using var scene = new Scene();
             Character lox = BagsLox(scene);
-            ShapeSaddle(lox);
             Transform saddle = lox.GetComponent<Tameable>().m_saddle.transform;
             try
             {

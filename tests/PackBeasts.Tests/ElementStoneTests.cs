@@ -51,9 +51,10 @@ namespace PackBeasts.Tests
         private static int ElementIn(Character c) => Zdo(c).GetInt(ElementStones.KeyElement, 0);
 
         // A tamed lox given an element the way a player gives one: a stone used on it.
-        private static Character ElementLox(Scene scene, int element, int level = 1)
+        private static Character ElementLox(Scene scene, int element, int level = 1, string prefab = "Lox")
         {
-            Character lox = scene.Lox();
+            Character lox = scene.Spawn(prefab, new Vector3(0f, 0f, 2f)).GetComponent<Character>();
+            lox.GetComponent<Tameable>().Tame();
             lox.SetLevel(level);
             Assert.True(lox.GetComponent<Tameable>().UseItem(scene.Player, GiveStone(scene.Player, element)));
             return lox;
@@ -282,25 +283,28 @@ namespace PackBeasts.Tests
         public void T8_HighStarsKeepTheTopLook()
         {
             using var scene = new Scene();
-            Character lox = scene.Lox();
-            LevelEffects look = lox.gameObject.AddComponent<LevelEffects>();
-            look.m_levelSetups.Add(new LevelEffects.LevelSetup { m_hue = 0.1f, m_saturation = 0.2f, m_value = 0.3f });
-            look.m_levelSetups.Add(new LevelEffects.LevelSetup { m_hue = 0.4f, m_saturation = 0.5f, m_value = 0.6f });
-            scene.Frames(1);
             try
             {
-                lox.SetLevel(5);
-                Assert.Same(look.m_levelSetups[1], look.m_current);
+                // A stone raises it to 4 stars; the game has looks for one star and two.
+                Character lox = ElementLox(scene, ElementMath.Fire, level: 4);
+                LevelEffects look = lox.GetComponent<LevelEffects>();
+                LevelEffects.LevelSetup top = look.m_levelSetups[1];
+                Assert.Equal(2, look.m_levelSetups.Count);
+                Assert.Equal(5, lox.GetLevel());
+                scene.Frames(1);
+                Assert.Same(top, look.m_current);
                 look.GetColorChanges(out float hue, out float saturation, out float value);
-                Assert.Equal((0.4f, 0.5f, 0.6f), (hue, saturation, value));
+                Assert.Equal((top.m_hue, top.m_saturation, top.m_value), (hue, saturation, value));
 
                 ElementStones.TopLook.Value = false;
-                lox.SetLevel(6);
+                Assert.True(lox.GetComponent<Tameable>().UseItem(scene.Player, GiveStone(scene.Player, ElementMath.Fire)));
+                Assert.Equal(6, lox.GetLevel());
                 Assert.Null(look.m_current);
             }
             finally
             {
                 ElementStones.TopLook.Value = true;
+                DropStones(scene.Player);
             }
         }
 
@@ -310,12 +314,9 @@ namespace PackBeasts.Tests
             using var scene = new Scene();
             try
             {
-                Character young = ElementLox(scene, ElementMath.Frost);
-                Growup grow = young.gameObject.AddComponent<Growup>();
-                grow.m_grownPrefab = ZNetScene.instance.GetPrefab("Lox");
-                grow.m_growTime = 1f;
+                Character young = ElementLox(scene, ElementMath.Frost, prefab: "YoungLox");
                 var before = Character.GetAllCharacters().ToList();
-                scene.Frames(300); // its first grow check comes after 5 s
+                scene.Frames(3250); // it grows up at the first grow check (one every 5 s) after its 60 s
                 Character grown = Character.GetAllCharacters().Single(c => !before.Contains(c));
                 scene.Keep(grown);
                 Assert.True(young == null);

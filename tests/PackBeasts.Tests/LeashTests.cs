@@ -106,10 +106,6 @@ namespace PackBeasts.Tests
         {
             Character lox = scene.Lox();
             first?.Invoke(lox);
-            lox.gameObject.AddComponent<ZSyncAnimation>();
-            // Its look gets meshes, the size of each part's box (the stand-in's parts carry none).
-            foreach (MeshFilter filter in lox.GetComponentsInChildren<MeshFilter>(true))
-                filter.sharedMesh = new Mesh { name = filter.name, bounds = new Bounds(Vector3.zero, filter.GetComponent<BoxCollider>().size) };
             Lead(scene, lox);
             post = scene.Spawn("piece_chest_wood", new Vector3(0f, 6f, 2f));
             lox.GetComponent<LeashLink>().Send(Leashes.ActTie, 0L, "", new Vector3(0f, 6f, 2f), false, post.GetComponent<ZNetView>().GetZDO().m_uid, 0);
@@ -357,7 +353,7 @@ namespace PackBeasts.Tests
                 Assert.Equal(0f, lox.GetComponent<ZSyncAnimation>().m_speed);
                 // It hangs as a ragdoll built from its skeleton, its own body hidden.
                 Assert.NotNull(link.Doll);
-                Assert.All(lox.GetComponentsInChildren<MeshRenderer>(), r => Assert.False(r.enabled));
+                Assert.All(lox.GetComponentsInChildren<Renderer>().Where(r => !(r is LineRenderer)), r => Assert.False(r.enabled));
                 // Its name tag stays over the ragdoll's head.
                 Assert.Equal(link.Doll.RopeEnd + Vector3.up * 0.45f, lox.GetTopPoint());
             }

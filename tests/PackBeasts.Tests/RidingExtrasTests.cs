@@ -302,12 +302,12 @@ namespace PackBeasts.Tests
             scene.Button("Crouch", false);
 
             // Tipped 40 degrees nose down with the mount, the player's eye swings forward; the camera turns
-            // around a level point above the seat instead, and stays upright.
+            // around a level point straight above the seat instead, and stays upright.
             Assert.InRange(Riding.Pitch(p.transform.rotation), 39f, 40f);
             Vector3 tipped = p.m_eye.position - p.transform.position;
             Vector3 pivot = camera.GetCameraBaseOffset(p);
             Assert.True(tipped.z > 1f);
-            Assert.True(pivot.z < 0f);
+            Assert.Equal(0f, pivot.z, 3);
             Assert.Equal(0f, pivot.x, 3);
             Assert.Equal(5, CameraLevel.TiltFrames - levelled);
             Assert.Equal(0f, Vector3.Angle(Vector3.up, camera.transform.up), 1);

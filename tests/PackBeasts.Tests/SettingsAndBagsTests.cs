@@ -160,13 +160,6 @@ namespace PackBeasts.Tests
         {
             using var scene = new Scene();
             Character lox = LoxWithBags(scene);
-            // The stand-in saddle has no shape of its own: give it a box, so the bag look can be built.
-            MeshFilter saddle = lox.GetComponentsInChildren<MeshFilter>(true).First(f => f.name == "saddle_model");
-            saddle.sharedMesh = new Mesh
-            {
-                vertices = Enumerable.Range(0, 8).Select(c => new Vector3((c & 1) == 0 ? -0.7f : 0.7f,
-                    (c & 2) == 0 ? -0.15f : 0.15f, (c & 4) == 0 ? -0.7f : 0.7f)).ToArray(),
-            };
             FieldInfo changed = typeof(PackBeastsPlugin).GetField("_fileChanged", BindingFlags.Instance | BindingFlags.NonPublic);
             try
             {
