@@ -331,8 +331,9 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
         m_onLevelSet?.Invoke(level);
     }
 
-    // Health: the current health is kept on the ZDO when there is one.
-    public float GetMaxHealth() => m_health;
+    // Health: the current health is kept on the ZDO when there is one. m_health is the prefab's
+    // health at level 1; each level up adds it once more, so the maximum follows SetLevel.
+    public float GetMaxHealth() => m_health * m_level;
 
     public float GetHealth()
     {

@@ -9,7 +9,7 @@ public partial class GameCamera : UnityEngine.MonoBehaviour
     public float m_minDistance = 1f;
     public float m_maxDistance = 6f;
     public float m_maxDistanceBoat = 6f;
-    // Leaning with the ship the player stands on, smoothed more the further out the camera is.
+    // Leaning with what the player rides, smoothed more the further out the camera is.
     public bool m_shipCameraTilt = true;
     public float m_tiltSmoothnessShipMin = 0.1f;
     public float m_tiltSmoothnessShipMax = 0.5f;
@@ -53,12 +53,15 @@ public partial class GameCamera : UnityEngine.MonoBehaviour
         transform.rotation = rot;
     }
 
-    // The camera's up follows the ship the player stands on (when ship tilt is on), else the world's.
+    // With ship tilt on, the camera's up follows whatever the player rides: the ship they stand on, else
+    // what they control (a ridden creature). Otherwise, and with nothing ridden, the world's up.
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void ApplyCameraTilt(Player player, float dt, ref Quaternion rot)
     {
         Ship ship = player.GetStandingOnShip();
-        Vector3 up = m_shipCameraTilt && ship != null ? ship.transform.up : Vector3.up;
+        IDoodadController controller = player.GetDoodadController();
+        Component ridden = ship != null ? ship : controller != null ? controller.GetControlledComponent() : null;
+        Vector3 up = m_shipCameraTilt && ridden != null ? ridden.transform.up : Vector3.up;
         float t = Mathf.Pow(Mathf.Clamp01((m_distance - m_minDistance) / (m_maxDistanceBoat - m_minDistance)), 2f);
         float smoothness = Mathf.Lerp(m_tiltSmoothnessShipMin, m_tiltSmoothnessShipMax, t);
         m_smoothedCameraUp = Vector3.SmoothDamp(m_smoothedCameraUp, up, ref m_smoothedCameraUpVel, smoothness, 99f, dt);

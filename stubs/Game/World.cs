@@ -40,13 +40,39 @@ public partial class Heightmap : UnityEngine.MonoBehaviour
     [System.Flags]
     public enum Biome
     {
-        None = 0
+        None = 0,
+        Meadows = 1,
+        BlackForest = 2,
+        Swamp = 4,
+        Mountain = 8,
+        Plains = 16,
+        Mistlands = 32,
+        AshLands = 64,
+        DeepNorth = 128,
+        Ocean = 256
     }
 
-    // There is no terrain in the stand-in world, so no spot lies in a biome.
+    // How wide each ring of land is.
+    private const float RingWidth = 1000f;
+
+    private static readonly Biome[] s_rings =
+    {
+        Biome.Meadows, Biome.BlackForest, Biome.Swamp, Biome.Mountain,
+        Biome.Plains, Biome.Mistlands, Biome.AshLands, Biome.DeepNorth
+    };
+
+    // The stand-in world's land lies in rings round its centre, RingWidth wide, in the order the
+    // plug-in's setting names them (the last one reaching on without end); where the terrain under
+    // the spot dips under the water level it is Ocean.
     public static Biome FindBiome(Vector3 point)
     {
-        return Biome.None;
+        ZoneSystem zones = ZoneSystem.instance;
+        if (zones != null && zones.GetGroundHeight(point, out float ground) && ground < zones.m_waterLevel)
+        {
+            return Biome.Ocean;
+        }
+        float fromCentre = new Vector2(point.x, point.z).magnitude;
+        return s_rings[Mathf.Min((int)(fromCentre / RingWidth), s_rings.Length - 1)];
     }
 }
 

@@ -15,7 +15,7 @@ namespace UnityEngine
         public bool useGravity = true;
         public bool detectCollisions = true;
         public Vector3 linearVelocity;
-        public Vector3 angularVelocity;
+        private Vector3 m_angularVelocity;
         public Vector3 centerOfMass;                         // in the body's own space
         public Vector3 inertiaTensor = Vector3.one;
         public Quaternion inertiaTensorRotation = Quaternion.identity;
@@ -40,6 +40,14 @@ namespace UnityEngine
         {
             get => transform.rotation;
             set => transform.rotation = value;
+        }
+
+        // Its spin: a property, as the engine has it, so a patch on its setter sees every caller.
+        public Vector3 angularVelocity
+        {
+            get => m_angularVelocity;
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+            set => m_angularVelocity = value;
         }
 
         public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);

@@ -73,12 +73,13 @@ namespace PackBeasts.Tests
                 Assert.Single(dropped);
                 Assert.InRange(ElementStones.StoneOf(dropped[0].m_itemData), ElementMath.Fire, ElementMath.Spirit);
 
-                // Stone kind Biome: the biome the creature died in (the stand-in world's is None).
+                // Stone kind Biome: the biome the creature died in, by the default Stone by biome. Far from
+                // the stand-in world's centre lies the Swamp, whose stone is Poison.
                 ElementStones.KindSetting.Value = ElementStones.StoneKind.Biome;
-                ElementStones.BiomeMap.Value = "None:Frost";
-                Kill(scene.Lox(tamed: false));
+                Kill(scene.Spawn("Lox", new Vector3(2500f, 0f, 0f)).GetComponent<Character>());
                 Assert.Equal(2, StonesLying(scene).Count);
-                Assert.Contains(StonesLying(scene), d => ElementStones.StoneOf(d.m_itemData) == ElementMath.Frost);
+                Assert.Contains(StonesLying(scene), d => d.transform.position.x > 2000f && ElementStones.StoneOf(d.m_itemData) == ElementMath.Poison);
+                Assert.Contains(m_game.Lines, l => l.Contains("the Lox (level 1, Swamp) dropped a Poison stone") && l.Contains("its biome's element"));
 
                 // None from tames while "No stones from tames", nor from summoned ones.
                 Kill(scene.Lox(tamed: true));
@@ -95,7 +96,6 @@ namespace PackBeasts.Tests
             {
                 ElementStones.DropChance.Value = 0.5f;
                 ElementStones.KindSetting.Value = ElementStones.StoneKind.Random;
-                ElementStones.BiomeMap.Value = (string)ElementStones.BiomeMap.DefaultValue;
                 ElementStones.NoTameDrops.Value = true;
             }
         }
@@ -138,9 +138,14 @@ namespace PackBeasts.Tests
             {
                 Character lox = scene.Lox(saddled: true);
                 Tameable tame = lox.GetComponent<Tameable>();
+                float max = lox.GetMaxHealth();
+                lox.SetHealth(max / 2f);
                 Assert.True(tame.UseItem(p, GiveStone(p, ElementMath.Fire)));
                 Assert.Equal(ElementMath.Fire, ElementIn(lox));
                 Assert.Equal(2, lox.GetLevel());
+                // A star more: its maximum health grows, and the half it had left stays half.
+                Assert.True(lox.GetMaxHealth() > max);
+                Assert.Equal(lox.GetMaxHealth() / 2f, lox.GetHealth(), 0.01f);
                 Assert.Equal(2, Zdo(lox).GetInt(ZDOVars.s_level));
                 Assert.Equal(0, StonesHeld(p));
                 Assert.Contains("Fire", MessageHud.instance.m_lastText);
@@ -208,6 +213,7 @@ namespace PackBeasts.Tests
             {
                 HitData Fire() => new HitData { m_damage = new HitData.DamageTypes { m_fire = 100f } };
                 Character lox = ElementLox(scene, ElementMath.Fire); // level 2: one star
+                lox.SetHealth(1000f);
                 lox.Damage(Fire());
                 Assert.Equal(1000f - 50f, lox.GetHealth(), 3);
 

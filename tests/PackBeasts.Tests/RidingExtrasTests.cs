@@ -312,6 +312,23 @@ namespace PackBeasts.Tests
             Assert.Equal(5, CameraLevel.TiltFrames - levelled);
             Assert.Equal(0f, Vector3.Angle(Vector3.up, camera.transform.up), 1);
             Assert.Contains(m_game.Lines, l => l.Contains("Level camera on flying mounts: the camera stays upright while you ride the Lox through the air"));
+
+            // Looking to the side in the dive: on, the camera stays upright; off, the game leans it with what
+            // you ride, so it tips with the diving flyer.
+            p.m_lookYaw = Quaternion.Euler(0f, 90f, 0f);
+            scene.Button("Crouch", true);
+            Drive(scene, Vector3.forward, 20);
+            Assert.Equal(0f, Vector3.Angle(Vector3.up, camera.transform.up), 1);
+            CameraLevel.On.Value = false;
+            try
+            {
+                Drive(scene, Vector3.forward, 50);
+                Assert.InRange(Vector3.Angle(Vector3.up, camera.transform.up), 35f, 40f);
+            }
+            finally
+            {
+                CameraLevel.On.Value = true;
+            }
         }
 
         [Fact]
@@ -392,10 +409,13 @@ namespace PackBeasts.Tests
             Assert.Contains(log, l => l.Contains("Physics warnings: Lox, 3 m away") && l.Contains("your game runs it; tamed creature, level 1") && l.Contains("PackBeasts: ridden (saddle), you ride it"));
             Assert.Contains(log, l => l.Contains("Physics warnings: Player, ") && l.Contains("you, attached (riding or sitting)"));
 
-            // For two seconds the game's code is watched, and what ran on a frozen body named; then it is let go.
+            // For two seconds the game's code is watched, and what ran on a frozen body named, and whose code set
+            // its turning speed (here the test's own, as another mod's would); then it is let go.
             // The burst ends after ten quiet seconds.
+            lox.GetComponent<Rigidbody>().angularVelocity = Vector3.up;
             scene.Frames(110);
             Assert.Contains(LogSince(mark), l => l.Contains("Physics warnings: caught in 2 s (0 warnings meanwhile): Player, ") && l.Contains("Player.UpdateAttach (a player riding or sitting) ran on it"));
+            Assert.Contains(LogSince(mark), l => l.Contains("Physics warnings: caught in 2 s (0 warnings meanwhile): Lox, ") && l.Contains("its turning speed was set 1 times by RidingExtrasTests.RD23_NameFrozenBodies"));
             Assert.DoesNotContain(HarmonyLib.Harmony.GetAllPatchedMethods().SelectMany(m => HarmonyLib.Harmony.GetPatchInfo(m).Owners), o => o == "sylero.PackBeasts.kinematicwatch");
             scene.Frames(450);
             Assert.Contains(LogSince(mark), l => l.Contains("Physics warnings: burst ") && l.Contains("ended: 1 warnings"));

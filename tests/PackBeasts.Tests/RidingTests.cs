@@ -5,6 +5,7 @@ using System.Linq;
 using System.Reflection;
 using BepInEx;
 using BepInEx.Bootstrap;
+using BepInEx.Configuration;
 using GoodestBoy;
 using GoodestBoy.Patches;
 using HarmonyLib;
@@ -218,7 +219,12 @@ namespace PackBeasts.Tests
                 Assert.True(lox.m_moveDir.x < -0.5f);
                 Assert.Contains(m_game.Lines, l => l.Contains("the Lox walks around on its own now"));
 
-                scene.Key(KeyCode.H, true);
+                // The wait key moved to J in the settings file, read when the file loads.
+                string cfg = File.ReadAllText(m_game.ConfigFile);
+                Assert.Contains("Wait key = H\n", cfg);
+                File.WriteAllText(m_game.ConfigFile, cfg.Replace("Wait key = H\n", "Wait key = J\n"));
+                m_game.Plugin.Config.Reload();
+                scene.Key(KeyCode.J, true);
                 scene.Frames(2);
                 Assert.True(lox.GetComponent<ZNetView>().GetZDO().GetBool("sylero_pb_wait"));
                 Assert.Equal("$enemy_lox waits for you", MessageHud.instance.m_lastText);
@@ -228,6 +234,7 @@ namespace PackBeasts.Tests
             finally
             {
                 Riding.WanderAfter.Value = 30f;
+                Riding.WaitKeyOption.Value = new KeyboardShortcut(KeyCode.H);
             }
         }
 
