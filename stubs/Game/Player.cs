@@ -319,7 +319,8 @@ public partial class Player : Humanoid
         FindHoverObject(out m_hovering, out m_hoveringCreature);
     }
 
-    // What the camera (or the eye) looks at within reach: the nearest thing on the ray that isn't the player.
+    // What the camera (or the eye) looks at within reach: the nearest thing on the ray that isn't the player,
+    // a trigger box too (one put there to be looked at).
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void FindHoverObject(out GameObject hover, out Character hoverCreature)
     {
@@ -329,7 +330,7 @@ public partial class Player : Humanoid
         if (from == null) return;
         Vector3 eye = GetEyePoint();
         float nearest = float.MaxValue;
-        foreach (RaycastHit hit in Physics.RaycastAll(from.position, from.forward, 50f, m_interactMask, QueryTriggerInteraction.Ignore))
+        foreach (RaycastHit hit in Physics.RaycastAll(from.position, from.forward, 50f, m_interactMask, QueryTriggerInteraction.Collide))
         {
             if (hit.collider == null || hit.collider.transform.IsChildOf(transform) || hit.distance >= nearest) continue;
             nearest = hit.distance;
@@ -360,15 +361,22 @@ public partial class Player : Humanoid
         interactable.Interact(this, hold, alt);
     }
 
-    // The hotbar is the inventory's first row: a weapon there is taken in hand or put back.
+    // The hotbar is the inventory's first row: a weapon there is taken in hand or put back; any other item is
+    // used on what is looked at (the first interactable up its parents), and one it doesn't take can't be used.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UseHotbarItem(int index)
     {
         if (m_inventory == null || index < 1) return;
         ItemDrop.ItemData item = m_inventory.GetItemAt(index - 1, 0);
         if (item == null) return;
-        if (IsItemEquiped(item)) UnequipItem(item);
-        else EquipItem(item);
+        if (item.IsWeapon())
+        {
+            if (IsItemEquiped(item)) UnequipItem(item);
+            else EquipItem(item);
+            return;
+        }
+        Interactable target = m_hovering != null ? m_hovering.GetComponentInParent<Interactable>() : null;
+        if (target == null || !target.UseItem(this, item)) Message(MessageHud.MessageType.Center, "Can't use " + item.m_shared.m_name);
     }
 
     public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool onlyIfLocal = true)

@@ -138,7 +138,9 @@ namespace PackBeasts.Tests
             {
                 Character lox = scene.Lox(saddled: true);
                 Tameable tame = lox.GetComponent<Tameable>();
-                Assert.True(tame.UseItem(p, GiveStone(p, ElementMath.Fire)));
+                // Used from the hotbar while looking at it.
+                scene.LookAt(lox.GetCenterPoint());
+                scene.UseFromHotbar(GiveStone(p, ElementMath.Fire));
                 Assert.Equal(ElementMath.Fire, ElementIn(lox));
                 Assert.Equal(2, lox.GetLevel());
                 Assert.Equal(2, Zdo(lox).GetInt(ZDOVars.s_level));

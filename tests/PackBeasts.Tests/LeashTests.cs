@@ -158,8 +158,10 @@ namespace PackBeasts.Tests
             Character lox = scene.Lox();
             try
             {
+                // The Leash used from the hotbar while looking at the lox leads it.
                 ItemDrop.ItemData leash = GiveLeash(p);
-                Assert.True(lox.GetComponent<Tameable>().UseItem(p, leash));
+                LookAt(scene, lox.GetCenterPoint());
+                scene.UseFromHotbar(leash);
                 Assert.Equal(Leashes.ModeLead, Mode(lox));
                 Assert.Equal(p.GetPlayerID(), Zdo(lox).GetLong(Leashes.KeyHolder, -1L));
                 Assert.Equal(0, Carried(p));

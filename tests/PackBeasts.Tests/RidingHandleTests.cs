@@ -84,6 +84,16 @@ namespace PackBeasts.Tests
 
         private static string LastMessage => MessageHud.instance.m_lastText;
 
+        // A press of the use key (alt-use with alt), held for one frame.
+        private static void PressUse(Scene scene, bool alt)
+        {
+            scene.Button("AltPlace", alt);
+            scene.Button("Use", true);
+            scene.Frames(1);
+            scene.Button("Use", false);
+            scene.Button("AltPlace", false);
+        }
+
         private static void Near(Vector3 expected, Vector3 actual, float within = 0.002f)
         {
             Assert.True((expected - actual).magnitude <= within, "expected " + expected.ToString("F3") + ", got " + actual.ToString("F3"));
@@ -150,18 +160,25 @@ namespace PackBeasts.Tests
             Assert.False(scene.Player.GetInventory().ContainsItem(item));
             scene.Frames(1);
 
-            // Looking at the handle's box shows the saddle's text, with the handle's take-off line; use rides.
+            // Looking at the handle's box (above the back) shows the saddle's text, with the handle's take-off line;
+            // the use key rides.
             GameObject touch = Touch(boar);
             Assert.True(touch.activeInHierarchy);
-            string hover = touch.GetComponent<Hoverable>().GetHoverText();
+            Bounds box = touch.GetComponent<BoxCollider>().bounds;
+            Vector3 aim = new Vector3(box.center.x, box.max.y - 0.05f, box.min.z + 0.05f);
+            scene.LookAt(aim);
+            Assert.Same(touch, scene.Player.GetHoverObject());
+            string hover = scene.Player.GetHoverObject().GetComponentInParent<Hoverable>().GetHoverText();
             Assert.Equal(handle.GetHoverText(), hover);
             Assert.Contains("Remove handle", hover);
-            scene.Player.Interact(touch, false, false);
+            PressUse(scene, false);
             Assert.Same(handle, scene.Player.GetDoodadController());
             scene.Player.StopDoodadControl();
 
             // Alt-use takes it off: hidden again, and the handle item dropped by the creature.
-            scene.Player.Interact(touch, false, true);
+            scene.Player.transform.position = Vector3.zero;
+            scene.LookAt(aim);
+            PressUse(scene, true);
             Assert.False(boar.HaveSaddle());
             Assert.False(handle.gameObject.activeSelf);
             ItemDrop[] dropped = Dropped();

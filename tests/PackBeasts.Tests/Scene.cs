@@ -18,6 +18,8 @@ namespace PackBeasts.Tests
 
         public Scene()
         {
+            // A player killed by an earlier test comes back, as the game respawns one.
+            if (Player.IsDead()) Player.OnSpawned(false);
             Player.transform.position = Vector3.zero;
             Player.transform.rotation = Quaternion.identity;
             Player.m_lookPitch = 0f;
@@ -53,6 +55,22 @@ namespace PackBeasts.Tests
         public void Ride(Character mount)
         {
             Assert(mount.GetComponent<Tameable>().m_saddle.Interact(Player, false, false), "the player couldn't get on");
+        }
+
+        // The player turns to look at the point (the camera behind looks along the same line) and the frames find it.
+        public void LookAt(Vector3 point)
+        {
+            Vector3 dir = (point - Player.GetEyePoint()).normalized;
+            Player.SetLookDir(dir);
+            Player.m_lookPitch = -Mathf.Asin(dir.y) * Mathf.Rad2Deg;
+            Frames(2);
+        }
+
+        // Uses the item from its hotbar slot (the inventory's first row), as its number key does.
+        public void UseFromHotbar(ItemDrop.ItemData item)
+        {
+            Assert(item.m_gridPos.y == 0, "the item isn't on the hotbar");
+            Player.UseHotbarItem(item.m_gridPos.x + 1);
         }
 
         public void Key(KeyCode key, bool down)
