@@ -292,5 +292,19 @@ namespace Jotunn.Managers
     {
         public static event EventHandler<ConfigurationSynchronizationEventArgs> OnConfigurationSynchronized;
 
+        // The host's part: the host's settings arrived. Raises OnConfigurationSynchronized; a handler that throws
+        // is logged and the others still run.
+        public static void RaiseConfigurationSynchronized(bool initialSynchronization)
+        {
+            if (OnConfigurationSynchronized == null)
+            {
+                return;
+            }
+            var args = new ConfigurationSynchronizationEventArgs(initialSynchronization);
+            foreach (var handler in OnConfigurationSynchronized.GetInvocationList().Cast<EventHandler<ConfigurationSynchronizationEventArgs>>())
+            {
+                PrefabManager.Raise(() => handler(null, args), "OnConfigurationSynchronized");
+            }
+        }
     }
 }

@@ -310,6 +310,10 @@ namespace PackBeasts.Tests
                 RecipeOf(PackBeastsPlugin.BagItemPrefab).m_resources = new Piece.Requirement[0];
                 Jotunn.Managers.ItemManager.RaiseItemsRegistered();
                 Assert.Equal("Copper:3,Amber:2", Cost(RecipeOf(PackBeastsPlugin.BagItemPrefab).m_resources));
+                // So does a sync of the host's settings.
+                TieRing().m_resources = new Piece.Requirement[0];
+                Jotunn.Managers.SynchronizationManager.RaiseConfigurationSynchronized(false);
+                Assert.Equal("BronzeNails:6", Cost(TieRing().m_resources));
             }
             finally
             {
