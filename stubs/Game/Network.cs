@@ -13,12 +13,16 @@ public partial class ZNetView : UnityEngine.MonoBehaviour
     public ZDO m_zdo;
     public Dictionary<int, Action<long, object[]>> m_functions = new Dictionary<int, Action<long, object[]>>();
 
+    // The ZDO the next view to wake binds to instead of making its own (ZNetScene.Load).
+    internal static ZDO s_loading;
+
     private void Awake()
     {
         // Its own RPC table: a copy made by Instantiate must not answer its original's calls.
         m_functions = new Dictionary<int, Action<long, object[]>>();
         if (ZDOMan.instance == null) return;
-        m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, Utils.GetPrefabName(gameObject).GetStableHashCode());
+        m_zdo = s_loading ?? ZDOMan.instance.CreateNewZDO(transform.position, Utils.GetPrefabName(gameObject).GetStableHashCode());
+        s_loading = null;
         m_zdo.SetRotation(transform.rotation);
         if (ZNetScene.instance != null) ZNetScene.instance.m_instances[m_zdo] = this;
     }
@@ -279,6 +283,16 @@ public partial class ZNetScene : UnityEngine.MonoBehaviour
     {
         ZDO zdo = ZDOMan.instance != null ? ZDOMan.instance.GetZDO(id) : null;
         return zdo != null && m_instances.TryGetValue(zdo, out ZNetView view) && view != null ? view.gameObject : null;
+    }
+
+    // Makes the object a ZDO stands for, bound to it, as loading its area (or a save) does: it wakes with the
+    // ZDO's values.
+    public GameObject Load(ZDO zdo)
+    {
+        if (zdo == null || !m_namedPrefabs.TryGetValue(zdo.m_prefab, out GameObject prefab) || prefab == null) return null;
+        ZNetView.s_loading = zdo;
+        try { return UnityEngine.Object.Instantiate(prefab, zdo.m_position, zdo.m_rotation); }
+        finally { ZNetView.s_loading = null; }
     }
 
     // Removes the object and its ZDO from the world.

@@ -63,20 +63,21 @@ namespace PortablePals
             return true;
         }
 
-        // Lets the creature out in front of the player with the kept values; once it is awake it is told it grew up.
+        // Lets the creature out in front of the player: its ZDO gets the kept values and its level first, so it wakes
+        // with them as one loaded from a save does; once it is awake it is told it grew up.
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static Character ReleaseCreature(Player player, ItemDrop.ItemData item)
         {
             if (player == null || item == null || !item.m_customData.TryGetValue(PrefabKey, out string prefab)) return null;
-            GameObject go = Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), player.transform.position + player.transform.forward * 2f, Quaternion.identity);
-            ZDO zdo = go.GetComponent<ZNetView>().GetZDO();
+            ZDO zdo = ZDOMan.instance.CreateNewZDO(player.transform.position + player.transform.forward * 2f, prefab.GetStableHashCode());
             foreach (KeyValuePair<string, string> kept in item.m_customData.ToList())
             {
                 if (kept.Key.EndsWith(":int")) zdo.Set(kept.Key.Substring(0, kept.Key.Length - 4), int.Parse(kept.Value));
                 else if (kept.Key.EndsWith(":string")) zdo.Set(kept.Key.Substring(0, kept.Key.Length - 7), kept.Value);
             }
+            if (item.m_customData.TryGetValue(LevelKey, out string level)) zdo.Set(ZDOVars.s_level, int.Parse(level));
+            GameObject go = ZNetScene.instance.Load(zdo);
             Character creature = go.GetComponent<Character>();
-            if (item.m_customData.TryGetValue(LevelKey, out string level)) creature.SetLevel(int.Parse(level));
             if (item.m_customData.TryGetValue(TamedKey, out string tamed)) creature.SetTamed(bool.Parse(tamed));
             item.m_customData.Clear();
             go.AddComponent<ReleasedPal>().Releaser = player;

@@ -342,12 +342,17 @@ namespace PackBeasts.Tests
                 typeof(ElementStones).GetMethod("KeepElementInPalStones", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
                 Assert.Contains(ElementStones.KeyElement, PortablePals.API.SavedValues);
 
-                Character lox = ElementLox(scene, ElementMath.Spirit);
+                Character lox = ElementLox(scene, ElementMath.Fire);
                 var stone = new ItemDrop.ItemData();
                 Assert.True(PortablePals.CatchPal.SaveCreatureToItem(lox, stone));
                 scene.Frames(1);
                 Character back = scene.Keep(PortablePals.CatchPal.ReleaseCreature(scene.Player, stone));
-                Assert.Equal(ElementMath.Spirit, ElementIn(back));
+                Assert.Equal(ElementMath.Fire, ElementIn(back));
+                // It wakes with its element, so it glows at once.
+                Light light = back.GetComponentInChildren<Light>();
+                float[] c = ElementMath.Colour(ElementMath.Fire);
+                Assert.True(light.enabled);
+                Assert.Equal(new Color(c[0], c[1], c[2], 1f), light.color);
             }
             finally
             {

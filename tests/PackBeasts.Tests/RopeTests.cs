@@ -371,9 +371,32 @@ namespace PackBeasts.Tests
                 scene.Key(KeyCode.LeftControl, false);
                 Assert.Null(chest.GetComponent<DraggedThing>());
                 Assert.Equal(at, chest.transform.position);
+
+                // Two dragged at once (a Leash for each), the chest first. Their area loads again with "Drag building
+                // pieces" turned off meanwhile: the sync lets go of the chest and, in the same pass, ties the rope to the
+                // copper's new copy.
+                scene.Player.GetInventory().AddItem(Leashes.Item, 1);
+                GameObject box = scene.Spawn("piece_chest_wood", new Vector3(-1.5f, 0f, 3f));
+                GameObject bar = scene.Spawn("Copper", new Vector3(1.5f, 0.1f, 2f));
+                LookAt(scene, box.transform.position + Vector3.up * 0.5f);
+                LeashKey(scene);
+                LookAt(scene, bar.transform.position);
+                LeashKey(scene);
+                Assert.Equal(IdText(box) + "," + IdText(bar), PlayerZdo(scene).GetString(Drags.KeyDrags));
+                Drags.PiecesToo.Value = false;
+                ZDO boxZdo = box.GetComponent<ZNetView>().GetZDO(), barZdo = bar.GetComponent<ZNetView>().GetZDO();
+                UnityEngine.Object.Destroy(box);
+                UnityEngine.Object.Destroy(bar);
+                box = scene.Keep(ZNetScene.instance.Load(boxZdo));
+                bar = scene.Keep(ZNetScene.instance.Load(barZdo));
+                for (int i = 0; i < 20 && PlayerZdo(scene).GetString(Drags.KeyDrags) != IdText(bar); i++) scene.Frames(1);
+                Assert.Equal(IdText(bar), PlayerZdo(scene).GetString(Drags.KeyDrags));
+                Assert.Null(box.GetComponent<DraggedThing>());
+                Assert.True(bar.GetComponent<DraggedThing>().Active);
             }
             finally
             {
+                Drags.PiecesToo.Value = true;
                 Drags.LetGoAll(scene.Player, "the test is over");
                 Drags.AtAim.Value = true;
                 Drags.PiecePhysics.Value = true;
