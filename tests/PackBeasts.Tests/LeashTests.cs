@@ -625,6 +625,8 @@ namespace PackBeasts.Tests
                     GameObject floor = scene.Keep(new GameObject("test_floor") { layer = LayerMask.NameToLayer("static_solid") });
                     floor.AddComponent<BoxCollider>().size = new Vector3(20f, 1f, 20f);
                     floor.transform.position = new Vector3(0f, 1.05f, 0f);
+                    // It stands there: with no gravity in the stand-in, a wander at the rope's end would lift it off.
+                    lox.GetComponent<MonsterAI>().m_randomMoveRange = 0f;
                 }
                 scene.Frames(30);
                 Assert.Equal(hangs, Leashes.Hanging.Contains(lox.GetComponent<MonsterAI>()));
