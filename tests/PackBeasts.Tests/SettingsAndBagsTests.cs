@@ -305,7 +305,9 @@ namespace PackBeasts.Tests
                 Character lox = scene.Lox(saddled: true);
                 ItemDrop.ItemData item = GiveBagItem(me);
                 ClearMessage();
-                Assert.True(lox.GetComponent<Tameable>().UseItem(me, item));
+                // Used from the hotbar while looking at it.
+                scene.LookAt(lox.GetCenterPoint());
+                scene.UseFromHotbar(item);
                 Assert.True(BagsFlag(lox));
                 Assert.False(me.GetInventory().ContainsItem(item));
                 Assert.Equal("Saddlebags on. G opens them.", Message);
