@@ -312,7 +312,8 @@ public static class StandInGame
         return go;
     }
 
-    // A troll: a tameable humanoid with a monster's mind that punches; no saddle of its own.
+    // A troll: a tameable humanoid with a monster's mind that punches, standing upright on a chain of named
+    // bones; no saddle of its own.
     private static GameObject MakeTroll(GameObject punch)
     {
         GameObject go = Prefab("Troll");
@@ -325,7 +326,13 @@ public static class StandInGame
         body.height = 4.5f;
         body.center = new Vector3(0f, 2.25f, 0f);
         GameObject visual = Child(go, "Visual", Vector3.zero);
-        Look(visual, "body", new Vector3(0f, 2.25f, 0f), new Vector3(2f, 4.5f, 1.5f), MakeMaterial("troll_mat", "Standard"));
+        GameObject hips = Child(Child(Child(visual, "Armature", Vector3.zero), "Root", Vector3.zero), "Hips", new Vector3(0f, 2.2f, 0f));
+        GameObject spine = Child(hips, "Spine", new Vector3(0f, 0.5f, 0f));
+        GameObject spine1 = Child(spine, "Spine1", new Vector3(0f, 0.6f, 0f));
+        GameObject neck = Child(spine1, "Neck", new Vector3(0f, 0.6f, 0.1f));
+        GameObject head = Child(neck, "Head", new Vector3(0f, 0.3f, 0.1f));
+        Transform[] bones = { hips.transform, spine.transform, spine1.transform, neck.transform, head.transform };
+        Look(visual, "body", new Vector3(0f, 2.25f, 0f), new Vector3(2f, 4.5f, 1.5f), MakeMaterial("troll_mat", "Standard"), bones);
 
         Humanoid humanoid = go.AddComponent<Humanoid>();
         humanoid.m_name = "$enemy_troll";

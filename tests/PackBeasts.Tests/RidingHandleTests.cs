@@ -416,9 +416,11 @@ namespace PackBeasts.Tests
         public void H5_HeadSeatWithSteadyCamera()
         {
             using var scene = new Scene();
-            Tameable troll = Beast(scene, "Troll");
+            Tameable troll = scene.Spawn("Troll", new Vector3(0f, 0f, 2f)).GetComponent<Tameable>();
+            troll.Tame();
+            troll.GetComponent<MonsterAI>().m_randomMoveRange = 0f;   // it stands still, facing ahead
             RidingHandle rh = PutOn(scene, troll);
-            Transform head = troll.transform.Find(Spine + "/Spine1/Neck/Head");
+            Transform head = troll.transform.Find("Visual/Armature/Root/Hips/Spine/Spine1/Neck/Head");
             Assert.Equal('h', rh.Spot.Kind);
             Assert.Same(head, rh.transform.parent);
             scene.Ride(troll.GetComponent<Character>());
