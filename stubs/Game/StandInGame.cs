@@ -206,19 +206,26 @@ public static class StandInGame
         return go;
     }
 
-    // A tameable, rideable beast: a humanoid with a monster's mind, a saddle kept hidden on its back
-    // until one is put on, and a chain of named bones.
-    private static GameObject MakeLox(GameObject saddleItem, GameObject bite)
+    // A creature's body: networked, moved and animated, in a standing capsule of the given radius and height.
+    private static GameObject MakeBody(string name, float radius, float height)
     {
-        GameObject go = Prefab("Lox");
+        GameObject go = Prefab(name);
         go.AddComponent<ZNetView>();
         go.AddComponent<Rigidbody>();
         go.AddComponent<ZSyncTransform>();
         go.AddComponent<ZSyncAnimation>();
         CapsuleCollider body = go.AddComponent<CapsuleCollider>();
-        body.radius = 1.2f;
-        body.height = 3.5f;
-        body.center = new Vector3(0f, 1.75f, 0f);
+        body.radius = radius;
+        body.height = height;
+        body.center = new Vector3(0f, height / 2f, 0f);
+        return go;
+    }
+
+    // A tameable, rideable beast: a humanoid with a monster's mind, a saddle kept hidden on its back
+    // until one is put on, and a chain of named bones.
+    private static GameObject MakeLox(GameObject saddleItem, GameObject bite)
+    {
+        GameObject go = MakeBody("Lox", 1.2f, 3.5f);
 
         Material skin = MakeMaterial("lox_mat", "Standard");
         GameObject visual = Child(go, "Visual", Vector3.zero);
@@ -273,15 +280,7 @@ public static class StandInGame
     // A young lox: a small tameable beast with a monster's mind that grows up into a lox.
     private static GameObject MakeYoungLox(GameObject lox)
     {
-        GameObject go = Prefab("YoungLox");
-        go.AddComponent<ZNetView>();
-        go.AddComponent<Rigidbody>();
-        go.AddComponent<ZSyncTransform>();
-        go.AddComponent<ZSyncAnimation>();
-        CapsuleCollider body = go.AddComponent<CapsuleCollider>();
-        body.radius = 0.6f;
-        body.height = 1.8f;
-        body.center = new Vector3(0f, 0.9f, 0f);
+        GameObject go = MakeBody("YoungLox", 0.6f, 1.8f);
         GameObject visual = Child(go, "Visual", Vector3.zero);
         Look(visual, "body", new Vector3(0f, 0.9f, 0f), new Vector3(1.1f, 1f, 1.9f), MakeMaterial("lox_mat", "Standard"));
 
@@ -316,15 +315,7 @@ public static class StandInGame
     // bones; no saddle of its own.
     private static GameObject MakeTroll(GameObject punch)
     {
-        GameObject go = Prefab("Troll");
-        go.AddComponent<ZNetView>();
-        go.AddComponent<Rigidbody>();
-        go.AddComponent<ZSyncTransform>();
-        go.AddComponent<ZSyncAnimation>();
-        CapsuleCollider body = go.AddComponent<CapsuleCollider>();
-        body.radius = 1f;
-        body.height = 4.5f;
-        body.center = new Vector3(0f, 2.25f, 0f);
+        GameObject go = MakeBody("Troll", 1f, 4.5f);
         GameObject visual = Child(go, "Visual", Vector3.zero);
         GameObject hips = Child(Child(Child(visual, "Armature", Vector3.zero), "Root", Vector3.zero), "Hips", new Vector3(0f, 2.2f, 0f));
         GameObject spine = Child(hips, "Spine", new Vector3(0f, 0.5f, 0f));
