@@ -35,7 +35,7 @@ public partial class GameCamera : UnityEngine.MonoBehaviour
         UpdateCamera(Time.deltaTime);
     }
 
-    // Puts the camera m_distance behind the player's eye, looking where the eye looks.
+    // Puts the camera m_distance behind the player's eye (nearer where the ground is in the way), looking where the eye looks.
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void UpdateCamera(float dt)
     {
@@ -49,7 +49,13 @@ public partial class GameCamera : UnityEngine.MonoBehaviour
         Quaternion rot = player.m_eye != null ? player.m_eye.rotation : player.transform.rotation;
         ApplyCameraTilt(player, dt, ref rot);
         Vector3 eye = GetOffsetedEyePos();
-        transform.position = eye - rot * Vector3.forward * Mathf.Max(0f, m_distance);
+        // The camera stays above the ground: looking up steeply, it comes in along the look until it is clear.
+        float distance = Mathf.Max(0f, m_distance);
+        if (Physics.Raycast(eye, rot * Vector3.back, out RaycastHit ground, distance + 0.3f, LayerMask.GetMask("terrain"), QueryTriggerInteraction.Ignore))
+        {
+            distance = Mathf.Max(0f, ground.distance - 0.3f);
+        }
+        transform.position = eye - rot * Vector3.forward * distance;
         transform.rotation = rot;
     }
 

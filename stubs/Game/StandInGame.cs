@@ -260,6 +260,7 @@ public static class StandInGame
 
         Humanoid humanoid = go.AddComponent<Humanoid>();
         humanoid.m_name = "$enemy_lox";
+        humanoid.m_group = "lox";
         humanoid.m_health = 1000f;
         humanoid.m_defaultItems = new[] { bite };
         go.AddComponent<MonsterAI>();
@@ -286,6 +287,7 @@ public static class StandInGame
 
         Humanoid humanoid = go.AddComponent<Humanoid>();
         humanoid.m_name = "$enemy_lox";
+        humanoid.m_group = "lox";   // the kind it grows into
         humanoid.m_health = 200f;
         go.AddComponent<MonsterAI>();
         go.AddComponent<Tameable>();
@@ -312,25 +314,28 @@ public static class StandInGame
     }
 
     // A troll: a tameable humanoid with a monster's mind that punches, standing upright on a chain of named
-    // bones; no saddle of its own.
+    // bones up its back; no saddle of its own.
     private static GameObject MakeTroll(GameObject punch)
     {
-        GameObject go = MakeBody("Troll", 1f, 4.5f);
+        GameObject go = MakeBody("Troll", 0.6f, 4.5f);
         GameObject visual = Child(go, "Visual", Vector3.zero);
-        GameObject hips = Child(Child(Child(visual, "Armature", Vector3.zero), "Root", Vector3.zero), "Hips", new Vector3(0f, 2.2f, 0f));
+        GameObject hips = Child(Child(Child(visual, "Armature", Vector3.zero), "Root", Vector3.zero), "Hips", new Vector3(0f, 2.2f, -0.3f));
         GameObject spine = Child(hips, "Spine", new Vector3(0f, 0.5f, 0f));
         GameObject spine1 = Child(spine, "Spine1", new Vector3(0f, 0.6f, 0f));
         GameObject neck = Child(spine1, "Neck", new Vector3(0f, 0.6f, 0.1f));
         GameObject head = Child(neck, "Head", new Vector3(0f, 0.3f, 0.1f));
         Transform[] bones = { hips.transform, spine.transform, spine1.transform, neck.transform, head.transform };
-        Look(visual, "body", new Vector3(0f, 2.25f, 0f), new Vector3(2f, 4.5f, 1.5f), MakeMaterial("troll_mat", "Standard"), bones);
+        Look(visual, "body", new Vector3(0f, 2.25f, 0f), new Vector3(1.2f, 4.5f, 1f), MakeMaterial("troll_mat", "Standard"), bones);
 
         Humanoid humanoid = go.AddComponent<Humanoid>();
         humanoid.m_name = "$enemy_troll";
+        humanoid.m_group = "troll";
+        humanoid.m_faction = Character.Faction.ForestMonsters;
         humanoid.m_health = 600f;
         humanoid.m_defaultItems = new[] { punch };
         go.AddComponent<MonsterAI>();
         go.AddComponent<Tameable>();
+        foreach (Transform t in go.GetComponentsInChildren<Transform>(true)) t.gameObject.layer = LayerMask.NameToLayer("character");
         return go;
     }
 

@@ -195,12 +195,11 @@ namespace PackBeasts.Tests
             {
                 Character lox = ElementLox(scene, ElementMath.Poison, level: 2); // level 3: two stars
                 scene.Frames(1); // its bite is handed out
-                Character foe = scene.Spawn("Lox", new Vector3(0f, 0f, 5f)).GetComponent<Character>();
-                foe.m_faction = Character.Faction.Dvergr;
+                Character foe = scene.Spawn("Troll", new Vector3(0f, 0f, 5f)).GetComponent<Character>();
                 lox.transform.rotation = Quaternion.identity;
                 Assert.True(((Humanoid)lox).StartAttack(foe, false));
                 // 40 blunt from the bite, and 5 poison per star.
-                Assert.Equal(1000f - 40f - 10f, foe.GetHealth(), 3);
+                Assert.Equal(600f - 40f - 10f, foe.GetHealth(), 3);
             }
             finally
             {

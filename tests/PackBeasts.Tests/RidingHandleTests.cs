@@ -10,7 +10,9 @@ namespace PackBeasts.Tests
     [Collection("Game")]
     public class RidingHandleTests
     {
-        public RidingHandleTests(GameFixture game) { }
+        private readonly GameFixture m_game;
+
+        public RidingHandleTests(GameFixture game) { m_game = game; }
 
         private const string Spine = "Visual/Armature/Hips/Spine";
 
@@ -107,7 +109,7 @@ namespace PackBeasts.Tests
         private static Dictionary<string, string> Aliases() =>
             (Dictionary<string, string>)typeof(HandleSpots).GetField("s_alias", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
 
-        // Rows given by the test go into the mod's spot table; Load reads the shipped table (no rows) again after.
+        // Rows given by the test go into the mod's spot table; Load reads the shipped table (the game's creatures) again after.
         private static void Table(params string[] lines)
         {
             HandleSpots.Load();
@@ -416,6 +418,11 @@ namespace PackBeasts.Tests
         public void H5_HeadSeatWithSteadyCamera()
         {
             using var scene = new Scene();
+            // The player stands on the ground behind a game troll wearing a riding handle, with the default settings.
+            GameObject ground = scene.Keep(new GameObject("ground"));
+            ground.layer = LayerMask.NameToLayer("terrain");
+            ground.transform.position = new Vector3(0f, -0.5f, 0f);
+            ground.AddComponent<BoxCollider>().size = new Vector3(40f, 1f, 40f);
             Tameable troll = scene.Spawn("Troll", new Vector3(0f, 0f, 2f)).GetComponent<Tameable>();
             troll.Tame();
             troll.GetComponent<MonsterAI>().m_randomMoveRange = 0f;   // it stands still, facing ahead
@@ -423,7 +430,16 @@ namespace PackBeasts.Tests
             Transform head = troll.transform.Find("Visual/Armature/Root/Hips/Spine/Spine1/Neck/Head");
             Assert.Equal('h', rh.Spot.Kind);
             Assert.Same(head, rh.transform.parent);
-            scene.Ride(troll.GetComponent<Character>());
+
+            // Its head is out of reach: looking up at the top of its back, above its shoulders, finds the handle,
+            // and the use key seats the player on its head.
+            scene.LookAt(head.parent.parent.position + Vector3.up * 0.45f);
+            Assert.Same(Touch(troll), scene.Player.GetHoverObject());
+            scene.Frames(1);
+            Assert.Contains("] Ride", Hud.instance.m_hoverName.text);
+            PressUse(scene, false);
+            Assert.Same(troll.m_saddle, scene.Player.GetDoodadController());
+            Assert.Contains(m_game.Lines, l => l.Contains("Seat: you get on the Troll by looking at its back (3.51 m up)"));
             scene.Frames(5);
             Transform seat = troll.m_saddle.m_attachPoint;
             Vector3 seatWas = seat.position, handleWas = rh.transform.position;

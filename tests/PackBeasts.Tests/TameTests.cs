@@ -386,14 +386,16 @@ namespace PackBeasts.Tests
         public void T19_FightWildOnesOfTheirOwnKind()
         {
             using var scene = new Scene();
-            Character tame = Creature(scene, new Vector3(30f, 0f, 0f), tamed: true);
-            Character wild = Creature(scene, new Vector3(30f, 0f, 6f), tamed: false);
-            wild.m_faction = Character.Faction.ForestMonsters;
-            tame.m_group = wild.m_group = "lox";
+            // Two of the game's trolls, one of them tamed: one creature group, which the game never lets fight.
+            Character tame = scene.Spawn("Troll", new Vector3(40f, 0f, 0f)).GetComponent<Character>();
+            tame.GetComponent<Tameable>().Tame();
+            Character wild = scene.Spawn("Troll", new Vector3(40f, 0f, 6f)).GetComponent<Character>();
             try
             {
                 Assert.Same(wild, tame.GetComponent<MonsterAI>().FindEnemy());
                 Assert.Same(tame, wild.GetComponent<MonsterAI>().FindEnemy());
+                scene.Frames(1);
+                Assert.Contains(m_game.Lines, l => l.Contains("Same kind here") && l.Contains("lox = Lox, YoungLox; troll = Troll"));
 
                 SameKind.On.Value = false;
                 Assert.Null(tame.GetComponent<MonsterAI>().FindEnemy());
@@ -469,11 +471,9 @@ namespace PackBeasts.Tests
         {
             using var scene = new Scene();
             Character tame = Creature(scene, new Vector3(30f, 0f, 0f), tamed: true);
-            tame.m_group = "lox";
             Character Wild(Action<Character> setup)
             {
                 Character w = Creature(scene, new Vector3(30f, 0f, 6f), tamed: false);
-                w.m_group = "lox";
                 w.m_faction = Character.Faction.ForestMonsters;
                 setup(w);
                 return w;
@@ -486,7 +486,6 @@ namespace PackBeasts.Tests
 
             Enemies(false, tame, Wild(w => w.gameObject.AddComponent<Growup>()));
             Character youngTame = Creature(scene, new Vector3(30f, 0f, -6f), tamed: true);
-            youngTame.m_group = "lox";
             youngTame.gameObject.AddComponent<Growup>();
             Enemies(false, youngTame, Wild(w => { }));
             Enemies(false, tame, Wild(w => Zdo(w).Set(Leashes.KeyMode, 1)));
@@ -497,7 +496,6 @@ namespace PackBeasts.Tests
             Enemies(false, tame, Wild(w => w.m_faction = Character.Faction.Dvergr));
             Enemies(true, tame, Wild(w => { w.m_faction = Character.Faction.Dvergr; w.GetBaseAI().m_aggravated = true; }));
             Character otherTame = Creature(scene, new Vector3(30f, 0f, 12f), tamed: true);
-            otherTame.m_group = "lox";
             Enemies(false, tame, otherTame); // two tames: the game's answer
         }
     }
