@@ -753,10 +753,7 @@ namespace PackBeasts.Tests
         public void MountPace_SwimsWithoutTiringOnlyAtHomeInWater(bool avoidWater, bool tires)
         {
             using var scene = new Scene();
-            GameObject seabed = scene.Keep(new GameObject("seabed"));
-            seabed.layer = LayerMask.NameToLayer("terrain");
-            seabed.AddComponent<BoxCollider>().size = new Vector3(200f, 1f, 200f);
-            seabed.transform.position = new Vector3(0f, -10f, 0f);
+            scene.Ground(-9.5f, 200f);   // the seabed
             Character lox = scene.Lox(saddled: true);
             lox.GetBaseAI().m_avoidWater = avoidWater;
             Sadle sadle = lox.GetComponent<Tameable>().m_saddle;

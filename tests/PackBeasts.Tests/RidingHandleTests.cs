@@ -419,10 +419,7 @@ namespace PackBeasts.Tests
         {
             using var scene = new Scene();
             // The player stands on the ground behind a game troll wearing a riding handle, with the default settings.
-            GameObject ground = scene.Keep(new GameObject("ground"));
-            ground.layer = LayerMask.NameToLayer("terrain");
-            ground.transform.position = new Vector3(0f, -0.5f, 0f);
-            ground.AddComponent<BoxCollider>().size = new Vector3(40f, 1f, 40f);
+            scene.Ground(0f, 40f);
             Tameable troll = scene.Spawn("Troll", new Vector3(0f, 0f, 2f)).GetComponent<Tameable>();
             troll.Tame();
             troll.GetComponent<MonsterAI>().m_randomMoveRange = 0f;   // it stands still, facing ahead

@@ -34,6 +34,17 @@ namespace PackBeasts.Tests
             return go;
         }
 
+        // Ground the test lays (the stand-in world has no terrain): a slab of terrain 1 m thick and across wide, its
+        // top at the given height.
+        public GameObject Ground(float top, float across)
+        {
+            GameObject ground = Keep(new GameObject("ground"));
+            ground.layer = LayerMask.NameToLayer("terrain");
+            ground.AddComponent<BoxCollider>().size = new Vector3(across, 1f, across);
+            ground.transform.position = new Vector3(0f, top - 0.5f, 0f);
+            return ground;
+        }
+
         // Keeps something the test made itself, so Dispose takes it away too.
         public T Keep<T>(T made) where T : Object
         {
