@@ -284,7 +284,7 @@ namespace PackBeasts
             r.Measured = hasSkin ? "its mesh" : "its bones";
             Vector3 want_ = new Vector3(0f, capTop, g.z);
             List<int> spinal = new List<int>();
-            float keepTop = float.MinValue, keepBottom = float.MaxValue;
+            float keepTop = float.MaxValue, keepBottom = float.MinValue;
 
             bool anySkin = false;
             for (int i = 0; i < n; i++) if (f.Bones[i].Skin) { anySkin = true; break; }

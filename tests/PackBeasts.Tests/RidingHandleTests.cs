@@ -358,6 +358,11 @@ namespace PackBeasts.Tests
                 spot = HandleSpots.Find("Bare", bare, HandleSpot.Back, out how);
                 Assert.Equal("its bones", spot.Measured);
                 Assert.Equal(0.7f + 0.4f, spot.SeatRoot.y, 3);
+                // No head but skin to read: on its skin.
+                Transform headless = Beast(scene, "Headless", head: false).transform;
+                spot = HandleSpots.Find("Headless", headless, HandleSpot.Back, out how);
+                Assert.Equal("its mesh", spot.Measured);
+                Assert.Equal(1f, spot.SeatRoot.y, 3);
 
                 // "Whole body fit" off: the simple read.
                 RidingHandles.WholeBody.Value = false;
