@@ -407,7 +407,7 @@ namespace PackBeasts
             return string.Join(", ", found);
         }
 
-        // -- finding what sets the body's turning speed while a warning is happening
+        // -- finding what sets the body's speed while a warning is happening
 
         private static void StartProbe(float now)
         {
@@ -422,6 +422,7 @@ namespace PackBeasts
             // Patches the property setter itself, so every setter call from any code is seen, not
             // just the game's methods below.
             Watch(typeof(Rigidbody), "set_angularVelocity", "AnySet", watched);
+            Watch(typeof(Rigidbody), AccessTools.DeclaredMethod(typeof(Rigidbody), "set_linearVelocity") != null ? "set_linearVelocity" : "set_velocity", "AnySet", watched);
             Watch(typeof(Character), "UpdateSwimming", "SwimSet", watched);
             Watch(typeof(Player), "UpdateAttach", "AttachSet", watched);
             Watch(typeof(Floating), "CustomFixedUpdate", "FloatSet", watched);
@@ -502,7 +503,7 @@ namespace PackBeasts
             float d = me != null ? Vector3.Distance(rb.transform.position, me.transform.position) : 0f;
 
             string ran = h.Methods.Count > 0 ? $"{string.Join(" and ", h.Methods.ToArray())} ran on it {h.Runs} times" : "";
-            string set = h.Sets > 0 ? $"its turning speed was set {h.Sets} times" + (h.Stack != null ? $" by {h.Stack}" : "") : "";
+            string set = h.Sets > 0 ? $"its speed was set {h.Sets} times" + (h.Stack != null ? $" by {h.Stack}" : "") : "";
             return $"{Describe(rb, c, view, d)}; {ran}{(ran.Length > 0 && set.Length > 0 ? "; " : "")}{set}";
         }
 
@@ -524,7 +525,9 @@ namespace PackBeasts
                 // stripped so they read like the game's own method names.
                 name = name.Replace("DMD<", "").Replace(">", "").Replace("::", ".");
                 if (m.DeclaringType == typeof(KinematicWatch)) continue;
-                if (name.IndexOf("set_angularVelocity", StringComparison.Ordinal) >= 0) continue;
+                if (name.IndexOf("set_angularVelocity", StringComparison.Ordinal) >= 0
+                    || name.IndexOf("set_linearVelocity", StringComparison.Ordinal) >= 0
+                    || name.IndexOf("set_velocity", StringComparison.Ordinal) >= 0) continue;
                 names.Add(name);
                 if (names.Count >= 4) break;
             }
@@ -535,7 +538,7 @@ namespace PackBeasts
         {
             try
             {
-                // Setting the turning speed of a body that isn't frozen is normal and ignored;
+                // Setting the speed of a body that isn't frozen is normal and ignored;
                 // only frozen ones are counted.
                 if (__instance == null || !__instance.isKinematic) return;
                 Hit? h = HitFor(__instance);

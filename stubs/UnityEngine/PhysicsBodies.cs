@@ -14,7 +14,7 @@ namespace UnityEngine
         public bool isKinematic;
         public bool useGravity = true;
         public bool detectCollisions = true;
-        public Vector3 linearVelocity;
+        private Vector3 m_linearVelocity;
         private Vector3 m_angularVelocity;
         public Vector3 centerOfMass;                         // in the body's own space
         public Vector3 inertiaTensor = Vector3.one;
@@ -42,7 +42,14 @@ namespace UnityEngine
             set => transform.rotation = value;
         }
 
-        // Its spin: a property, as the engine has it, so a patch on its setter sees every caller.
+        // Its speed and spin: properties, as the engine has them, so a patch on a setter sees every caller.
+        public Vector3 linearVelocity
+        {
+            get => m_linearVelocity;
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+            set => m_linearVelocity = value;
+        }
+
         public Vector3 angularVelocity
         {
             get => m_angularVelocity;

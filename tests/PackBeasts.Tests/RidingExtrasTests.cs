@@ -410,12 +410,13 @@ namespace PackBeasts.Tests
             Assert.Contains(log, l => l.Contains("Physics warnings: Player, ") && l.Contains("you, attached (riding or sitting)"));
 
             // For two seconds the game's code is watched, and what ran on a frozen body named, and whose code set
-            // its turning speed (here the test's own, as another mod's would); then it is let go.
+            // its speed or spin (here the test's own, as another mod's would); then it is let go.
             // The burst ends after ten quiet seconds.
             lox.GetComponent<Rigidbody>().angularVelocity = Vector3.up;
+            lox.GetComponent<Rigidbody>().linearVelocity = Vector3.forward;
             scene.Frames(110);
             Assert.Contains(LogSince(mark), l => l.Contains("Physics warnings: caught in 2 s (0 warnings meanwhile): Player, ") && l.Contains("Player.UpdateAttach (a player riding or sitting) ran on it"));
-            Assert.Contains(LogSince(mark), l => l.Contains("Physics warnings: caught in 2 s (0 warnings meanwhile): Lox, ") && l.Contains("its turning speed was set 1 times by RidingExtrasTests.RD23_NameFrozenBodies"));
+            Assert.Contains(LogSince(mark), l => l.Contains("Physics warnings: caught in 2 s (0 warnings meanwhile): Lox, ") && l.Contains("its speed was set 2 times by RidingExtrasTests.RD23_NameFrozenBodies"));
             Assert.DoesNotContain(HarmonyLib.Harmony.GetAllPatchedMethods().SelectMany(m => HarmonyLib.Harmony.GetPatchInfo(m).Owners), o => o == "sylero.PackBeasts.kinematicwatch");
             scene.Frames(450);
             Assert.Contains(LogSince(mark), l => l.Contains("Physics warnings: burst ") && l.Contains("ended: 1 warnings"));
