@@ -418,10 +418,10 @@ namespace PackBeasts {
                     e.Point = opt; e.Loose = false;
                     list[i] = e; saved = true;   // the length is kept
                 } else {
+                    if (Time.time - m_since < SettleTime) { m_missing.Remove(e.Id); continue; }
                     if (Ropes.EndOf(e, this, out _, out bool settled)) {
-                        // An end still loading or inside the settle window resets the count
-                        // instead of adding to it.
-                        if (!settled || (Time.time - m_since < SettleTime)) { m_missing.Remove(e.Id); continue; }
+                        // An end still loading resets the count instead of adding to it.
+                        if (!settled) { m_missing.Remove(e.Id); continue; }
                     }
                     // Three missing checks in a row turn the rope into a hanging one; its length
                     // is kept.

@@ -213,6 +213,14 @@ namespace PackBeasts.Tests
                 LookAt(scene, hanging.GetComponentInChildren<Collider>().bounds.center);
                 Press(scene, alt: true);
                 Assert.True(Assert.Single(RopesOn(a)).Strung);
+
+                // A ring just loaded, strung to a ring that isn't found: it waits out the world's settling, then hangs free.
+                TieRing c = Ring(scene, new Vector3(0f, 1f, 6f));
+                c.GetComponent<ZNetView>().GetZDO().Set(Ropes.KeyRopes, Ropes.Write(new List<Ropes.Entry> { new Ropes.Entry { Other = 99L, Strung = true, Point = new Vector3(0f, 1f, 60f), Length = 5f, Id = 1 } }));
+                scene.Frames(400);
+                Assert.True(Assert.Single(RopesOn(c)).Strung);
+                scene.Frames(500);
+                Assert.True(Assert.Single(RopesOn(c)).Hanging);
             }
             finally { Reset(scene); }
         }
