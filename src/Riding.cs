@@ -325,14 +325,14 @@ namespace PackBeasts
                 if (jump) Try(__instance, sadle, ActJump, look);
                 Character mount = sadle.GetCharacter();
                 // three abilities or fewer: on the mouse, left, right and middle in that order
-                int when = MouseAbilities(mount);
-                if (when > 0)
+                int onMouse = MouseAbilities(mount);
+                if (onMouse > 0)
                 {
                     // Left, right and middle click pick ability 0, 1 and 2. Math.Min maps a button
                     // past the mount's count onto its last ability, so with two abilities the
                     // middle button uses the second.
                     int tap = attack ? 0 : block ? 1 : secondaryAttack ? 2 : -1;
-                    if (tap >= 0) Try(__instance, sadle, ActAbility + Math.Min(tap, when - 1), look);
+                    if (tap >= 0) Try(__instance, sadle, ActAbility + Math.Min(tap, onMouse - 1), look);
                 }
                 else if (attack)
                 {
