@@ -1094,14 +1094,14 @@ namespace PackBeasts
             float factor = FactorFor(speed.y, ClimbSpeed.Value, DiveSpeed.Value);
             Rigidbody body = BodyOf(c);
             float vy = body != null ? body.linearVelocity.y : 0f;
-            float fan = FasterClimbSpeed(speed.y, factor);
+            float faster = FasterClimbSpeed(speed.y, factor);
             // The share applies only when climbing. Diving is never capped by fly speed.
             float share = speed.y > 0f && ClimbShare != null ? ClimbShare.Value : 0f;
             float above = 0f;
             if (share > 0f)
             {
                 above = RideRules.AheadTop(own, FlySpeed != null ? FlySpeed.Value : 1f, TopFly());
-                fan = RideRules.SharedClimb(speed.y, fan, own, above, share);
+                faster = RideRules.SharedClimb(speed.y, faster, own, above, share);
             }
             SayPlan(c, own);
             bool slowed = false;
@@ -1113,7 +1113,7 @@ namespace PackBeasts
                 bool recent = s_nearGround.TryGetValue(c, out at) && Time.time - at < NearGroundHold;
                 // Heights and speeds are passed as positive fall speeds: the body's real downward
                 // speed and the planned faster dive.
-                slowed = SlowNearGround(Altitude(c), -vy, -fan, recent);
+                slowed = SlowNearGround(Altitude(c), -vy, -faster, recent);
                 if (slowed && !recent) SlowedNearGround++;
             }
             if (slowed) s_nearGround[c] = Time.time;
@@ -1123,7 +1123,7 @@ namespace PackBeasts
 
             // While slowed the game's speed is kept, so a dive near the ground goes no faster than
             // in the game.
-            float applied = slowed ? speed.y : fan;
+            float applied = slowed ? speed.y : faster;
             // Up to 6 climb/dive lines are logged at most once a second. Two more are allowed only
             // for slowed dives.
             if (s_climbLogs < 8 && (s_climbLogs < 6 || slowed) && Time.time - s_climbLogAt >= 1f)
