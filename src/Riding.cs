@@ -2557,8 +2557,8 @@ namespace PackBeasts
                 // FindHoverObject is looked up by reflection. Without it, only logs are looked
                 // for.
                 bool things = UseThings != null && UseThings.Value && FindHover != null;
-                Humanoid log = CanHoldLog(sadle.GetCharacter() as Humanoid) ? (Humanoid)sadle.GetCharacter() : null;
-                if (!things && log == null) return;
+                Humanoid logCarrier = CanHoldLog(sadle.GetCharacter() as Humanoid) ? (Humanoid)sadle.GetCharacter() : null;
+                if (!things && logCarrier == null) return;
 
                 Tameable tame = sadle.GetTameable();
                 Transform mount = tame != null ? tame.transform : null;
@@ -2576,7 +2576,7 @@ namespace PackBeasts
                     if (mount != null && hoverChar != null && hoverChar.transform == mount) hoverChar = null;
                 }
 
-                if (log != null)
+                if (logCarrier != null)
                 {
                     TreeLog wood = hover != null ? hover.GetComponentInParent<TreeLog>() : null;
 
