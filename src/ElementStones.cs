@@ -716,9 +716,9 @@ namespace PackBeasts
                 if (s_loadLogs < 5)
                 {
                     s_loadLogs++;
-                    int stars = c.GetLevel();
+                    int level = c.GetLevel();
                     string lower = ElementMath.Name(current).ToLowerInvariant();
-                    PackBeastsPlugin.Log.LogInfo("Elemental stones: the " + Utils.GetPrefabName(c.gameObject) + " (level " + stars + ") loaded as " + ElementMath.Name(current) + ": " + (DamagePerStar.Value > 0f ? "+" + ElementMath.Damage(stars, DamagePerStar.Value).ToString("0.#") + " " + lower + " on its attacks" : "no extra damage") + ", " + (Resist.Value ? (ElementMath.ResistanceFor(stars - 1, VeryFrom.Value) == (int)HitData.DamageModifier.VeryResistant ? "very resistant" : "resistant") + " to " + lower : "no resistance") + ", " + glow.Describe() + "." + (s_loadLogs == 5 ? " (No more of these this session.)" : ""));
+                    PackBeastsPlugin.Log.LogInfo("Elemental stones: the " + Utils.GetPrefabName(c.gameObject) + " (level " + level + ") loaded as " + ElementMath.Name(current) + ": " + (DamagePerStar.Value > 0f ? "+" + ElementMath.Damage(level, DamagePerStar.Value).ToString("0.#") + " " + lower + " on its attacks" : "no extra damage") + ", " + (Resist.Value ? (ElementMath.ResistanceFor(level - 1, VeryFrom.Value) == (int)HitData.DamageModifier.VeryResistant ? "very resistant" : "resistant") + " to " + lower : "no resistance") + ", " + glow.Describe() + "." + (s_loadLogs == 5 ? " (No more of these this session.)" : ""));
                 }
             }
             catch (Exception e)
