@@ -501,9 +501,9 @@ namespace PackBeasts
         private static Dictionary<string, int> Map()
         {
             if (s_map != null) return s_map;
-            var none = new List<string>();
-            s_map = ElementMath.ParseBiomeMap(BiomeMap != null ? BiomeMap.Value : "Meadows:Lightning, BlackForest:Spirit, Swamp:Poison, Mountain:Frost, Plains:Fire, Mistlands:Spirit, AshLands:Fire, DeepNorth:Frost, Ocean:Lightning", none);
-            if (none.Count > 0) PackBeastsPlugin.Log.LogWarning("Elemental stones: Stone by biome has parts that aren't Biome:Element pairs, left out: " + string.Join(" | ", none));
+            var bad = new List<string>();
+            s_map = ElementMath.ParseBiomeMap(BiomeMap != null ? BiomeMap.Value : "Meadows:Lightning, BlackForest:Spirit, Swamp:Poison, Mountain:Frost, Plains:Fire, Mistlands:Spirit, AshLands:Fire, DeepNorth:Frost, Ocean:Lightning", bad);
+            if (bad.Count > 0) PackBeastsPlugin.Log.LogWarning("Elemental stones: Stone by biome has parts that aren't Biome:Element pairs, left out: " + string.Join(" | ", bad));
             return s_map;
         }
 
