@@ -175,7 +175,7 @@ namespace PackBeasts
                 List<string> made = new List<string>();
                 string colours = null;
                 // Elements are 1 to 5; index 0 of Items, ItemNames, Icons and Flavour stays empty.
-                for (int element = 1; element <= 5; element++)
+                for (int element = ElementMath.Fire; element <= ElementMath.Spirit; element++)
                 {
                     // a failing stone must not cost the others their chance: each on its own try
                     try
@@ -322,7 +322,7 @@ namespace PackBeasts
                     texture.LoadImage(bytes); // resets its size
                     texture.name = "sylero_elementstones_icons";
                     int side = texture.height;
-                    for (int element = 1; element <= 5; element++)
+                    for (int element = ElementMath.Fire; element <= ElementMath.Spirit; element++)
                     {
                         // slice by the height (the square per element)
                         if (side > 0 && texture.width >= side * element)
@@ -556,7 +556,7 @@ namespace PackBeasts
                 bool byBiome = KindSetting.Value == StoneKind.Biome;
                 // The int Range excludes the upper bound, so the random pick is 0 to 4, one value
                 // per element; ElementMath.Kind maps it to an element.
-                int element = ElementMath.Kind(byBiome, Map(), biome, UnityEngine.Random.Range(0, 5));
+                int element = ElementMath.Kind(byBiome, Map(), biome, UnityEngine.Random.Range(0, ElementMath.Count));
                 // This can be null when the stone prefab wasn't made in this session; the warning
                 // is capped at three.
                 var item = ItemPrefab(element);
