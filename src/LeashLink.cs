@@ -1005,13 +1005,13 @@ public class LeashLink : MonoBehaviour
         // clears in 0.5 s.
         m_hangBlend = Mathf.MoveTowards(m_hangBlend, shouldHang ? 1f : 0f,
                                         Time.deltaTime * (shouldHang ? 3f : 2f));
-        bool cares2 = cares && (Leashes.HangDolls == null || Leashes.HangDolls.Value);
+        bool wantsDoll = cares && (Leashes.HangDolls == null || Leashes.HangDolls.Value);
         if (shouldHang) m_standingSince = 0f;
         else if (m_standingSince <= 0f) m_standingSince = Time.time;
         // A ragdoll stays through DollKeep, 1.5 s, of seeming to stand, so a brief touch of the
         // ground does not drop it.
         if (m_doll != null
-            && (!cares2 || (!shouldHang && Time.time - m_standingSince > DollKeep)))
+            && (!wantsDoll || (!shouldHang && Time.time - m_standingSince > DollKeep)))
         {
             DropDoll();
             m_droppedAt = Time.time;
@@ -1019,7 +1019,7 @@ public class LeashLink : MonoBehaviour
         }
         // A ragdoll is made only once the blend is full and DollWait has passed since the last
         // drop.
-        if (m_doll == null && cares2 && shouldHang && m_hangBlend >= 1f && Time.time >= m_nextDollTry)
+        if (m_doll == null && wantsDoll && shouldHang && m_hangBlend >= 1f && Time.time >= m_nextDollTry)
         {
             m_doll = HangDoll.Make(this, NeckBone(), anchor, length);
             // A failed ragdoll is tried again after 5 s.
