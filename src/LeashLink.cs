@@ -802,7 +802,7 @@ public class LeashLink : MonoBehaviour
         // body.
         Vector3 rel = collar - p;   // where its collar is to its body
         if (m_collider == null)
-            m_collider = GetComponent<CapsuleCollider>() ?? (Collider)GetComponent<Collider>();
+            m_collider = GetComponent<CapsuleCollider>() ?? GetComponent<Collider>();
         Bounds b = m_collider != null ? m_collider.bounds : new Bounds(Character.GetCenterPoint(), Vector3.one * 0.8f);
         Vector3 bodyC = b.center - p;
         // The test box is 60% of the width and 80% of the height of the bounds, so touching ground
@@ -925,7 +925,7 @@ public class LeashLink : MonoBehaviour
         // head.
         if (head != null) return Vector3.Lerp(head.position, center, 0.3f);
 
-        if (m_collider == null) m_collider = GetComponent<CapsuleCollider>() ?? (Collider)GetComponent<Collider>();
+        if (m_collider == null) m_collider = GetComponent<CapsuleCollider>() ?? GetComponent<Collider>();
         float rise = m_collider != null ? m_collider.bounds.extents.y * 0.45f : 0.3f;
         return center + transform.forward * (Character.GetRadius() * 0.85f) + Vector3.up * rise;
     }
@@ -1087,7 +1087,7 @@ public class LeashLink : MonoBehaviour
             m_nextGroundLook = Time.time + 0.2f;
             if (s_groundMask == 0) s_groundMask = LayerMask.GetMask(
                 "Default", "static_solid", "Default_small", "piece", "terrain", "vehicle");
-            if (m_collider == null) m_collider = GetComponent<CapsuleCollider>() ?? (Collider)GetComponent<Collider>();
+            if (m_collider == null) m_collider = GetComponent<CapsuleCollider>() ?? GetComponent<Collider>();
             float feet = m_collider != null ? m_collider.bounds.min.y : transform.position.y;
             Vector3 from = new(transform.position.x, feet + 0.1f, transform.position.z);
             // The ray starts 0.1 above the lowest point of the collider and reaches 0.35 down, so
