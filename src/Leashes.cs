@@ -339,32 +339,32 @@ namespace PackBeasts
             if (player.IsDead() || Typing() || InventoryGui.IsVisible()) return;
 
             Character creature = player.GetHoverCreature();
-            LeashLink link2 = creature != null ? creature.GetComponent<LeashLink>() : null;
+            LeashLink hovered = creature != null ? creature.GetComponent<LeashLink>() : null;
             // A creature already on a leash is still handled when it can't be leashed any more,
             // for example a wild one after Leash wild creatures is turned off, so the leash can
             // still be taken off.
-            if (link2 != null && (Leashable(creature) || OnLeash(link2)))
+            if (hovered != null && (Leashable(creature) || OnLeash(hovered)))
             {
                 // The mode is read fresh from the ZDO before deciding, since another machine may
                 // have changed it.
-                link2.Refresh();
-                if (link2.Mode == ModeLead && link2.Holder == me)
+                hovered.Refresh();
+                if (hovered.Mode == ModeLead && hovered.Holder == me)
                 {
-                    link2.Send(ActUntie, 0, "", Vector3.zero, false, ZDOID.None, 0);
+                    hovered.Send(ActUntie, 0, "", Vector3.zero, false, ZDOID.None, 0);
                     // The leash comes back only when you take it off a creature you lead. Untying
                     // to lead again keeps it on the creature.
                     GiveBack(player);
                     player.Message(MessageHud.MessageType.Center, "Leash taken off " + NameOf(creature));
                 }
-                else if (link2.Mode == ModeTied)
+                else if (hovered.Mode == ModeTied)
                 {
-                    link2.Send(ActLead, player.GetPlayerID(), player.GetPlayerName(), Vector3.zero, false, ZDOID.None, 0);
+                    hovered.Send(ActLead, player.GetPlayerID(), player.GetPlayerName(), Vector3.zero, false, ZDOID.None, 0);
                     player.Message(MessageHud.MessageType.Center, "Untied: you're leading " + NameOf(creature));
                 }
-                else if (link2.Mode == ModeLead)
+                else if (hovered.Mode == ModeLead)
                 {
                     player.Message(MessageHud.MessageType.Center,
-                        (string.IsNullOrEmpty(link2.HolderName) ? "Someone" : link2.HolderName) + " is leading it");
+                        (string.IsNullOrEmpty(hovered.HolderName) ? "Someone" : hovered.HolderName) + " is leading it");
                 }
                 else
                 {
