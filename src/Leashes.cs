@@ -240,9 +240,9 @@ namespace PackBeasts
                 // The new meshes take the prefab's layer, so they show and collide like the rest
                 // of the item.
                 foreach (Transform tr in look.GetComponentsInChildren<Transform>(true)) tr.gameObject.layer = prefab.layer;
-                GameObject col2 = new GameObject("sylero_collider") { layer = prefab.layer };
-                col2.transform.SetParent(root, false);
-                BoxCollider box = col2.AddComponent<BoxCollider>();
+                GameObject colliderObject = new GameObject("sylero_collider") { layer = prefab.layer };
+                colliderObject.transform.SetParent(root, false);
+                BoxCollider box = colliderObject.AddComponent<BoxCollider>();
                 box.size = new Vector3(0.32f, 0.08f, 0.3f);
                 box.center = new Vector3(0.03f, 0.04f, 0f);
             }
