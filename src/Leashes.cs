@@ -468,15 +468,15 @@ namespace PackBeasts
             Vector3 flat = new Vector3(dir.x, 0f, dir.z);
             // A rope running almost straight up or down has no ground direction. Then only angle 0
             // is tried, at the four lengths, which gives four spots.
-            bool farAway = flat.sqrMagnitude > 0.01f;
-            if (farAway) flat /= flat.magnitude;
+            bool hasFlat = flat.sqrMagnitude > 0.01f;
+            if (hasFlat) flat /= flat.magnitude;
             foreach (float k in lengths)
-                foreach (float angle in farAway ? angles : new[] { 0f })
+                foreach (float angle in hasFlat ? angles : new[] { 0f })
                 {
                     Vector3 d = Turn(dir, angle);
                     spots.Add(anchor + d * (reach * k));
                     // A steep rope also gets the same spots turned across the ground.
-                    if (farAway && Mathf.Abs(dir.y) > 0.2f) spots.Add(anchor + Turn(flat, angle) * (reach * k));
+                    if (hasFlat && Mathf.Abs(dir.y) > 0.2f) spots.Add(anchor + Turn(flat, angle) * (reach * k));
                 }
             // Spots are ordered by squared distance to the neck, so the first free one moves the
             // creature the least.
