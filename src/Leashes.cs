@@ -483,8 +483,8 @@ namespace PackBeasts
             spots.Sort((a, b) =>
             {
                 Vector3 du = a - neck, dv = b - neck;
-                float ds = du.sqrMagnitude, os = dv.sqrMagnitude;
-                return ds.CompareTo(os);
+                float da = du.sqrMagnitude, db = dv.sqrMagnitude;
+                return da.CompareTo(db);
             });
             return spots;
         }
