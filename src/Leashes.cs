@@ -429,7 +429,7 @@ namespace PackBeasts
             {
                 // Ropes and rings can be reached from 8 m away, posts and the ground only from 5
                 // m, matching RingReach and TieReach.
-                if (Vector3.Distance(hit.point, p.transform.position) > 8f) return false;
+                if (Vector3.Distance(hit.point, p.transform.position) > RingReach) return false;
                 ring = nearest.View.From;
                 ropeId = nearest.View.Entry.Id;
                 hanging = nearest.View.Entry.Hanging;
@@ -441,7 +441,7 @@ namespace PackBeasts
             }
             // ring is cleared on every way out that doesn't use it, so the caller never gets a
             // stale ring.
-            if (Vector3.Distance(hit.point, p.transform.position) > (ring != null ? 8f : 5f)) { ring = null; return false; }
+            if (Vector3.Distance(hit.point, p.transform.position) > (ring != null ? RingReach : TieReach)) { ring = null; return false; }
             point = hit.point;
             if (ring != null && ring.Id != ZDOID.None) { point = ring.RopePoint; post = ring.Id; return true; }
             ring = null;
