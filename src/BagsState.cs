@@ -219,7 +219,7 @@ namespace PackBeasts
 
             List<Vector3> body = new List<Vector3>();
             Vector3 lo = Vector3.positiveInfinity, hi = Vector3.negativeInfinity;   // whole measured saddle
-            int highlighted = 0;
+            int measured = 0;
             Material skin = null;
             List<Transform> bones = new List<Transform>();
 
@@ -299,7 +299,7 @@ namespace PackBeasts
                 saddleVertices.Add(here);
                 lo = Vector3.Min(lo, here);
                 hi = Vector3.Max(hi, here);
-                highlighted++;
+                measured++;
             }
 
             // A reading far too small or too large: measure the renderer boxes instead.
@@ -395,7 +395,7 @@ namespace PackBeasts
             if (s_logged.Add(who))
                 PackBeastsPlugin.Log.LogInfo(
                     $"Saddlebag look for {who}: saddle {span.x:0.00} wide, {span.y:0.00} tall, {span.z:0.00} long " +
-                    $"({highlighted} points; {measure}); " +
+                    $"({measured} points; {measure}); " +
                     $"body {bodyAfter[0]:0.00} / {bodyAfter[1]:0.00} m out at the bags ({bodyParts.Count} points); " +
                     $"bags {depth:0.00} x {height:0.00} x {thickness:0.00} m, " +
                     $"{bodyAt[0]:0.00} / {bodyAt[1]:0.00} m out, top {bagTop - lo.y:0.00} m above the saddle's lowest point, turned {tiltAngle:0} / {turnAngle:0} / {tipAngle:0} degrees (tilt / turn / tip); " +
