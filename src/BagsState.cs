@@ -352,10 +352,10 @@ namespace PackBeasts
             float bagTop = lo.y + span.y * 0.55f + upOffset;
             float alongFront = lo.z + depth * 0.35f - backOffset;
             List<Vector3> bodyParts = new List<Vector3>();                          // every skinned mesh of the animal
-            foreach (SkinnedMeshRenderer skin2 in GetComponentsInChildren<SkinnedMeshRenderer>())   // outside the saddle
-                if (skin2 != null && skin2.enabled && !skin2.transform.IsChildOf(saddle.transform)
-                    && skin2.GetComponentInParent<BagLook>() == null)
-                    foreach (Vector3 point in SurfacePoints(skin2, maxPoints: 6000))
+            foreach (SkinnedMeshRenderer bodySkin in GetComponentsInChildren<SkinnedMeshRenderer>())   // outside the saddle
+                if (bodySkin != null && bodySkin.enabled && !bodySkin.transform.IsChildOf(saddle.transform)
+                    && bodySkin.GetComponentInParent<BagLook>() == null)
+                    foreach (Vector3 point in SurfacePoints(bodySkin, maxPoints: 6000))
                         bodyParts.Add(fromWorld.MultiplyPoint3x4(point));
 
             Vector3 bodyLo = Vector3.zero, bodyHi = Vector3.zero;
