@@ -431,9 +431,9 @@ namespace PackBeasts
                 // the bag gets plain hangers.
                 int hitched = 0;
                 // Hang points 30% of the depth ahead of and behind the bag's middle.
-                foreach (float fraction in new[] { -depth * 0.3f, depth * 0.3f })
+                foreach (float offset in new[] { -depth * 0.3f, depth * 0.3f })
                 {
-                    Vector3 mount = new Vector3(m.HangPoint.x, m.HangPoint.y, fraction);
+                    Vector3 mount = new Vector3(m.HangPoint.x, m.HangPoint.y, offset);
                     // The bag's local x and z are mirrored by direction, to match the mirrored
                     // shape drawn by BagDesign.Show.
                     Vector3 from = bag.transform.TransformPoint(new Vector3(direction * mount.x, mount.y, direction * mount.z));
