@@ -603,18 +603,18 @@ namespace PackBeasts
                 // more.
                 if (bindError * 4f > holdError) return;   // move over only for a clearly better bone
 
-                Transform now0 = f.Bones[carrier];
+                Transform newBone = f.Bones[carrier];
                 // The frame keeps its starting world pose relative to the new bone's starting
                 // pose, so the bags do not jump when they change bones.
                 Matrix4x4 pose = f.BoneStart[carrier].inverse * f.FrameStart;
                 if (!pose.ValidTRS()) { m_follow = null; return; }
-                f.Frame.transform.SetParent(now0, false);
+                f.Frame.transform.SetParent(newBone, false);
                 f.Frame.transform.localPosition = pose.GetColumn(3);
                 f.Frame.transform.localRotation = pose.rotation;
                 f.Frame.transform.localScale = pose.lossyScale;
                 PackBeastsPlugin.Log.LogInfo(
-                    $"Saddlebags on {Utils.GetPrefabName(gameObject)} moved from {f.Bone.name} to {now0.name}, which the saddle follows " +
-                    $"(off by {Mathf.Sqrt(holdError) * 100f:0} cm on {f.Bone.name}, {Mathf.Sqrt(bindError) * 100f:0} cm on {now0.name}).");
+                    $"Saddlebags on {Utils.GetPrefabName(gameObject)} moved from {f.Bone.name} to {newBone.name}, which the saddle follows " +
+                    $"(off by {Mathf.Sqrt(holdError) * 100f:0} cm on {f.Bone.name}, {Mathf.Sqrt(bindError) * 100f:0} cm on {newBone.name}).");
                 // After one move the check ends; the bags stay on that bone.
                 m_follow = null;
             }
