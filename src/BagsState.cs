@@ -771,11 +771,11 @@ namespace PackBeasts
                 if (bone.Value >= total * 0.05f) carried.Add(bone.Key);
 
             // The head, a leg or the tail never carries the bags, whatever their share.
-            List<Transform> husk = carried.Where(b => !IsMovingPart(b.name)).ToList();
+            List<Transform> usable = carried.Where(b => !IsMovingPart(b.name)).ToList();
             string found = string.Join(", ", weight.OrderByDescending(p => p.Value).Take(5)
                 .Select(p => p.Key.name + " " + (total > 0f ? p.Value / total * 100f : 0f).ToString("0") + "%"));
 
-            if (husk.Count > 0) { how = "carried by: " + found; known = true; return Nearest(husk, point); }
+            if (usable.Count > 0) { how = "carried by: " + found; known = true; return Nearest(usable, point); }
 
             // No bone carrying the saddle can be used: the nearest bone that is not a moving part of the animal,
             // or any bone when there is none.
