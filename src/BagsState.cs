@@ -858,8 +858,8 @@ namespace PackBeasts
             }
             if (word.Length > 0) parts.Add(word.ToString());
             foreach (string part in parts)
-                foreach (string bait in words)
-                    if (bait.Length <= 3 ? part == bait || part == bait + "s" : part.StartsWith(bait)) return true;
+                foreach (string target in words)
+                    if (target.Length <= 3 ? part == target || part == target + "s" : part.StartsWith(target)) return true;
             return false;
         }
 
