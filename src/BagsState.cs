@@ -963,9 +963,9 @@ namespace PackBeasts
                     for (int i = 0; i < verts.Length; i += Mathf.Max(1, verts.Length / maxPoints))
                         points.Add(r.transform.TransformPoint(verts[i]));
                 }
-                else if (r.GetComponent<MeshFilter>() is MeshFilter empty && empty.sharedMesh != null)
+                else if (r.GetComponent<MeshFilter>() is MeshFilter unreadable && unreadable.sharedMesh != null)
                 {
-                    Bounds b = empty.sharedMesh.bounds;     // unreadable mesh: its box is better than nothing
+                    Bounds b = unreadable.sharedMesh.bounds;     // unreadable mesh: its box is better than nothing
                     for (int corner = 0; corner < 8; corner++)
                         points.Add(r.transform.TransformPoint(b.center + Vector3.Scale(b.extents,
                             new Vector3((corner & 1) == 0 ? -1 : 1, (corner & 2) == 0 ? -1 : 1, (corner & 4) == 0 ? -1 : 1))));
