@@ -636,11 +636,11 @@ namespace PackBeasts
                         trueSteep = RideRules.TrueSlopeOf(normal);
                         // When True slope is on and the game overstates this normal, the game's
                         // count is not added to the over-45-degrees share.
-                        bool helpd = MountPace.TrueSlope != null && MountPace.TrueSlope.Value && RideRules.Overstated(normal);
+                        bool helped = MountPace.TrueSlope != null && MountPace.TrueSlope.Value && RideRules.Overstated(normal);
                         slopeN++;
                         gameSlopeSum += gameSteep;
                         trueSlopeSum += trueSteep;
-                        if (gameSteep > 45f && !helpd)
+                        if (gameSteep > 45f && !helped)
                         {
                             gameOver++;
                         }
