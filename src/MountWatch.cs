@@ -640,11 +640,11 @@ namespace PackBeasts
                         slopeN++;
                         gameSlopeSum += gameSteep;
                         trueSlopeSum += trueSteep;
-                        if (gameSteep > 45f && !helped)
+                        if (gameSteep > RideRules.RiddenSlideAngle && !helped)
                         {
                             gameOver++;
                         }
-                        if (trueSteep > 45f)
+                        if (trueSteep > RideRules.RiddenSlideAngle)
                         {
                             trueOver++;
                         }
@@ -736,7 +736,7 @@ namespace PackBeasts
             }
             // Facing and heading are judged only while the game told it to walk or run with a real
             // direction.
-            if ((m == 1 || m == 2) && dir.sqrMagnitude > 1e-4f)
+            if ((m == RideRules.SpeedWalk || m == RideRules.SpeedRun) && dir.sqrMagnitude > 1e-4f)
             {
                 steer++;
                 float off = RideRules.FlatAngle(mount.transform.forward, dir);
@@ -853,7 +853,7 @@ namespace PackBeasts
                 if (slopeN > 0)
                 {
                     sb.Append("; the ground under it was " + (gameSlopeSum / slopeN).ToString("0") + " degrees steep on average by the game's count, "
-                        + (trueSlopeSum / slopeN).ToString("0") + " truly, and steeper than the " + 45f.ToString("0")
+                        + (trueSlopeSum / slopeN).ToString("0") + " truly, and steeper than the " + RideRules.RiddenSlideAngle.ToString("0")
                         + " a ridden creature slides on " + RideRules.Pct(gameOver, slopeN)
                         + " of its time on the ground as its sliding counted it (with True slope for resized creatures), "
                         + RideRules.Pct(trueOver, slopeN) + " truly");
