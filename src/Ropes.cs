@@ -879,8 +879,8 @@ namespace PackBeasts
       }
       if (On != null && !On.Value) return "";
       int n = ring.RopeCount;
-      return n < 4 ? "\n" + key + " Put up a rope" + (n > 0 ? " (" + n + " of 4)" : "")
-                   : "\n<color=#c0c0c0>" + 4 + " ropes start from this ring</color>";
+      return n < MaxPerRing ? "\n" + key + " Put up a rope" + (n > 0 ? " (" + n + " of 4)" : "")
+                   : "\n<color=#c0c0c0>" + MaxPerRing + " ropes start from this ring</color>";
     }
 
     // The tips next to the crosshair while carrying: added behind the game's own hover text
