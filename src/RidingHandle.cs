@@ -139,14 +139,14 @@ namespace PackBeasts
                     MovedSeat(transform.position - before);
                     info = string.Format(CultureInfo.InvariantCulture,
                         "height from its baked mesh: the top of its back is {0:0.00} m out from the spine ({1:0}th percentile of {2} of its {3} points within {4:0.0} m of the line out from it){5}, not the guess {6:0.00} m ({7}); the grip moved with it",
-                        height, 80f, near, points.Count, 0.2f,
-                        capped ? string.Format(CultureInfo.InvariantCulture, " (CAPPED: measured {0:0.00} m, more than {1:0.0} m above the guess)", top, 0.5f) : "",
+                        height, 80f, near, points.Count, BackSeat.BakeWide,
+                        capped ? string.Format(CultureInfo.InvariantCulture, " (CAPPED: measured {0:0.00} m, more than {1:0.0} m above the guess)", top, BackSeat.BakeAboveGuess) : "",
                         m_spot.NeckOut, m_spot.NeckHow);
                 }
                 else
                 {
                     info = string.Format(CultureInfo.InvariantCulture, "baked mesh unavailable ({0}), using the guess {1:0.00} m out from the spine ({2})",
-                        points.Count == 0 ? why : "no point of its " + points.Count + " within " + 0.2f.ToString("0.0", CultureInfo.InvariantCulture) + " m of the line out from the spine",
+                        points.Count == 0 ? why : "no point of its " + points.Count + " within " + BackSeat.BakeWide.ToString("0.0", CultureInfo.InvariantCulture) + " m of the line out from the spine",
                         m_spot.NeckOut, m_spot.NeckHow);
                 }
                 // Count is checked first, so after 64 prefabs the set stops growing and no more
