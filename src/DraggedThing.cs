@@ -1106,7 +1106,7 @@ namespace PackBeasts
         /// </summary>
         private float GroundUnder(Bounds b, Vector3 move)
         {
-            float low = float.NegativeInfinity;
+            float highest = float.NegativeInfinity;
             // The four side rays are at 0.8 of each half-width from the centre, after the move;
             // -infinity means none hit anything.
             float sx = b.extents.x * StepUp;
@@ -1139,9 +1139,9 @@ namespace PackBeasts
                     }
                     mine = Math.Max(mine, s_hits[k].point.y);
                 }
-                low = Math.Max(low, mine);
+                highest = Math.Max(highest, mine);
             }
-            return low;
+            return highest;
         }
 
         private bool m_moved;
