@@ -100,7 +100,7 @@ namespace PackBeasts
                 + " s) to let go of everything you drag. The Leash key on a dragged thing still lets go of it too. None: only the Leash key lets go.");
             AtAim = cfg.Bind(section, "Rope where you aim", true, new ConfigDescription(
                 "With Drag things: your rope is tied on at the very spot you look at when you press the Leash key, and it stays on that spot as the thing moves and turns. Look at one end of a log and you pull the log by that end: it swings round behind you and drags along end first, like a real rope tied round the end of a log; look at its middle and it's pulled by the middle. It's the same on a cart, a boat, a dropped item or a building piece: the rope goes where you aim (on an item, onto the item itself when you aim just beside it). So that a long log can't spin round wildly, a thing pulled by a spot turns a little stiffly while it's on the rope, and never so fast that its ends go round faster than "
-                + 12f.ToString("0", CultureInfo.InvariantCulture)
+                + DragPoints.TipSpeed.ToString("0", CultureInfo.InvariantCulture)
                 + " m/s. Everyone near you sees the rope on that spot (players with an older PackBeasts see it on the top of the thing, but the thing moves the same for them). A change counts for the next thing you take. Off: the rope always goes on the top of the thing, over its middle, wherever you look at it, as in PackBeasts 1.6.5.",
                 null, new ConfigurationManagerAttributes { IsAdminOnly = true }));
         }
