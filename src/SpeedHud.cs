@@ -288,7 +288,7 @@ namespace PackBeasts
             // On the first frame of a ride, Ease is given a zero time constant so that the shown
             // values start from the measured ones. Later frames ease over 0.3 s.
             if (s_fresh) { s_speed = SpeedReadout.Ease(0f, flat, 1f, 0f); s_climb = SpeedReadout.Ease(0f, up, 1f, 0f); s_fresh = false; }
-            else { s_speed = SpeedReadout.Ease(s_speed, flat, dt, 0.3f); s_climb = SpeedReadout.Ease(s_climb, up, dt, 0.3f); }
+            else { s_speed = SpeedReadout.Ease(s_speed, flat, dt, SpeedReadout.SmoothSeconds); s_climb = SpeedReadout.Ease(s_climb, up, dt, SpeedReadout.SmoothSeconds); }
             // Height, climb and dive only count while the mount flies.
             bool fly = mount.IsFlying();
             if (fly)
@@ -296,7 +296,7 @@ namespace PackBeasts
                 float h = HeightOf(mount, out bool over);
                 // Height is eased only while the mount was already flying. On take-off it takes
                 // the measured height at once instead of climbing up from 0.
-                s_height = s_flying ? SpeedReadout.Ease(s_height, h, dt, 0.3f) : h;
+                s_height = s_flying ? SpeedReadout.Ease(s_height, h, dt, SpeedReadout.SmoothSeconds) : h;
                 s_overWater = over; s_flew = true;
                 if (s_climb > s_topClimb) s_topClimb = s_climb;
                 // A dive is kept as a positive number: an eased climb of -4 m/s records a best
