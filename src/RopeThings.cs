@@ -134,9 +134,9 @@ namespace PackBeasts
 
             // A ring holds at most 4 ropes. The same limit is checked in TipFor, so the prompt and
             // the press agree.
-            if (from.RopeCount >= 4)
+            if (from.RopeCount >= Ropes.MaxPerRing)
             {
-                p.Message(MessageHud.MessageType.Center, 4 + " ropes start from that ring already");
+                p.Message(MessageHud.MessageType.Center, Ropes.MaxPerRing + " ropes start from that ring already");
                 return true;
             }
 
@@ -232,9 +232,9 @@ namespace PackBeasts
                 return "Too far for a rope: " + TieRings.Format(having) + " (" + TieRings.Format(longest) + " at most)";
             }
 
-            if (from.RopeCount >= 4)
+            if (from.RopeCount >= Ropes.MaxPerRing)
             {
-                return 4 + " ropes start from that ring already";
+                return Ropes.MaxPerRing + " ropes start from that ring already";
             }
 
             // This is the same order of checks as TryTie, except that the ward comes last here. A
