@@ -123,11 +123,11 @@ namespace PackBeasts
             // The knot sits at the top centre of the combined bounds. For bounds spanning y 2..3.5
             // centred at (5, _, 7), the knot is (5, 3.5, 7).
             Vector3 knot = new Vector3(box.center.x, box.max.y, box.center.z);
-            float having = Vector3.Distance(from.RopePoint, knot);
+            float span = Vector3.Distance(from.RopePoint, knot);
             float longest = Ropes.Longest != null ? Ropes.Longest.Value : 30f;
-            if (having > longest)
+            if (span > longest)
             {
-                p.Message(MessageHud.MessageType.Center, "Too far for a rope: " + TieRings.Format(having) + " (" +
+                p.Message(MessageHud.MessageType.Center, "Too far for a rope: " + TieRings.Format(span) + " (" +
                     TieRings.Format(longest) + " at most)");
                 return true;
             }
@@ -140,7 +140,7 @@ namespace PackBeasts
                 return true;
             }
 
-            float length = Ropes.NewLength(from.SetLength, having, true, longest);
+            float length = Ropes.NewLength(from.SetLength, span, true, longest);
             long tag = TieRings.NewUid();
 
             // Claim the thing and mark it with the rope's tag; the knot sits on top of it.
@@ -166,9 +166,9 @@ namespace PackBeasts
 
             string name = Utils.GetPrefabName(nview.gameObject);
             p.Message(MessageHud.MessageType.Center, "Tied to the rope (" + TieRings.Format(length) + ")" +
-                (kind == KindPiece && length < having - 0.05f ? ": it goes to hang below the ring" : ""));
+                (kind == KindPiece && length < span - 0.05f ? ": it goes to hang below the ring" : ""));
             Log("tied " + name + " (" + KindName(kind) + (body != null ? ", " + body.mass.ToString("0.#") + " kg" : "") +
-                ") to a rope " + TieRings.Format(length) + " long, " + having.ToString("0.0") + " m from its ring, at " +
+                ") to a rope " + TieRings.Format(length) + " long, " + span.ToString("0.0") + " m from its ring, at " +
                 entry.Attach.ToString("0.00") + " on it.");
 
             // The carried rope end is dropped once it is used for the tie.
@@ -225,11 +225,11 @@ namespace PackBeasts
                 return "That can't be tied to a rope";
             }
 
-            float having = Vector3.Distance(from.RopePoint, new Vector3(box.center.x, box.max.y, box.center.z));
+            float span = Vector3.Distance(from.RopePoint, new Vector3(box.center.x, box.max.y, box.center.z));
             float longest = Ropes.Longest != null ? Ropes.Longest.Value : 30f;
-            if (having > longest)
+            if (span > longest)
             {
-                return "Too far for a rope: " + TieRings.Format(having) + " (" + TieRings.Format(longest) + " at most)";
+                return "Too far for a rope: " + TieRings.Format(span) + " (" + TieRings.Format(longest) + " at most)";
             }
 
             if (from.RopeCount >= Ropes.MaxPerRing)
@@ -247,7 +247,7 @@ namespace PackBeasts
 
             can = true;
             return "Tie the rope to " + Drags.NameOf(nview.gameObject) + " (" +
-                TieRings.Format(Ropes.NewLength(from.SetLength, having, true, longest)) + ")";
+                TieRings.Format(Ropes.NewLength(from.SetLength, span, true, longest)) + ")";
         }
 
         // Whether something can be tied to a rope, and which kind: a loose body, or a small
