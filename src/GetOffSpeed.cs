@@ -157,7 +157,7 @@ static class GetOffSpeed
         FileLog.Info(PackBeastsPlugin.Log, "Getting off: No speed boost when you get off " + (caps
             ? "on (you keep at most your running speed plus " + SharePercent().ToString("0") + "% of a mount's real speed, never upwards)"
             : "off (you keep a mount's whole speed, as in the game)") + "; No speed boost from flyer bumps " + (bump ? "on" : "off") +
-            "; speeds of yours over " + 20f.ToString("0") + " m/s are named in the log" +
+            "; speeds of yours over " + GetOffRules.SpikeSpeed.ToString("0") + " m/s are named in the log" +
             (patched
                 ? (missing.Length > 0 ? ". The game's" + missing + " wasn't found, so what needs it does nothing" : "")
                 : ". It couldn't be set up, so getting off is as in the game") + ".");
@@ -649,7 +649,7 @@ static class GetOffSpeed
         {
             s_minuteLines++;
             PackBeastsPlugin.Log.LogInfo("Speeds, the last minute: " + s_minuteSpikes + " time(s) over " +
-                20f.ToString("0") + " m/s" + (s_minuteSpikes > 0
+                GetOffRules.SpikeSpeed.ToString("0") + " m/s" + (s_minuteSpikes > 0
                     ? " (fastest " + s_minuteTop.ToString("0.0") + " m/s; with getting off " + s_minuteOff + ", a flyer's touch " + s_minuteFlyer +
                       ", standing on a creature " + s_minuteGround + ", a hit " + s_minuteHit + ", a ship " + s_minuteShip +
                       ", nothing known " + s_minuteOther + ")"
