@@ -743,11 +743,11 @@ namespace PackBeasts
         if (child || wingish) continue;
         break;
       }
-      bool wide = Mathf.Abs(Vector3.Dot(rig.Pos[br.Path[e]] - centre, rig.Right))
+      bool nearCentre = Mathf.Abs(Vector3.Dot(rig.Pos[br.Path[e]] - centre, rig.Right))
         < MinGap * S;
       // Three bodies only for a long branch with three or more long segments starting close to the
       // centre; otherwise two at most.
-      int want = br.Length >= 0.5f * S && count >= 3 && wide ? 3 : 2;
+      int want = br.Length >= 0.5f * S && count >= 3 && nearCentre ? 3 : 2;
       int parts = Mathf.Clamp(Mathf.RoundToInt(br.Length / (LimbStep * S)), 1, want);
       float rest = 0f;
       for (int j = e; j < last; j++) rest += br.Seg[j];
