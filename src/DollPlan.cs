@@ -724,9 +724,9 @@ namespace PackBeasts
         // Short segments at the start, under 0.6 of the longest, and wing-like ones running
         // sideways from the centre toward a longer chain, are skipped so the first body lands on
         // the limb proper.
-        bool child = br.Seg[e] < 0.6f * most;
+        bool tooShort = br.Seg[e] < 0.6f * most;
         bool wingish = false;
-        if (!child && e + 1 < last)
+        if (!tooShort && e + 1 < last)
         {
           var from = rig.Pos[br.Path[e]];
           var to = rig.Pos[br.Path[e + 1]];
@@ -740,7 +740,7 @@ namespace PackBeasts
             && Mathf.Abs(Vector3.Dot(across.normalized, rig.Right)) >= 0.45f
             && ahead >= 0.8f * br.Seg[e];
         }
-        if (child || wingish) continue;
+        if (tooShort || wingish) continue;
         break;
       }
       bool nearCentre = Mathf.Abs(Vector3.Dot(rig.Pos[br.Path[e]] - centre, rig.Right))
