@@ -328,12 +328,12 @@ namespace PackBeasts
       {
         // With a named chest only that joint becomes a spine segment; without one, every joint
         // where a limb was chosen does.
-        bool slack = at >= 0 ? i == at : onPath[i];
+        bool forSpine = at >= 0 ? i == at : onPath[i];
         bool neck = i == tiePk;
-        if (!(slack || neck)) continue;
+        if (!(forSpine || neck)) continue;
         // A joint on the centreline asks for a segment; one too close to
         // the last, or to the head, is left out.
-        if (off[i] - off[spineList[spineList.Count - 1]] < (slack ? 0.1f : MinGap) * S) continue;
+        if (off[i] - off[spineList[spineList.Count - 1]] < (forSpine ? 0.1f : MinGap) * S) continue;
         // A neck may sit within 0.06 of S of the head end but not within MinGap of it, so it can
         // be closer to the head than a spine joint.
         if (off[e] - off[i] < (neck ? MinGap : 0.06f) * S) continue;
