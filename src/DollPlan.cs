@@ -537,9 +537,9 @@ namespace PackBeasts
         {
           // Carried on past the joints whose segments keep up with this
           // one, to the tip if they all do.
-          float tipping = br.Seg[node];
+          float ownSeg = br.Seg[node];
           int j = node + 1;
-          while (j < last && br.Seg[j] > 0f && br.Seg[j] >= 0.5f * tipping) j++;
+          while (j < last && br.Seg[j] > 0f && br.Seg[j] >= 0.5f * ownSeg) j++;
           b.To = j < last ? rig.Pos[br.Path[j]]
             : TipOf(rig, kids, tip, br.Path[last - 1]);
         }
