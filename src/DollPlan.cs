@@ -756,7 +756,7 @@ namespace PackBeasts
       br.Arm = ArmName(rig.Names[br.Path[e]]);
       var offs = new float[last + 1];
       for (int j = e + 1; j <= last; j++) offs[j] = offs[j - 1] + br.Seg[j - 1];
-      float grow = 0f; for (int j = e; j < last; j++) grow = Mathf.Max(grow, br.Seg[j]);
+      float longest = 0f; for (int j = e; j < last; j++) longest = Mathf.Max(longest, br.Seg[j]);
       int from2 = e;
       for (int c = 1; c < parts; c++)
       {
@@ -769,7 +769,7 @@ namespace PackBeasts
             // Cuts keep 0.06 of S from the previous one and 0.04 of S before the end.
             if (offs[j] - offs[from2] < 0.06f * S) continue;
             if (rest - offs[j] < 0.04f * S) continue;
-            if (pass == 0 && br.Seg[j] < 0.5f * grow) continue;
+            if (pass == 0 && br.Seg[j] < 0.5f * longest) continue;
             float d = Mathf.Abs(offs[j] - want2);
             if (d < best) { best = d; choice = j; }
           }
