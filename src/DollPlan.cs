@@ -430,11 +430,11 @@ namespace PackBeasts
 
       // Parent by the hierarchy: the nearest ancestor the plan kept.
       // Sorting by depth puts parents before children.
-      var at2 = new Dictionary<int, int>();
+      var planIndex = new Dictionary<int, int>();
       // Depth order makes a parent's index lower than its child's; the mass pass below relies on
       // that.
       plan.Sort((x, y) => depth[x.Bone].CompareTo(depth[y.Bone]));
-      for (int i = 0; i < plan.Count; i++) at2[plan[i].Bone] = i;
+      for (int i = 0; i < plan.Count; i++) planIndex[plan[i].Bone] = i;
       for (int i = 0; i < plan.Count; i++)
       {
         plan[i].Parent = -1;
@@ -444,7 +444,7 @@ namespace PackBeasts
         while (up >= 0)
         {
           int id;
-          if (at2.TryGetValue(up, out id)) { plan[i].Parent = id; break; }
+          if (planIndex.TryGetValue(up, out id)) { plan[i].Parent = id; break; }
           up = rig.Parent[up];
         }
       }
@@ -520,7 +520,7 @@ namespace PackBeasts
         b.From = rig.Pos[b.Bone];
         int nxt = -1;
         for (int i = b.Seg + 1; i < br.Chosen.Count && nxt < 0; i++)
-          if (at2.ContainsKey(br.Path[br.Chosen[i]])) nxt = br.Chosen[i];
+          if (planIndex.ContainsKey(br.Path[br.Chosen[i]])) nxt = br.Chosen[i];
         if (nxt >= 0) b.To = rig.Pos[br.Path[nxt]];
         else if (node >= last - 1 && br.Seg[last - 1] <= 0f)
         {
