@@ -173,9 +173,9 @@ namespace PackBeasts
             }
             // Two wings landing on one side means the live pose is unreliable, so both fall back
             // to name cues or their earlier sides.
-            bool splited = wings.Count == 2 && wings[0].Side == wings[1].Side;
+            bool sameSide = wings.Count == 2 && wings[0].Side == wings[1].Side;
             for (int k = 0; k < wings.Count; k++)
-                if (wings[k].Side == 0 || splited)
+                if (wings[k].Side == 0 || sameSide)
                 {
                     int cue = NameSide(s.Names[wings[k].Root]);
                     wings[k].Side = cue != 0 ? cue : given[k];
