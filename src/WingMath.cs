@@ -566,9 +566,9 @@ namespace PackBeasts
         internal static float LengthOf(Skel s, WingPlan w)
         {
             if (w.Mid < 0) return Reach(s, w.Root, 0);
-            float the = Vector3.Distance(s.Pos[w.Root], s.Pos[w.Mid]);
+            float upper = Vector3.Distance(s.Pos[w.Root], s.Pos[w.Mid]);
             float tip = Reach(s, w.Mid, 0);
-            return the + tip;
+            return upper + tip;
         }
 
         internal static string Describe(Skel s, List<WingPlan> wings, string kind)
