@@ -80,7 +80,7 @@ namespace PackBeasts
         /// </summary>
         internal static UnityEngine.Vector3 Flank(WingPlan w) =>
             Dir(w.Side, 90f, 0f, false, w.Facing) *
-            Mathf.Cos(15f * Mathf.Deg2Rad) + Vector3.up * Mathf.Sin(15f * Mathf.Deg2Rad);
+            Mathf.Cos(SkinUp * Mathf.Deg2Rad) + Vector3.up * Mathf.Sin(SkinUp * Mathf.Deg2Rad);
 
         /// <summary>
         /// Limits the bend between a bone and its parent to maxDeg by rotating want back towards
