@@ -212,14 +212,14 @@ namespace PackBeasts
 
             Rigidbody[] all = UnityEngine.Object.FindObjectsByType<Rigidbody>(FindObjectsSortMode.None) ?? Array.Empty<Rigidbody>();
             List<Found> frozen = new();
-            int anyChild = 0;
+            int allFrozen = 0;
             int far = 0;
             int other = 0;
             foreach (Rigidbody rb in all)
             {
-                // anyChild counts every frozen body; it isn't reported.
+                // allFrozen counts every frozen body; it isn't reported.
                 if (rb == null || !rb.isKinematic) continue;
-                anyChild++;
+                allFrozen++;
                 Character? c = rb.GetComponent<Character>();
                 // A creature's network view sits on its own object; for other bodies the view may
                 // be on a parent, since the body can be a child part.
