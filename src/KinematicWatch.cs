@@ -251,7 +251,7 @@ namespace PackBeasts
                 {
                     PackBeastsPlugin.Log.LogInfo($"Physics warnings: {Describe(frozen[i].Body, frozen[i].Character, frozen[i].View, frozen[i].Distance)}.");
                 }
-                catch (Exception d) { PackBeastsPlugin.Log.LogDebug($"Describing a frozen body failed: {d.Message}"); }
+                catch (Exception ex) { PackBeastsPlugin.Log.LogDebug($"Describing a frozen body failed: {ex.Message}"); }
             }
         }
 
