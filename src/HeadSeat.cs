@@ -438,9 +438,9 @@ namespace PackBeasts
             {
                 return;
             }
-            var kind = SteadyKind(spot.Kind);
+            var headSeat = SteadyKind(spot.Kind);
             // Once a kind of seat has used up its lines, nothing more is measured for it.
-            if (kind ? s_watchSaid >= WatchMost : s_watchSaidOther >= WatchMostOther)
+            if (headSeat ? s_watchSaid >= WatchMost : s_watchSaidOther >= WatchMostOther)
             {
                 return;
             }
@@ -485,7 +485,7 @@ namespace PackBeasts
             // below either way.
             if (speed >= WatchSpeed && now >= s_watchNext)
             {
-                if (kind)
+                if (headSeat)
                 {
                     s_watchSaid++;
                 }
@@ -500,7 +500,7 @@ namespace PackBeasts
                 var c = s_cam.Span * 100f;
                 var sel = RidingHandles.SpotFor(prefab);
                 var stayC = SteadyCamera == null ? 0f : SteadyCamera.Value;
-                var placeW = !kind || !steady ? ""
+                var placeW = !headSeat || !steady ? ""
                     : s_camFrames > 0
                         ? string.Format(CultureInfo.InvariantCulture,
                             "; the camera followed a steadied copy of your seat (Steady camera on a head {0:0.0#} s):"
@@ -521,7 +521,7 @@ namespace PackBeasts
                     + " back; your seat moved {8:0}, {9:0} and {10:0} cm and was at most {11:0} cm from the spot ({12}){14}{13}.",
                     prefab, HeadSeat.SpotWord(sel), spot.SeatBone == null ? "?" : spot.SeatBone.name,
                     elapsed, speed, b.y, b.x, b.z, sp.y, sp.x, sp.z, s_gapMax * 100f,
-                    !kind ? "not a head seat: it follows the spot as in 1.6.12; Steady seat counts for head seats only"
+                    !headSeat ? "not a head seat: it follows the spot as in 1.6.12; Steady seat counts for head seats only"
                     : steady ? "Steady seat on: on the head every frame, upright, facing where its body faces"
                     : "Steady seat off: it follows the spot smoothed, as in 1.6.12", placeW, drawW));
             }
