@@ -499,14 +499,14 @@ namespace PackBeasts
                 var sp = s_seat.Span * 100f;
                 var c = s_cam.Span * 100f;
                 var sel = RidingHandles.SpotFor(prefab);
-                var stayC = SteadyCamera == null ? 0f : SteadyCamera.Value;
+                var camTime = SteadyCamera == null ? 0f : SteadyCamera.Value;
                 var placeW = !headSeat || !steady ? ""
                     : s_camFrames > 0
                         ? string.Format(CultureInfo.InvariantCulture,
                             "; the camera followed a steadied copy of your seat (Steady camera on a head {0:0.0#} s):"
                             + " it moved {1:0}, {2:0} and {3:0} cm and was at most {4:0} cm from your seat{5}",
-                            stayC, c.y, c.x, c.z, s_camGapMax * 100f, HeadCamera.FirstPersonNote())
-                        : stayC <= 0f ? "; the camera followed you exactly (Steady camera on a head 0)"
+                            camTime, c.y, c.x, c.z, s_camGapMax * 100f, HeadCamera.FirstPersonNote())
+                        : camTime <= 0f ? "; the camera followed you exactly (Steady camera on a head 0)"
                         : !HeadCamera.Ready ? "; the camera followed you exactly (it couldn't be steadied: see the start of the log)"
                         : "; the camera followed you exactly";
                 var drawW = s_drawN > 0
