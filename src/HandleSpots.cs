@@ -284,7 +284,7 @@ namespace PackBeasts
                     : spine.Count > 0 ? spine[spine.Count - 1] : hips;
                 Vector3 hipsPos = Local(hips), neckPos = Local(neckBase), headPos = Local(head);
                 // Upright when the back rises more than it runs lengthwise from hips to neck.
-                bool goesForward = neckPos.y - hipsPos.y > Mathf.Abs(neckPos.z - hipsPos.z);
+                bool upright = neckPos.y - hipsPos.y > Mathf.Abs(neckPos.z - hipsPos.z);
                 // A head at y 1.6 gives 1; the scale never falls below 0.3, so small creatures
                 // keep usable offsets.
                 float scale = Mathf.Max(0.3f, headPos.y / 1.6f);
@@ -299,7 +299,7 @@ namespace PackBeasts
                     lo = headPos.y - 0.1f;
                     hi = headPos.y + 0.6f * scale + 0.2f;
                 }
-                else if (goesForward)
+                else if (upright)
                 {
                     // An upright body: the seat sits just above and behind
                     // the neck's base.
