@@ -568,13 +568,13 @@ namespace PackBeasts
                     }
                 }
                 catch { }
-                var groups = new HashSet<GameObject>();
+                var seen = new HashSet<GameObject>();
                 var entries = new List<KeyValuePair<string, string>>();
                 foreach (GameObject go in prefabs)
                 {
                     // The set drops prefabs that are both in the list and named, so each is listed
                     // once.
-                    if (go == null || !groups.Add(go))
+                    if (go == null || !seen.Add(go))
                     {
                         continue;
                     }
