@@ -97,10 +97,10 @@ namespace PackBeasts
                 if (s_cruise && !wasCruise) CruiseOn(ending);
                 else if (!s_cruise && wasCruise) CruiseOff(ending);
                 // While auto-run is on, the run key makes it run
-                bool rununding = run || (s_cruise && RunKey());
+                bool running = run || (s_cruise && RunKey());
                 // s_lastSent is passed back in so the level can depend on what was sent the step
                 // before.
-                int speed = RideRules.HeldSpeed(ahead, rununding, block, s_cruise, s_lastSent);
+                int speed = RideRules.HeldSpeed(ahead, running, block, s_cruise, s_lastSent);
                 // What the game is handed for the rest of ApplyControlls: 1 forward, 2 run,
                 // 3 hold still and brake, otherwise back
                 switch (speed)
