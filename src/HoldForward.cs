@@ -105,11 +105,11 @@ namespace PackBeasts
                 // 3 hold still and brake, otherwise back
                 switch (speed)
                 {
-                    case 1: moveDir.z = 1f; run = false; break;
-                    case 2: run = true; break;
+                    case RideRules.SpeedWalk: moveDir.z = 1f; run = false; break;
+                    case RideRules.SpeedRun: run = true; break;
                     // Level 3 zeroes forward and sets block, so the game holds the mount still
                     // instead of carrying on.
-                    case 3: moveDir.z = 0f; run = false; block = true; break;
+                    case RideRules.SpeedTurn: moveDir.z = 0f; run = false; block = true; break;
                     default: moveDir.z = -1f; run = false; break;
                 }
                 // Why a stop would be sent this step
@@ -219,12 +219,12 @@ namespace PackBeasts
             if (s_cruise) s_cruiseTime += step;
             if (held) s_heldTime += step;
             // A stop is sent when the level drops from moving (1 or 2) to 0
-            bool was = s_lastSent == 1 || s_lastSent == 2;
-            bool forwardLevel = speed == 1 || speed == 2;
+            bool was = s_lastSent == RideRules.SpeedWalk || s_lastSent == RideRules.SpeedRun;
+            bool forwardLevel = speed == RideRules.SpeedWalk || speed == RideRules.SpeedRun;
             Character rider = s_sadle != null ? s_sadle.GetCharacter() : null;
             // A stop is counted only on the step the level falls from 1 or 2 to 0; a level of 3 or
             // a repeated 0 is not a new stop.
-            if (speed == 0 && was)
+            if (speed == RideRules.SpeedStop && was)
             {
                 s_stops++;
                 // Not back means forward was only let go, which is the gentle case that may roll
