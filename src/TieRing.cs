@@ -87,8 +87,8 @@ namespace PackBeasts {
             Vector3 outward = up ? Vector3.up : Vector3.down;
             // The ring sits 4.5 cm off the surface and 5.6 cm up or down; the rope starts 6 cm
             // further along the same way.
-            Vector3 h = at + seat * 0.045f + outward * 0.056f;
-            m_rope = h + outward * 0.06f;
+            Vector3 h = at + seat * TieRings.EyeOut + outward * 0.056f;
+            m_rope = h + outward * TieRings.RingRadius;
             if (m_mount != null) m_mount.SetPositionAndRotation(at, lying);
             if (m_ring != null) m_ring.SetPositionAndRotation(h, Quaternion.LookRotation(Vector3.Cross(side, Vector3.up).normalized, Vector3.up));
             m_fitted = true;
@@ -176,7 +176,7 @@ namespace PackBeasts {
             get {
                 float set = Valid ? m_nview.GetZDO().GetFloat(TieRings.KeyLength) : 0f;
                 // Stored values are clamped to 0.5–30 m on read; zero or negative means unset.
-                return set > 0f ? Mathf.Clamp(set, 0.5f, 30f) : 0f;
+                return set > 0f ? Mathf.Clamp(set, TieRings.MinLength, TieRings.MaxLength) : 0f;
             }
         }
         internal float Length => SetLength > 0 ? SetLength : (Leashes.TieLength != null ? Leashes.TieLength.Value : 5f);
@@ -204,8 +204,8 @@ namespace PackBeasts {
             // Returning true without access consumes the press so nothing else handles it.
             if (!PrivateArea.CheckAccess(transform.position, 0f, true, false)) return true;
             if (TextInput.instance == null) return false;
-            TextInput.instance.RequestText(this, "Rope length in metres (" + 0.5f.ToString("0.0", CultureInfo.InvariantCulture) +
-                                                 " to " + 30f.ToString("0", CultureInfo.InvariantCulture) + ")", 6);
+            TextInput.instance.RequestText(this, "Rope length in metres (" + TieRings.MinLength.ToString("0.0", CultureInfo.InvariantCulture) +
+                                                 " to " + TieRings.MaxLength.ToString("0", CultureInfo.InvariantCulture) + ")", 6);
             return true;
         }
         public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
@@ -260,7 +260,7 @@ namespace PackBeasts {
             if (!Valid) return false;
             var list = new List<Ropes.Entry>(RopeList);
             // A ring holds at most four ropes.
-            if (list.Count >= 4) return false;
+            if (list.Count >= Ropes.MaxPerRing) return false;
             int id = 1;
             // The new id is one past the highest in use, so ids stay unique even after ropes were
             // removed; with none, it is 1.
