@@ -55,12 +55,12 @@ namespace PackBeasts
                 return at;
             }
 
-            // The key holds a world position despite the variable name; it is returned as is, not
+            // The key holds a world position; it is returned as is, not
             // added to the post position.
-            Vector3 offset = zdo.GetVec3(KeyRopePoint, Vector3.zero);
+            Vector3 point = zdo.GetVec3(KeyRopePoint, Vector3.zero);
             // A stored point of exactly zero counts as unset, so a rope point at the world origin
             // falls back to the given position.
-            return offset == Vector3.zero ? at : offset;
+            return point == Vector3.zero ? at : point;
         }
 
         /// <summary>A new ring identity, unlikely to collide with another.</summary>
