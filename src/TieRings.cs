@@ -361,8 +361,8 @@ namespace PackBeasts
                 Vector3 outward = a * Mathf.Cos(angle) + b * Mathf.Sin(angle);
                 for (int j = 0; j <= sides; j++)
                 {
-                    float shadow = (float)j / sides * Mathf.PI * 2f;
-                    Vector3 n = outward * Mathf.Cos(shadow) + c * Mathf.Sin(shadow);
+                    float tubeAngle = (float)j / sides * Mathf.PI * 2f;
+                    Vector3 n = outward * Mathf.Cos(tubeAngle) + c * Mathf.Sin(tubeAngle);
                     shape.Add(center + outward * radius + n * tube, n, new Vector2((float)i / around, (float)j / sides));
                 }
             }
