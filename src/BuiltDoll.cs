@@ -49,7 +49,7 @@ namespace PackBeasts
             }
 
             // This limit matches MostBones.
-            if (n > 3000)
+            if (n > MostBones)
             {
                 map = null;
                 plan = null;
