@@ -213,10 +213,10 @@ namespace PackBeasts
                 foreach (var sk in root.GetComponentsInChildren<SkinnedMeshRenderer>(false))
                 {
                     if (sk == null || !sk.enabled || sk.sharedMesh == null) continue;
-                    bool relief = false;                                 // anwo_: not the creature
+                    bool notBody = false;                                // anwo_: not the creature
                     for (Transform t = sk.transform; t != null && t != root; t = t.parent)
-                        if (t.name.StartsWith("anwo_", StringComparison.Ordinal)) { relief = true; break; }
-                    if (relief) continue;
+                        if (t.name.StartsWith("anwo_", StringComparison.Ordinal)) { notBody = true; break; }
+                    if (notBody) continue;
                     tried++;
                     try
                     {
