@@ -178,7 +178,7 @@ namespace PackBeasts
         {
             anchor = Vector3.zero;
             length = 0f;
-            if (!h.Link || !h.C || h.Link.Mode != 2 || h.C.IsDead() || h.C.IsFlying() || Leashes.IsHanging(ai)) return false;
+            if (!h.Link || !h.C || h.Link.Mode != Leashes.ModeTied || h.C.IsDead() || h.C.IsFlying() || Leashes.IsHanging(ai)) return false;
             // With the rope measured across the ground, this is said once in the log and the creature walks against the rope as before.
             if (Leashes.RopeAllWays != null && !Leashes.RopeAllWays.Value) { if (!s_flatSaid) { s_flatSaid = true; PackBeastsPlugin.Log.LogInfo("Leash: Tied creatures stay within the rope works only with Rope holds up and down on (it's off: the rope is measured across the ground), so tied creatures walk against their rope as before."); } return false; }
             if (h.Tame && h.Tame.m_saddle && h.Tame.m_saddle.HaveValidUser()) return false;
