@@ -96,7 +96,7 @@ namespace PackBeasts
             if (l == null || !l.enabled || c.IsDead()) return false;               // no collar any more: the game draws where it's going
             // Mode 1 is checked on the Follow path and mode 2 on the idle path. A creature is
             // handled only through the call that matches how it is held.
-            if (l.Mode != (led ? 1 : 2)) return false;                              // not on the rope the way this call expects
+            if (l.Mode != (led ? Leashes.ModeLead : Leashes.ModeTied)) return false; // not on the rope the way this call expects
             if (d.Tame != null && d.Tame.m_saddle != null && d.Tame.m_saddle.HaveValidUser()) return false;
             if (!l.RopeNow(out Vector3 anchor, out float length, out Player holder, out bool flatUp)) return false;
             if (led)
