@@ -192,7 +192,7 @@ namespace PackBeasts
             for (int i = 0; i < Tries; i++)
             {
                 float a = Random.Range(0f, Mathf.PI * 2f);
-                float r = Random.Range(0.6f, 1.8f);
+                float r = Random.Range(RopeFlyRules.StepLeast, RopeFlyRules.StepMost);
                 Vector3 q = p + new Vector3(Mathf.Cos(a) * r, Random.Range(-0.6f, 0.6f), Mathf.Sin(a) * r);
                 // Each try is squeezed to a random 55 to 95 percent of the reach, so spots mostly
                 // stay inside the limit rather than on it.
