@@ -77,11 +77,10 @@ namespace PackBeasts
             // several flyers from bobbing in step.
             if (!s_drift.TryGetValue(ai, out Drift d))
             {
-                LeashLink k = c.GetComponent<LeashLink>();
                 d = new Drift
                 {
                     C = c,
-                    Link = k,
+                    Link = c.GetComponent<LeashLink>(),
                     Tame = c.GetComponent<Tameable>(),
                     Body = c.GetComponent<Rigidbody>(),
                     Period = Random.Range(2.6f, 3.4f),
