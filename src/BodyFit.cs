@@ -325,9 +325,9 @@ namespace PackBeasts
                 // name comes straight after them. With no neck name it is the last spine bone.
                 int neck = neckAt > 0 ? fromHips[neckAt - 1] : neckAt == 0 ? hips : (fromHips.Count > 0 ? fromHips[fromHips.Count - 1] : hips);
 
-                Vector3 hipPos = PosOf(f, hips), shouldPos = PosOf(f, neck);
+                Vector3 hipPos = PosOf(f, hips), shoulderPos = PosOf(f, neck);
                 // Upright means the shoulders rise above the hips by more than they reach forward.
-                bool upright = (shouldPos.y - hipPos.y) > Mathf.Abs(shouldPos.z - hipPos.z);
+                bool upright = (shoulderPos.y - hipPos.y) > Mathf.Abs(shoulderPos.z - hipPos.z);
                 float bodyRadius = Mathf.Max(0.3f, headPos.y / 1.6f);
 
                 r.Hips = r.OldHips = hips;
@@ -347,7 +347,7 @@ namespace PackBeasts
                 }
                 else if (upright)
                 {
-                    want_ = new Vector3(0f, shouldPos.y + 0.08f * bodyRadius, shouldPos.z - 0.12f * bodyRadius);
+                    want_ = new Vector3(0f, shoulderPos.y + 0.08f * bodyRadius, shoulderPos.z - 0.12f * bodyRadius);
                     r.Kind = 'u';
                     r.HeightFrom = "its shoulders (it stands upright)";
                 }
@@ -384,7 +384,7 @@ namespace PackBeasts
                     // The middle moves to the rear girdle only when that girdle lies behind the
                     // hips by more than a quarter of its distance to the shoulders, or by 15% of
                     // the body length, whichever is larger.
-                    if (rear >= 0 && f.Bones[rear].Pos.z < (hipPos.z - Mathf.Max(0.25f * Mathf.Abs(shouldPos.z - f.Bones[rear].Pos.z), 0.15f * Length(f))))
+                    if (rear >= 0 && f.Bones[rear].Pos.z < (hipPos.z - Mathf.Max(0.25f * Mathf.Abs(shoulderPos.z - f.Bones[rear].Pos.z), 0.15f * Length(f))))
                     {
                         middle = f.Bones[rear].Pos.z;
                         height = f.Bones[rear].Pos.y;
@@ -395,16 +395,16 @@ namespace PackBeasts
 
                     // Samples the back at 85% of the way toward the shoulders for Shoulders, and
                     // halfway for anything else.
-                    float sample = Mathf.Lerp(middle, shouldPos.z, want == Shoulders ? 0.85f : 0.50f);
-                    List<Vector2> line = new List<Vector2> { new Vector2(middle, height), new Vector2(shouldPos.z, shouldPos.y) };
+                    float sample = Mathf.Lerp(middle, shoulderPos.z, want == Shoulders ? 0.85f : 0.50f);
+                    List<Vector2> line = new List<Vector2> { new Vector2(middle, height), new Vector2(shoulderPos.z, shoulderPos.y) };
                     foreach (int i in score)
                     {
                         Vector3 p = f.Bones[i].Pos;
-                        if (p.z < Mathf.Min(middle, shouldPos.z) - 1e-4f || p.z > Mathf.Max(middle, shouldPos.z) + 1e-4f) continue;
+                        if (p.z < Mathf.Min(middle, shoulderPos.z) - 1e-4f || p.z > Mathf.Max(middle, shoulderPos.z) + 1e-4f) continue;
                         line.Add(new Vector2(p.z, p.y));
                     }
                     float spineHeight = SpineAt(line, sample);
-                    if (float.IsNaN(spineHeight)) spineHeight = Mathf.Lerp(hipPos.y, shouldPos.y, 0.5f);
+                    if (float.IsNaN(spineHeight)) spineHeight = Mathf.Lerp(hipPos.y, shoulderPos.y, 0.5f);
                     r.Spine = spineHeight;
 
                     want_ = new Vector3(0f, spineHeight + BackOverSpine * radius, sample);
