@@ -282,7 +282,7 @@ namespace PackBeasts
 
             bool hasSkin = f.Skin.Count > 0;
             r.Measured = hasSkin ? "its mesh" : "its bones";
-            Vector3 want_ = new Vector3(0f, capTop, g.z);
+            Vector3 seatAt = new Vector3(0f, capTop, g.z);
             List<int> spinal = new List<int>();
             float keepTop = float.MaxValue, keepBottom = float.MinValue;
 
@@ -291,7 +291,7 @@ namespace PackBeasts
 
             if (head < 0)
             {
-                want_ = new Vector3(0f, capTop, g.z);
+                seatAt = new Vector3(0f, capTop, g.z);
                 for (int i = 0; i < n; i++)
                 {
                     if (f.Bones[i].IsBone && !Moving.IsMatch(f.Bones[i].Name) && !Container.IsMatch(f.Bones[i].Name))
@@ -338,7 +338,7 @@ namespace PackBeasts
 
                 if (want == Head)
                 {
-                    want_ = new Vector3(0f, headPos.y + 0.12f * bodyRadius, headPos.z);
+                    seatAt = new Vector3(0f, headPos.y + 0.12f * bodyRadius, headPos.z);
                     spinal = new List<int> { head };
                     r.Kind = 'h';
                     keepBottom = headPos.y - 0.10f;
@@ -347,7 +347,7 @@ namespace PackBeasts
                 }
                 else if (upright)
                 {
-                    want_ = new Vector3(0f, shoulderPos.y + 0.08f * bodyRadius, shoulderPos.z - 0.12f * bodyRadius);
+                    seatAt = new Vector3(0f, shoulderPos.y + 0.08f * bodyRadius, shoulderPos.z - 0.12f * bodyRadius);
                     r.Kind = 'u';
                     r.HeightFrom = "its shoulders (it stands upright)";
                 }
@@ -407,18 +407,18 @@ namespace PackBeasts
                     if (float.IsNaN(spineHeight)) spineHeight = Mathf.Lerp(hipPos.y, shoulderPos.y, 0.5f);
                     r.Spine = spineHeight;
 
-                    want_ = new Vector3(0f, spineHeight + BackOverSpine * radius, sample);
+                    seatAt = new Vector3(0f, spineHeight + BackOverSpine * radius, sample);
                     r.HeightFrom = "its spine plus " + BackOverSpine.ToString("0.00", CultureInfo.InvariantCulture) + " of its body radius";
                     // A z-axis capsule can raise the seat to 60% of its radius above the capsule
                     // centre. The drawn bounds then clamp it from above.
-                    if (f.HasCapsule && f.CapDir == 2 && (g.y + BackOverMiddle * radius) > want_.y)
+                    if (f.HasCapsule && f.CapDir == 2 && (g.y + BackOverMiddle * radius) > seatAt.y)
                     {
-                        want_.y = g.y + BackOverMiddle * radius;
+                        seatAt.y = g.y + BackOverMiddle * radius;
                         r.HeightFrom = "the middle of its body capsule plus " + BackOverMiddle.ToString("0.00", CultureInfo.InvariantCulture) + " of its radius (above its spine)";
                     }
-                    if (f.HasBounds && want_.y > f.BoundsMax.y)
+                    if (f.HasBounds && seatAt.y > f.BoundsMax.y)
                     {
-                        want_.y = f.BoundsMax.y;
+                        seatAt.y = f.BoundsMax.y;
                         r.HeightFrom += ", lowered to the top of its drawn box";
                     }
 
@@ -439,11 +439,11 @@ namespace PackBeasts
             // found.
             if (r.Kind != 'u' && hasSkin)
             {
-                float measured = Surface(f.Skin, want_.z, 0.10f, 0.12f);
+                float measured = Surface(f.Skin, seatAt.z, 0.10f, 0.12f);
                 if (!float.IsNaN(measured) && measured >= keepBottom && measured <= keepTop && measured > 0.05f)
                 {
-                    want_.y = measured;
-                    float width = HalfWidthAt(f.Skin, want_.z, measured);
+                    seatAt.y = measured;
+                    float width = HalfWidthAt(f.Skin, seatAt.z, measured);
                     if (!float.IsNaN(width)) r.HalfWidth = Mathf.Max(0.12f, width);
                     r.HeightFrom = "its skin";
                 }
@@ -460,21 +460,21 @@ namespace PackBeasts
             foreach (int i in spinal)
             {
                 if (i < 0 || i >= n) continue;
-                float d = (f.Bones[i].Pos - want_).sqrMagnitude;
+                float d = (f.Bones[i].Pos - seatAt).sqrMagnitude;
                 if (d < best) { best = d; seat = i; }
             }
 
             r.SeatBone = r.GripBone = seat;
-            r.Seat = want_;
-            r.Pose = PoseFor(r.Kind, r.HalfWidth * metres, want_.y * metres);
+            r.Seat = seatAt;
+            r.Pose = PoseFor(r.Kind, r.HalfWidth * metres, seatAt.y * metres);
 
             // The grip is 0.25 m ahead of the seat, or 0.05 m for upright bodies. It is divided by
             // metres so it stays a real distance in model units.
-            Vector3 grip = want_ + new Vector3(0f, 0f, (r.Kind == 'u' ? 0.05f : 0.25f) / metres);
+            Vector3 grip = seatAt + new Vector3(0f, 0f, (r.Kind == 'u' ? 0.05f : 0.25f) / metres);
             if (r.Kind != 'u' && hasSkin)
             {
                 float surface = Surface(f.Skin, grip.z, 0.08f, 0.08f);
-                if (!float.IsNaN(surface) && surface > want_.y - 0.30f && surface < want_.y + 0.40f) grip.y = surface;
+                if (!float.IsNaN(surface) && surface > seatAt.y - 0.30f && surface < seatAt.y + 0.40f) grip.y = surface;
             }
             r.Grip = grip;
             r.GripHeight = 0.15f;
