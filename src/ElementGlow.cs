@@ -301,15 +301,15 @@ namespace PackBeasts
         {
             if (string.IsNullOrEmpty(name)) name = "It";
             // Stars are the level minus 1, so level 3 reads as "2 stars".
-            int oldStars = System.Math.Max(0, o.Level - 1);
+            int stars = System.Math.Max(0, o.Level - 1);
             switch (o.Result)
             {
                 case Result.Raised:
-                    return name + " is now " + Stars(oldStars) + " and " + Name(o.Element);
+                    return name + " is now " + Stars(stars) + " and " + Name(o.Element);
                 case Result.ElementOnly:
-                    return name + " is now " + Name(o.Element) + " (it already has " + Stars(oldStars) + ", the most stones give)";
+                    return name + " is now " + Name(o.Element) + " (it already has " + Stars(stars) + ", the most stones give)";
                 case Result.SameAtCap:
-                    return name + " already has " + Stars(oldStars) + ", the most stones give, and is already " + Name(o.Element);
+                    return name + " already has " + Stars(stars) + ", the most stones give, and is already " + Name(o.Element);
                 case Result.Locked:
                     return name + " is " + Name(elementBefore) + ": only " + Name(elementBefore) + " stones work on it";
                 default:
