@@ -102,7 +102,7 @@ namespace PackBeasts
                 if (t == null || t.IsDead() || Fraction(t) >= frac) { info.Target = null; return true; }
 
                 // The wielder counts as in reach of itself.
-                float d = t == (Character)c ? 0f : Vector3.Distance(c.transform.position, t.transform.position);
+                float d = t == c ? 0f : Vector3.Distance(c.transform.position, t.transform.position);
                 if (d > info.Reach)
                 {
                     // A creature told to stay, or one with walking turned off, gives up and waits
@@ -124,7 +124,7 @@ namespace PackBeasts
                 }
 
                 __instance.StopMoving();
-                if (t != (Character)c)
+                if (t != c)
                 {
                     LookAt(__instance, t.GetCenterPoint());
                     // The cast waits until it faces the target, with at least 20 degrees of slack
@@ -144,7 +144,7 @@ namespace PackBeasts
                     // Only the first 20 heals are logged so the log stays small.
                     if (s_logged < 20)
                     { s_logged++; PackBeastsPlugin.Log.LogInfo(
-                        Utils.GetPrefabName(c.gameObject) + " heals " + (t == (Character)c ? "itself" : t.GetHoverName()) + " ("
+                        Utils.GetPrefabName(c.gameObject) + " heals " + (t == c ? "itself" : t.GetHoverName()) + " ("
                         + (Fraction(t) * 100f).ToString("0") + "% health)."); }
                     // the spell runs its wind-up and then spawns its healing cloud; whether we're still in range then doesn't matter
                     info.Target = null;
