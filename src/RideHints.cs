@@ -259,7 +259,7 @@ namespace PackBeasts
 				// The copy's own prompts go.
 				foreach (var child in row.transform.Cast<Transform>().ToList())
 				{
-					var part = (Component)child;
+					var part = child;
 					// Destroy takes effect only at the end of the frame, so the children are
 					// hidden first and don't show for that frame.
 					part.gameObject.SetActive(false);
