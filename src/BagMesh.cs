@@ -117,11 +117,11 @@ namespace PackBeasts
             }
             Arc(path2, new Vector2(a - r, b - r), R, 90f, 0f, 6);
             // down the front face, then rounded over onto the strap flap
-            float vTop = b - r, vMid = b - drop, drpHalf = vTop - vMid;
+            float vTop = b - r, vMid = b - drop, frontDrop = vTop - vMid;
             // The flap corner can be no larger than the drop or half the width. At zero the
             // rounding loop adds only repeated points, which To skips.
-            corner = Mathf.Clamp(corner, 0f, Mathf.Min(drpHalf, width * 0.5f));
-            if (drpHalf - corner > 0.0001f)
+            corner = Mathf.Clamp(corner, 0f, Mathf.Min(frontDrop, width * 0.5f));
+            if (frontDrop - corner > 0.0001f)
             {
                 To(path2, new Vector2(a + off, vMid + corner));
             }
