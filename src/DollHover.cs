@@ -282,9 +282,9 @@ namespace PackBeasts
       if (c == null) return "nothing within " + RayLength.ToString("0") + " m";
       string where = " (layer " + DollBump.LayerName(c.gameObject.layer)
         + ", " + h.distance.ToString("0.0") + " m from the camera)";
-      Character said = DollBump.CharacterOf(c);
-      if (said != null)
-        return (said == mine ? "its own hidden body" : DollBump.Who(said)) + where;
+      Character found = DollBump.CharacterOf(c);
+      if (found != null)
+        return (found == mine ? "its own hidden body" : DollBump.Who(found)) + where;
       ZNetView nv = c.GetComponentInParent<ZNetView>();
       return (nv != null ? Utils.GetPrefabName(nv.gameObject) : c.name) + where;
     }
