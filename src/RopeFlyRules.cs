@@ -55,12 +55,12 @@ namespace PackBeasts
         {
             // A spot already at least lift over the floor is kept as it is.
             if (q.y >= floor + lift) return q.y;
-            float max = q.y;
+            float ownHeight = q.y;
             q.y = floor + lift;
             // If the full lift would pull the rope past reach, the spot keeps its own height,
             // raised only to LiftLeast. For example, with floor 10, lift 2, q.y 10.3 and a rope
             // too short, this gives 10.8.
-            return RopeSpan(q + neckOff, anchor, flatUp) <= reach ? q.y : System.Math.Max(max, floor + LiftLeast);
+            return RopeSpan(q + neckOff, anchor, flatUp) <= reach ? q.y : System.Math.Max(ownHeight, floor + LiftLeast);
         }
 
         /// <summary>Neck to where the rope is tied; with flatUp, a neck below the tie counts only its level distance.</summary>
