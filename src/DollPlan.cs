@@ -334,9 +334,9 @@ namespace PackBeasts
         // A joint on the centreline asks for a segment; one too close to
         // the last, or to the head, is left out.
         if (off[i] - off[spineList[spineList.Count - 1]] < (forSpine ? 0.1f : MinGap) * S) continue;
-        // A neck may sit within 0.06 of S of the head end but not within MinGap of it, so it can
+        // A neck may not sit within 0.06 of S of the head end, a spine joint not within MinGap of it, so it can
         // be closer to the head than a spine joint.
-        if (off[e] - off[i] < (neck ? MinGap : 0.06f) * S) continue;
+        if (off[e] - off[i] < (neck ? 0.06f : MinGap) * S) continue;
         spineList.Add(i);
         kind[i] = neck ? DollPart.Neck : DollPart.Spine;
       }

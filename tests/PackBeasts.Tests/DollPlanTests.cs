@@ -89,6 +89,16 @@ namespace PackBeasts.Tests
 
         // Over the budget, the lowest ranked parts go, the left and right of a pair together; the root stays, and the
         // head outranks every limb.
+        // A neck close to the head end (0.12 m behind it) still gets its own part.
+        [Fact]
+        public void Pick_ANeckCloseToTheHead()
+        {
+            DollRig rig = Beast();
+            rig.Pos[4] = rig.Pos[5] - new Vector3(0f, 0f, 0.12f);
+            List<DollBody> plan = DollPlan.Pick(rig, DollPlan.Most, out _);
+            Assert.Equal("Neck", BoneOf(rig, plan.Single(b => b.Part == DollPart.Neck)));
+        }
+
         [Theory]
         [InlineData(1)]
         [InlineData(4)]
