@@ -87,8 +87,6 @@ namespace PackBeasts.Tests
             Assert.Equal((0f, 0f, 0f), (plan[0].Twist, plan[0].Swing1, plan[0].Swing2));
         }
 
-        // Over the budget, the lowest ranked parts go, the left and right of a pair together; the root stays, and the
-        // head outranks every limb.
         // A neck close to the head end (0.12 m behind it) still gets its own part.
         [Fact]
         public void Pick_ANeckCloseToTheHead()
@@ -99,6 +97,8 @@ namespace PackBeasts.Tests
             Assert.Equal("Neck", BoneOf(rig, plan.Single(b => b.Part == DollPart.Neck)));
         }
 
+        // Over the budget, the lowest ranked parts go, the left and right of a pair together; the root stays, and the
+        // head outranks every limb.
         [Theory]
         [InlineData(1)]
         [InlineData(4)]
